@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
+using System.Security.Principal;
+using System.Threading;
+using System.Windows;
+using SSDMigrationTool.Helpers;
+using SSDMigrationTool.Interfaces;
+using SSDMigrationTool.LogicCore;
+using SSDMigrationTool.Models;
+using Application = System.Windows.Application;
+
+namespace SSDMigrationTool
+{
+    /// <summary>
+    ///     Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            // The UI culture is set before any service or window is created, so views built later
+            // load resources in the chosen language.
+            getLanguageCode();
+            ConfigureService();
+            if (RunningInstance() != null)
+            {
+                Current.Shutdown();
+                return;
+                
+            }
+
+            // This lookup only resolves after ConfigureService has initialised BootStrapper.
+            var dlg1 = ServiceProvider.Instance.Get<IModelDialog>("MainViewDlg");
+            dlg1.BindDefaultViewModel();
+            dlg1.ShowDialog(null, null);
+        }
+
+       
+
+        protected void ConfigureService()
+        {
+            var serviceLocator = new AutofacLocator();
+            serviceLocator.Register();
+            BootStrapper.Initialize(serviceLocator);
+        }
+
+      
+        private static Process RunningInstance()
+        {
+            var currentProcess = Process.GetCurrentProcess();
+            foreach (var process in Process.GetProcessesByName(currentProcess.ProcessName))
+                if (process.Id != currentProcess.Id)
+                    if (Assembly.GetExecutingAssembly().Location.Replace("/", @"\") ==
+                        currentProcess.MainModule.FileName)
+                        return process;
+            return null;
+        }
+
+        private static void getLanguageCode()
+        {
+            // The path uses the working directory, which need not be the executable's folder.
+            var iniFile = new IniFile(Environment.CurrentDirectory + "\\Config.ini");
+            var codeLanguage = iniFile.IniReadValue("UI", "Lang");
+            // A Lang value that is not a recognised culture name makes this constructor throw
+            // during startup.
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(codeLanguage);
+        }
+    }
+}

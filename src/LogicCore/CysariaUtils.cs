@@ -1,0 +1,2255 @@
+using DeviceIOControlLib.Objects.Disk;
+using DeviceIOControlLib.Objects.Enums;
+using DeviceIOControlLib.Objects.FileSystem;
+using DeviceIOControlLib.Objects.MountManager;
+using DeviceIOControlLib.Objects.Storage;
+using DeviceIOControlLib.Wrapper;
+using K4os.Hash.Crc;
+using Microsoft.Win32.SafeHandles;
+using SSDMigrationTool.Helpers;
+using SSDMigrationTool.Models;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Formatters.Binary;
+
+namespace SSDMigrationTool.LogicCore
+{
+  public class CysariaUtils
+  {
+    public List<DiskInfo> _diskInfos;
+    public List<MountDevicePoint> _mountList;
+    private static readonly Dictionary<ushort, string> mediaTypeMap = new Dictionary<ushort, string>() { { 0, "Unspecified" },
+    { 3, "HDD" },
+    { 4, "SSD" }
+};
+    private const long mbrRemaining = 536870912;
+    private const long gptRemaining = 536870912;
+    private long resizeOffset;
+    private long resizeLength;
+    private bool shrinkUsed = true;
+    private ulong sourceOSSpaceShrinked;
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern SafeFileHandle CreateFile(
+        string lpFileName,
+        [MarshalAs(UnmanagedType.U4)] FileAccess dwDesiredAccess,
+        [MarshalAs(UnmanagedType.U4)] FileShare dwShareMode,
+        IntPtr lpSecurityAttributes,
+        [MarshalAs(UnmanagedType.U4)] FileMode dwCreationDisposition,
+        [MarshalAs(UnmanagedType.U4)] FileAttributes dwFlagsAndAttributes,
+        IntPtr hTemplateFile);
+
+    public List<DiskInfo> getDiskInfos(string mode)
+    {
+      _diskInfos = new List<DiskInfo>();
+      try
+      {
+        int num = 0;
+        string environmentVariable = Environment.GetEnvironmentVariable("HOMEDRIVE");
+        foreach (DiskAccessLibrary.Win32.PhysicalDisk physicalDisk in DiskAccessLibrary.Win32.PhysicalDiskHelper.GetPhysicalDisks())
+        {
+          num = 0;
+          DiskInfo diskInfo = new DiskInfo();
+          DiskItem diskItem = new DiskItem();
+          diskItem.diskValue = physicalDisk.PhysicalDiskIndex;
+          diskItem.diskName = string.Format("( {0} ) {1} ", (object)("Disk" + physicalDisk.PhysicalDiskIndex.ToString()), (object)physicalDisk.Description);
+          diskInfo.BusType = getBusType(physicalDisk.PhysicalDiskIndex);
+          diskInfo.StorageType = geStorageMediaType(physicalDisk.PhysicalDiskIndex);
+          diskInfo.diskLayout = getDiskPartition(physicalDisk.PhysicalDiskIndex);
+          List<MountDevice> logicalDrive = GetLogicalDrive(physicalDisk.PhysicalDiskIndex);
+          foreach (MountDevice mountDevice in logicalDrive)
+            num += mountDevice.volumeName.Contains(environmentVariable) ? 1 : 0;
+          diskInfo.IsOnlineSystem = num >= 1;
+          diskInfo.mountDevice = logicalDrive;
+          diskInfo.diskItem = diskItem;
+          diskInfo.physicalDisk = physicalDisk;
+          diskInfo.Signature = diskInfo.diskLayout.PartitionStyle != PartitionStyle.Gpt ? diskInfo.diskLayout.DriveLayoutInformaiton.Mbr.Signature.ToString() : diskInfo.diskLayout.DriveLayoutInformaiton.Gpt.DiskId.ToString();
+          diskInfo.ModelName = physicalDisk.Description;
+          if (mode.Equals("System"))
+          {
+            if (diskInfo.IsOnlineSystem)
+              _diskInfos.Add(diskInfo);
+          }
+          else if (!diskInfo.IsOnlineSystem)
+            _diskInfos.Add(diskInfo);
+        }
+      }
+      catch (Exception ex)
+      {
+        Console.WriteLine(ex.Message);
+      }
+      return _diskInfos;
+    }
+
+    public bool CheckDeviceIsInvalid(int phyDriveIndex)
+    {
+      bool flag = false;
+      try
+      {
+        string str = string.Format("\\\\\\\\.\\\\PHYSICALDRIVE{0}", (object)phyDriveIndex);
+        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(string.Format("select * from Win32_DiskDrive Where Name = \"" + str + "\"", Array.Empty<object>())))
+        {
+          foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectSearcher.Get())
+          {
+            ManagementObject managementObject = (ManagementObject) managementBaseObject;
+            flag = true;
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        Console.WriteLine("DiskInitialize Error : " + ex.Message);
+      }
+      return flag;
+    }
+
+    public DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX getDiskPartition(
+      int phyDriveIndex)
+    {
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object)phyDriveIndex);
+      SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+      if (file.IsInvalid)
+      {
+        int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine();
+        return new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX();
+      }
+      using (DiskDeviceWrapper disk = new DiskDeviceWrapper(file, true))
+        return disk.DiskGetDriveLayoutEx();
+    }
+
+    public string getBusType(int phyDriveIndex)
+    {
+      string busType = "";
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object)phyDriveIndex);
+      SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+      if (file.IsInvalid)
+      {
+        int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine();
+        return "";
+      }
+      using (StorageDeviceWrapper storageDeviceWrapper = new StorageDeviceWrapper(file, true))
+      {
+        switch (storageDeviceWrapper.StorageGetDeviceProperty().BusType)
+        {
+          case STORAGE_BUS_TYPE.BusTypeAta:
+          case STORAGE_BUS_TYPE.BusTypeSata:
+            busType = "SATA";
+            break;
+          case STORAGE_BUS_TYPE.BusTypeUsb:
+            busType = "USB";
+            break;
+          case STORAGE_BUS_TYPE.BusTypeNvme:
+            busType = "NVME";
+            break;
+        }
+      }
+      return busType;
+    }
+
+    public string getModelName(int phyDriveIndex)
+    {
+      string modelName1 = "";
+      ScsiCommand scsiCommand = new ScsiCommand();
+      string vendProd = GetVenProd(phyDriveIndex);
+      if (vendProd.Contains("CYSARIA") || vendProd.Contains("CYBELIO"))
+        return vendProd;
+      switch (vendProd)
+      {
+        case "ASMEDIA":
+          modelName1 = scsiCommand.DoIdentifyDeviceNVMeASMedia(phyDriveIndex);
+          break;
+        case "JM583":
+          modelName1 = scsiCommand.DoIdentifyDeviceNVMeJMicron(phyDriveIndex);
+          break;
+        case "REALTEK":
+          modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_ID, 160);
+          break;
+      }
+      if (modelName1.Equals(""))
+        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_ID, 160);
+      if (modelName1.Equals(""))
+        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH, 160);
+      if (modelName1.Equals(""))
+        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH_DIRECT, 160);
+      if (modelName1.Equals(""))
+        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH_DIRECT, 176);
+      return modelName1;
+    }
+
+    private string GetVenProd(int phyDriveIndex)
+    {
+      foreach (System.Management.ManagementBaseObject managementBaseObject in new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive WHERE Index=" + phyDriveIndex.ToString()).Get())
+      {
+        ManagementObject managementObject = (ManagementObject) managementBaseObject;
+        managementObject["DeviceID"].ToString();
+        string[] strArray = managementObject["PNPDeviceID"].ToString().Split('\\');
+        for (int index = 0; index < strArray.Length; ++index)
+        {
+          if (strArray[index].Contains("VEN"))
+          {
+            string[] strArray2 = strArray[index].Split('&');
+            string vendor = strArray2[1].Substring(strArray2[1].IndexOf('_') + 1);
+            strArray2[2].Substring(strArray2[2].IndexOf('_') + 1);
+            return vendor;
+          }
+        }
+      }
+      return "";
+    }
+
+    private List<MountDevice> GetLogicalDrive(int phyDriveIndex)
+    {
+      List<MountDevice> logicalDrive = new List<MountDevice>();
+      try
+      {
+        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("select * from Win32_LogicalDiskToPartition"))
+        {
+          foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectSearcher.Get())
+          {
+            ManagementObject managementObject1 = (ManagementObject) managementBaseObject;
+            string str1 = managementObject1["Antecedent"].ToString();
+            string str = managementObject1["Dependent"].ToString();
+            if (str1.IndexOf("Disk #" + phyDriveIndex.ToString() + ",") > 0)
+            {
+              ManagementObject managementObject = new ManagementObject(str1);
+              ManagementObject managementObject2 = new ManagementObject(str);
+              MountDevice mountDevice = new MountDevice();
+              mountDevice.volumeName = managementObject2["DeviceID"] == null ? "" : managementObject2["DeviceID"].ToString();
+              mountDevice.partition = !str1.Contains("Partition #") ? 0 : int.Parse(str1.Substring(str1.LastIndexOf('#') + 1, 1));
+              logicalDrive.Add(mountDevice);
+            }
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        Console.WriteLine("GetLogicalDrive Error : " + ex.Message);
+      }
+      logicalDrive.Sort((x, y) => x.partition.CompareTo(y.partition));
+      return logicalDrive;
+    }
+
+    public int getFileSystemIndex(DiskInfo _source)
+    {
+      string lpFileName = "\\\\.\\MountPointManager";
+      SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+      if (file.IsInvalid)
+      {
+        int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine();
+        return -1;
+      }
+      int val1 = -1;
+      _mountList = new List<MountDevicePoint>();
+      using (MountManagerWrapper mountManagerWrapper = new MountManagerWrapper(file, true))
+      {
+        foreach (MountPoint mountPoint in mountManagerWrapper.MountQueryPoints())
+        {
+          foreach (string str in mountManagerWrapper.QueryDosVolumePaths(mountPoint.DeviceName))
+          {
+            if (!str.Equals("") && mountPoint.SymbolicLinkName.Contains("Volume"))
+            {
+              MountDevicePoint mountDevicePoint = new MountDevicePoint();
+              mountDevicePoint.VolumeName = str;
+              mountDevicePoint.DeviceName = mountPoint.DeviceName;
+              mountDevicePoint.SymbolicLinkName = mountPoint.SymbolicLinkName;
+              _mountList.Add(mountDevicePoint);
+            }
+          }
+        }
+      }
+      if (_source.diskItem.diskValue == 0)
+      {
+        foreach (MountDevicePoint mount in _mountList)
+        {
+          if (mount.VolumeName.Contains("C"))
+          {
+            val1 = int.Parse(mount.DeviceName.Substring(mount.DeviceName.IndexOf("HarddiskVolume") + "HarddiskVolume".Length));
+            break;
+          }
+        }
+        return val1 - 1;
+      }
+      if (_source.diskLayout.PartitionStyle == PartitionStyle.Mbr)
+      {
+        for (int index = 0; index < _source.diskLayout.PartitionEntry.Length; ++index)
+        {
+          if (!_source.diskLayout.PartitionEntry[index].Mbr.BootIndicator && _source.diskLayout.PartitionEntry[index].Mbr.RecognizedPartition)
+            return index;
+        }
+      }
+      else
+      {
+        for (int index = 0; index < _source.diskLayout.PartitionEntry.Length; ++index)
+        {
+          if (_source.diskLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID && Convert.ToDouble(_source.diskLayout.PartitionEntry[index].PartitionLength) / 1024.0 / 1024.0 / 1024.0 > 2.0)
+            return index;
+        }
+      }
+      return -1;
+    }
+
+    private string geStorageMediaType(int phyDriveIndex)
+    {
+      try
+      {
+        ManagementScope managementScope = new ManagementScope("\\\\.\\root\\microsoft\\windows\\storage");
+        managementScope.Connect();
+        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(string.Format("select MediaType from MSFT_PhysicalDisk Where DeviceID = \"" + phyDriveIndex.ToString() + "\"", Array.Empty<object>())))
+        {
+          managementObjectSearcher.Scope = managementScope;
+          string storageMediaType = "";
+          foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectSearcher.Get())
+          {
+            if (managementBaseObject["MediaType"] != null)
+            {
+              ushort result;
+              if (ushort.TryParse(managementBaseObject["MediaType"].ToString(), out result) && CysariaUtils.mediaTypeMap.Keys.Contains<ushort>(result))
+                storageMediaType = CysariaUtils.mediaTypeMap[result];
+            }
+          }
+          return storageMediaType;
+        }
+      }
+      catch (Exception)
+      {
+        return "";
+      }
+    }
+
+    public bool shrinkDiskSize(int diskIndex, long size)
+    {
+      try
+      {
+        Process process = new Process();
+        ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
+        processStartInfo1.FileName = "diskpart.exe";
+        processStartInfo1.UseShellExecute = false;
+        processStartInfo1.CreateNoWindow = true;
+        processStartInfo1.RedirectStandardInput = true;
+        processStartInfo1.RedirectStandardOutput = true;
+        ProcessStartInfo processStartInfo2 = processStartInfo1;
+        process.StartInfo = processStartInfo2;
+        process.Start();
+        process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
+        process.StandardInput.WriteLine("select volume=C");
+        process.StandardInput.WriteLine(string.Format("shrink desired={0}", (object)size));
+        process.StandardInput.WriteLine("exit");
+        process.WaitForExit();
+        return true;
+      }
+      catch (Exception)
+      {
+        return false;
+      }
+    }
+
+    public bool extendSourceDiskSize(int diskIndex)
+    {
+      try
+      {
+        Process process = new Process();
+        ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
+        processStartInfo1.FileName = "diskpart.exe";
+        processStartInfo1.UseShellExecute = false;
+        processStartInfo1.CreateNoWindow = true;
+        processStartInfo1.RedirectStandardInput = true;
+        processStartInfo1.RedirectStandardOutput = true;
+        ProcessStartInfo processStartInfo2 = processStartInfo1;
+        process.StartInfo = processStartInfo2;
+        process.Start();
+        process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
+        process.StandardInput.WriteLine("select volume=C");
+        process.StandardInput.WriteLine("extend");
+        process.StandardInput.WriteLine("exit");
+        process.WaitForExit();
+        return true;
+      }
+      catch (Exception)
+      {
+        return false;
+      }
+    }
+
+    public bool extendTargetDiskSize(DiskInfo targetInfo)
+    {
+      string lpFileName = "";
+      List<MountDevice> logicalDrive = GetLogicalDrive(targetInfo.diskItem.diskValue);
+      try
+      {
+        foreach (MountDevice mountDevice in logicalDrive)
+          lpFileName = "\\\\.\\" + mountDevice.volumeName;
+        SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+        if (file.IsInvalid)
+        {
+          int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine();
+          return false;
+        }
+        using (DiskDeviceWrapper diskDeviceWrapper = new DiskDeviceWrapper(file, true))
+        {
+          long clusterCount = targetInfo.diskLayout.PartitionEntry[1].PartitionLength / 512L;
+          diskDeviceWrapper.FileSystemExtendVolume(clusterCount);
+          return true;
+        }
+      }
+      catch (Exception)
+      {
+        return false;
+      }
+    }
+
+    public bool InitialPartition(int phyDriveIndex, string type)
+    {
+      try
+      {
+        Process process = new Process();
+        process.StartInfo.FileName = "diskpart.exe";
+        process.StartInfo.UseShellExecute = false;
+        process.StartInfo.CreateNoWindow = true;
+        process.StartInfo.RedirectStandardInput = true;
+        process.StartInfo.RedirectStandardOutput = true;
+        process.Start();
+        process.StandardInput.WriteLine(string.Format("select disk {0}", (object)phyDriveIndex));
+        process.StandardInput.WriteLine("clean");
+        if (type.Equals("MBR"))
+        {
+          process.StandardInput.WriteLine("create partition primary size=100");
+          process.StandardInput.WriteLine("format quick fs=ntfs label=System");
+          process.StandardInput.WriteLine("assign letter=S");
+          process.StandardInput.WriteLine("active");
+        }
+        else if (type.Equals("GPT"))
+        {
+          process.StandardInput.WriteLine("convert gpt");
+          process.StandardInput.WriteLine("create partition efi size=100");
+          process.StandardInput.WriteLine("format quick fs=fat32 label=System");
+          process.StandardInput.WriteLine("assign letter=S");
+          process.StandardInput.WriteLine("create partition primary");
+          process.StandardInput.WriteLine("shrink minimum=500");
+          process.StandardInput.WriteLine("format quick fs=ntfs");
+        }
+        process.StandardInput.WriteLine("exit");
+        process.WaitForExit();
+        return true;
+      }
+      catch (Exception)
+      {
+        return false;
+      }
+    }
+
+    public ImageHeader backupPartitionToImage(
+      DiskInfo _source,
+      int fileSystemIndex,
+      bool usedShrink)
+    {
+      ImageHeader header = new ImageHeader();
+      DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX diskLayout = _source.diskLayout;
+      if (diskLayout.PartitionStyle == PartitionStyle.Mbr)
+      {
+        header.partitionStyle = 0L;
+        DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX mbrLayout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+        {
+          PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[diskLayout.PartitionEntry.Length]
+        };
+        for (int index = 0; index < diskLayout.PartitionEntry.Length; ++index)
+        {
+          Console.WriteLine(string.Format("Type = {0}", (object) diskLayout.PartitionEntry[index].Mbr.PartitionType));
+          mbrLayout.PartitionEntry[index].PartitionStyle = PartitionStyle.Mbr;
+          mbrLayout.PartitionEntry[index].StartingOffset = diskLayout.PartitionEntry[index].StartingOffset;
+          mbrLayout.PartitionEntry[index].PartitionLength = diskLayout.PartitionEntry[index].PartitionLength;
+          mbrLayout.PartitionEntry[index].PartitionNumber = index + 1;
+          mbrLayout.PartitionEntry[index].RewritePartition = true;
+          mbrLayout.PartitionEntry[index].Mbr.PartitionType = diskLayout.PartitionEntry[index].Mbr.PartitionType;
+          mbrLayout.PartitionEntry[index].Mbr.BootIndicator = diskLayout.PartitionEntry[index].Mbr.BootIndicator;
+          mbrLayout.PartitionEntry[index].Mbr.RecognizedPartition = diskLayout.PartitionEntry[index].Mbr.RecognizedPartition;
+          mbrLayout.PartitionEntry[index].Mbr.HiddenSectors = diskLayout.PartitionEntry[index].Mbr.HiddenSectors;
+        }
+        mbrLayout.PartitionStyle = diskLayout.PartitionStyle;
+        mbrLayout.PartitionCount = diskLayout.PartitionEntry.Length;
+        mbrLayout.DriveLayoutInformaiton.Mbr = diskLayout.DriveLayoutInformaiton.Mbr;
+        header.mbrPartition = mbrLayout;
+      }
+      else
+      {
+        header.partitionStyle = 1L;
+        DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX gptLayout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX()
+        {
+          PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[diskLayout.PartitionEntry.Length]
+        };
+        for (int index = 0; index < diskLayout.PartitionEntry.Length; ++index)
+        {
+          Console.WriteLine(string.Format("Type = {0}", (object) diskLayout.PartitionEntry[index].Gpt.PartitionType));
+          gptLayout.PartitionEntry[index].PartitionLength = diskLayout.PartitionEntry[index].PartitionLength;
+          gptLayout.PartitionEntry[index].PartitionNumber = index + 1;
+          gptLayout.PartitionEntry[index].PartitionStyle = diskLayout.PartitionEntry[index].PartitionStyle;
+          gptLayout.PartitionEntry[index].RewritePartition = diskLayout.PartitionEntry[index].RewritePartition;
+          if (index == 0)
+            gptLayout.PartitionEntry[index].StartingOffset = diskLayout.PartitionEntry[0].StartingOffset;
+          else
+            gptLayout.PartitionEntry[index].StartingOffset = gptLayout.PartitionEntry[index - 1].StartingOffset + gptLayout.PartitionEntry[index - 1].PartitionLength;
+          gptLayout.PartitionEntry[index].Gpt = diskLayout.PartitionEntry[index].Gpt;
+        }
+        gptLayout.PartitionStyle = diskLayout.PartitionStyle;
+        gptLayout.PartitionCount = diskLayout.PartitionEntry.Length;
+        gptLayout.DriveLayoutInformaiton.Gpt = diskLayout.DriveLayoutInformaiton.Gpt;
+        header.gptPartition = gptLayout;
+      }
+      header.diskSize = _source.physicalDisk.Size;
+      header.fileSystemIndex = (long) fileSystemIndex;
+      header.deviceType = _source.BusType.ToUpper() == "SATA" ? 0L : (_source.BusType.ToUpper() == "NVME" ? 1L : 2L);
+      header.storageType = !_source.StorageType.Equals("SSD") ? 1 : 0;
+      if (usedShrink)
+      {
+        for (int index = 0; index < _source.mountDevice.Count; ++index)
+          _source.mountDevice[index].volumeSizeShrinked = Help.DriveTotalBytes(_source.mountDevice[index].volumeName);
+      }
+      else
+      {
+        foreach (MountDevice mountDevice in _source.mountDevice)
+          mountDevice.volumeSizeShrinked = 0UL;
+      }
+      header.mountDevices = _source.mountDevice;
+      return header;
+    }
+
+    public ImageHeader recoveryPartitionToImage(string sourcePath)
+    {
+      if (!sourcePath.Contains("partition"))
+        sourcePath = sourcePath.Replace(".img", "_partition.img");
+      if (!File.Exists(sourcePath))
+        return (ImageHeader) null;
+      ImageHeader imageHeader1 = new ImageHeader();
+      try
+      {
+        using (FileStream fileStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
+          return (ImageHeader) new BinaryFormatter().Deserialize(fileStream);
+      }
+      catch (Exception ex)
+      {
+        Console.WriteLine("Exception :" + ex.Message);
+      }
+      return imageHeader1;
+    }
+
+    public bool createPartition(
+      DiskInfo _source,
+      DiskInfo _target,
+      bool cloneBigToSmall,
+      bool justCloneOSl,
+      bool isNeededResize,
+      int fileSystemIndex,
+      long targetSize)
+    {
+      _source.StorageType.Equals("SSD");
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object)_target.diskItem.diskValue);
+      SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+      if (file.IsInvalid)
+      {
+        int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine();
+        return false;
+      }
+      this.sourceOSSpaceShrinked = 0UL;
+      this.shrinkUsed = false;
+      for (int index = 0; index < _source.mountDevice.Count; ++index)
+      {
+        if (char.Parse(_source.mountDevice[index].volumeName.Replace(":", "")) == 'C')
+        {
+          this.sourceOSSpaceShrinked = _source.mountDevice[index].volumeSizeShrinked;
+          if (this.sourceOSSpaceShrinked > 0UL)
+            this.shrinkUsed = true;
+        }
+      }
+      using (DiskDeviceWrapper diskDeviceWrapper = new DiskDeviceWrapper(file, true))
+      {
+        DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX diskLayout1 = _source.diskLayout;
+        DeviceIOControlLib.Objects.Disk.CREATE_DISK createDisk = new DeviceIOControlLib.Objects.Disk.CREATE_DISK();
+        if (_source.diskLayout.PartitionStyle == PartitionStyle.Mbr)
+        {
+          createDisk.PartitionStyle = PartitionStyle.Mbr;
+          createDisk.Mbr.Signature = 2763354880U;
+        }
+        else
+        {
+          createDisk.PartitionStyle = PartitionStyle.Gpt;
+          createDisk.Gpt.DiskId = diskLayout1.DriveLayoutInformaiton.Gpt.DiskId;
+          createDisk.Gpt.MaxPartitionCount = diskLayout1.DriveLayoutInformaiton.Gpt.MaxPartitionCount;
+        }
+        diskDeviceWrapper.DiskCreateDisk(createDisk);
+        if (!diskDeviceWrapper.DiskUpdateProperties())
+        {
+          int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine();
+          return false;
+        }
+        int index1 = 0;
+        this.resizeOffset = 0L;
+        this.resizeLength = 0L;
+        if (diskLayout1.PartitionStyle == PartitionStyle.Mbr)
+        {
+          DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX info = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+          {
+            PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[diskLayout1.PartitionEntry.Length]
+          };
+          for (int index2 = 0; index2 < diskLayout1.PartitionEntry.Length; ++index2)
+          {
+            Console.WriteLine(string.Format("Type = {0}", (object) diskLayout1.PartitionEntry[index2].Mbr.PartitionType));
+            if (diskLayout1.PartitionEntry[index2].Mbr.PartitionType != (byte) 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
+            {
+              if (cloneBigToSmall & isNeededResize)
+              {
+                if (fileSystemIndex == index2)
+                {
+                  info.PartitionEntry[index1].StartingOffset = diskLayout1.PartitionEntry[index2].StartingOffset;
+                  if (this.shrinkUsed)
+                  {
+                    this.resizeLength = (long) this.sourceOSSpaceShrinked;
+                    info.PartitionEntry[index1].PartitionLength = this.resizeLength;
+                    _target.ResizeLength = this.resizeLength;
+                  }
+                  else
+                  {
+                    this.resizeLength = (long) _target.physicalDisk.Size - (long) diskLayout1.PartitionEntry[index2 - 1].PartitionLength - 536870912L;
+                    info.PartitionEntry[index1].PartitionLength = this.resizeLength;
+                    _target.ResizeLength = this.resizeLength;
+                  }
+                }
+                else
+                {
+                  info.PartitionEntry[index1].PartitionLength = diskLayout1.PartitionEntry[index2].PartitionLength;
+                  info.PartitionEntry[index1].StartingOffset = diskLayout1.PartitionEntry[index2].StartingOffset;
+                }
+              }
+              else
+              {
+                info.PartitionEntry[index1].StartingOffset = diskLayout1.PartitionEntry[index2].StartingOffset;
+                info.PartitionEntry[index1].PartitionLength = diskLayout1.PartitionEntry[index2].PartitionLength;
+              }
+              info.PartitionEntry[index1].PartitionNumber = index1 + 1;
+              info.PartitionEntry[index1].RewritePartition = true;
+              info.PartitionEntry[index1].Mbr.PartitionType = diskLayout1.PartitionEntry[index2].Mbr.PartitionType;
+              info.PartitionEntry[index1].Mbr.BootIndicator = diskLayout1.PartitionEntry[index2].Mbr.BootIndicator;
+              info.PartitionEntry[index1].Mbr.RecognizedPartition = diskLayout1.PartitionEntry[index2].Mbr.RecognizedPartition;
+              info.PartitionEntry[index1].Mbr.HiddenSectors = diskLayout1.PartitionEntry[index2].Mbr.HiddenSectors;
+              ++index1;
+            }
+          }
+          info.PartitionStyle = diskLayout1.PartitionStyle;
+          info.PartitionCount = index1;
+          info.DriveLayoutInformaiton.Mbr = diskLayout1.DriveLayoutInformaiton.Mbr;
+          diskDeviceWrapper.DiskSetDriveLayout4Ex(info);
+        }
+        else
+          this.DiskGptDriveLayout(diskLayout1, diskDeviceWrapper, cloneBigToSmall, justCloneOSl, isNeededResize, fileSystemIndex, (double) targetSize);
+        if (!diskDeviceWrapper.DiskUpdateProperties())
+        {
+          int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine();
+          return false;
+        }
+      }
+      return true;
+    }
+
+    private void DiskGptDriveLayout(
+      DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX srcDriveLayout,
+      DiskDeviceWrapper diskIo,
+      bool cloneBigToSmall,
+      bool justCloneOS,
+      bool isNeededResize,
+      int fileSystemIndex,
+      double targetSize)
+    {
+      int length = srcDriveLayout.PartitionEntry.Length;
+      int index1 = 0;
+      int num = 1;
+      if (cloneBigToSmall & justCloneOS || isNeededResize)
+      {
+        switch (length)
+        {
+          case 2:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_2EX layout2 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_2EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index2 = 0; index2 < srcDriveLayout.PartitionEntry.Length; ++index2)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
+              if (fileSystemIndex >= index2 && (srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout2.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index2].PartitionLength;
+                layout2.PartitionEntry[index1].PartitionNumber = num;
+                layout2.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index2].PartitionStyle;
+                layout2.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index2].RewritePartition;
+                if (index1 == 0)
+                  layout2.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout2.PartitionEntry[index1].StartingOffset = layout2.PartitionEntry[index1 - 1].StartingOffset + layout2.PartitionEntry[index1 - 1].PartitionLength;
+                layout2.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index2].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout2.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout2.PartitionCount = index1;
+            layout2.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout2.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout2Ex(layout2);
+            break;
+          case 3:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX layout3 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index3 = 0; index3 < srcDriveLayout.PartitionEntry.Length; ++index3)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
+              if (fileSystemIndex >= index3 && (srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index3].PartitionLength;
+                layout3.PartitionEntry[index1].PartitionNumber = num;
+                layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index3].PartitionStyle;
+                layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index3].RewritePartition;
+                if (index1 == 0)
+                  layout3.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout3.PartitionEntry[index1].StartingOffset = layout3.PartitionEntry[index1 - 1].StartingOffset + layout3.PartitionEntry[index1 - 1].PartitionLength;
+                layout3.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index3].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout3.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout3.PartitionCount = index1;
+            layout3.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout3.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout3Ex(layout3);
+            break;
+          case 4:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX layout4 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index4 = 0; index4 < srcDriveLayout.PartitionEntry.Length; ++index4)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
+              if (fileSystemIndex >= index4 && (srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index4].PartitionLength;
+                layout4.PartitionEntry[index1].PartitionNumber = num;
+                layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index4].PartitionStyle;
+                layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index4].RewritePartition;
+                if (index1 == 0)
+                  layout4.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout4.PartitionEntry[index1].StartingOffset = layout4.PartitionEntry[index1 - 1].StartingOffset + layout4.PartitionEntry[index1 - 1].PartitionLength;
+                layout4.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index4].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout4.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout4.PartitionCount = index1;
+            layout4.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout4.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout4Ex(layout4);
+            break;
+          case 5:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX layout5 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index5 = 0; index5 < srcDriveLayout.PartitionEntry.Length; ++index5)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
+              if (fileSystemIndex >= index5 && (srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index5].PartitionLength;
+                layout5.PartitionEntry[index1].PartitionNumber = num;
+                layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index5].PartitionStyle;
+                layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index5].RewritePartition;
+                if (index1 == 0)
+                  layout5.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout5.PartitionEntry[index1].StartingOffset = layout5.PartitionEntry[index1 - 1].StartingOffset + layout5.PartitionEntry[index1 - 1].PartitionLength;
+                layout5.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index5].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout5.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout5.PartitionCount = index1;
+            layout5.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout5.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout5Ex(layout5);
+            break;
+          case 6:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX layout6 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index6 = 0; index6 < srcDriveLayout.PartitionEntry.Length; ++index6)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
+              if (fileSystemIndex >= index6 && (srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index6].PartitionLength;
+                layout6.PartitionEntry[index1].PartitionNumber = num;
+                layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index6].PartitionStyle;
+                layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index6].RewritePartition;
+                if (index1 == 0)
+                  layout6.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout6.PartitionEntry[index1].StartingOffset = layout6.PartitionEntry[index1 - 1].StartingOffset + layout6.PartitionEntry[index1 - 1].PartitionLength;
+                layout6.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index6].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout6.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout6.PartitionCount = index1;
+            layout6.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout6.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout6Ex(layout6);
+            break;
+          case 7:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX layout7 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index7 = 0; index7 < srcDriveLayout.PartitionEntry.Length; ++index7)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
+              if (fileSystemIndex >= index7 && (srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index7].PartitionLength;
+                layout7.PartitionEntry[index1].PartitionNumber = num;
+                layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index7].PartitionStyle;
+                layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index7].RewritePartition;
+                if (index1 == 0)
+                  layout7.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout7.PartitionEntry[index1].StartingOffset = layout7.PartitionEntry[index1 - 1].StartingOffset + layout7.PartitionEntry[index1 - 1].PartitionLength;
+                layout7.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index7].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout7.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout7.PartitionCount = index1;
+            layout7.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout7.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout7Ex(layout7);
+            break;
+          case 8:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX layout8 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index8 = 0; index8 < srcDriveLayout.PartitionEntry.Length; ++index8)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
+              if (fileSystemIndex >= index8 && (srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index8].PartitionLength;
+                layout8.PartitionEntry[index1].PartitionNumber = num;
+                layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index8].PartitionStyle;
+                layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index8].RewritePartition;
+                if (index1 == 0)
+                  layout8.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout8.PartitionEntry[index1].StartingOffset = layout8.PartitionEntry[index1 - 1].StartingOffset + layout8.PartitionEntry[index1 - 1].PartitionLength;
+                layout8.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index8].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout8.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout8.PartitionCount = index1;
+            layout8.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout8.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout8Ex(layout8);
+            break;
+          case 9:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX layout9 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index9 = 0; index9 < srcDriveLayout.PartitionEntry.Length; ++index9)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
+              if (fileSystemIndex >= index9 && (srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index9].PartitionLength;
+                layout9.PartitionEntry[index1].PartitionNumber = num;
+                layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index9].PartitionStyle;
+                layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index9].RewritePartition;
+                if (index1 == 0)
+                  layout9.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout9.PartitionEntry[index1].StartingOffset = layout9.PartitionEntry[index1 - 1].StartingOffset + layout9.PartitionEntry[index1 - 1].PartitionLength;
+                layout9.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index9].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout9.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout9.PartitionCount = index1;
+            layout9.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout9.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayout9Ex(layout9);
+            break;
+          default:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX layout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[2]
+            };
+            for (int index10 = 0; index10 < srcDriveLayout.PartitionEntry.Length; ++index10)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType));
+              if (fileSystemIndex >= index10 && (srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index10].PartitionLength;
+                layout.PartitionEntry[index1].PartitionNumber = num;
+                layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index10].PartitionStyle;
+                layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index10].RewritePartition;
+                if (index1 == 0)
+                  layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
+                this.resizeOffset += (long) layout.PartitionEntry[index1].PartitionLength;
+                layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index10].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout.PartitionCount = index1;
+            layout.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout.DriveLayoutInformaiton.Gpt.UsableLength = (long) targetSize;
+            diskIo.DiskSetDriveLayoutEx(layout);
+            break;
+        }
+      }
+      else
+      {
+        switch (length)
+        {
+          case 2:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_2EX layout2 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_2EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout2.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout2.PartitionEntry[index1].PartitionNumber = num;
+              layout2.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout2.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout2.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout2.PartitionEntry[index1].StartingOffset = layout2.PartitionEntry[index1 - 1].StartingOffset + layout2.PartitionEntry[index1 - 1].PartitionLength;
+              layout2.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout2.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout2.PartitionCount = index1;
+            layout2.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout2Ex(layout2);
+            break;
+          case 3:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX layout3 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout3.PartitionEntry[index1].PartitionNumber = num;
+              layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout3.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout3.PartitionEntry[index1].StartingOffset = layout3.PartitionEntry[index1 - 1].StartingOffset + layout3.PartitionEntry[index1 - 1].PartitionLength;
+              layout3.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout3.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout3.PartitionCount = index1;
+            layout3.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout3Ex(layout3);
+            break;
+          case 4:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX layout4 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout4.PartitionEntry[index1].PartitionNumber = num;
+              layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout4.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout4.PartitionEntry[index1].StartingOffset = layout4.PartitionEntry[index1 - 1].StartingOffset + layout4.PartitionEntry[index1 - 1].PartitionLength;
+              layout4.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout4.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout4.PartitionCount = index1;
+            layout4.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout4Ex(layout4);
+            break;
+          case 5:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX layout5 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout5.PartitionEntry[index1].PartitionNumber = num;
+              layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout5.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout5.PartitionEntry[index1].StartingOffset = layout5.PartitionEntry[index1 - 1].StartingOffset + layout5.PartitionEntry[index1 - 1].PartitionLength;
+              layout5.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout5.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout5.PartitionCount = index1;
+            layout5.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout5Ex(layout5);
+            break;
+          case 6:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX layout6 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout6.PartitionEntry[index1].PartitionNumber = num;
+              layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout6.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout6.PartitionEntry[index1].StartingOffset = layout6.PartitionEntry[index1 - 1].StartingOffset + layout6.PartitionEntry[index1 - 1].PartitionLength;
+              layout6.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout6.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout6.PartitionCount = index1;
+            layout6.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout6Ex(layout6);
+            break;
+          case 7:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX layout7 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout7.PartitionEntry[index1].PartitionNumber = num;
+              layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout7.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout7.PartitionEntry[index1].StartingOffset = layout7.PartitionEntry[index1 - 1].StartingOffset + layout7.PartitionEntry[index1 - 1].PartitionLength;
+              layout7.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout7.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout7.PartitionCount = index1;
+            layout7.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout7Ex(layout7);
+            break;
+          case 8:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX layout8 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout8.PartitionEntry[index1].PartitionNumber = num;
+              layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout8.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout8.PartitionEntry[index1].StartingOffset = layout8.PartitionEntry[index1 - 1].StartingOffset + layout8.PartitionEntry[index1 - 1].PartitionLength;
+              layout8.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout8.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout8.PartitionCount = index1;
+            layout8.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout8Ex(layout8);
+            break;
+          case 9:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX layout9 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout9.PartitionEntry[index1].PartitionNumber = num;
+              layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout9.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout9.PartitionEntry[index1].StartingOffset = layout9.PartitionEntry[index1 - 1].StartingOffset + layout9.PartitionEntry[index1 - 1].PartitionLength;
+              layout9.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout9.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout9.PartitionCount = index1;
+            layout9.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout9Ex(layout9);
+            break;
+          default:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX layout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout.PartitionEntry[index1].PartitionNumber = num;
+              layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
+              layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout.PartitionCount = index1;
+            layout.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayoutEx(layout);
+            break;
+        }
+      }
+    }
+
+    private void DiskGptDriveLayout(
+      DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX srcDriveLayout,
+      DiskDeviceWrapper diskIo,
+      long deviceType,
+      bool cloneBigToSmall,
+      bool justCloneOS,
+      bool isNeededResize,
+      int fileSystemIndex,
+      long targetSize)
+    {
+      int length = srcDriveLayout.PartitionEntry.Length;
+      int index1 = 0;
+      int num = 1;
+      if (cloneBigToSmall & justCloneOS || isNeededResize)
+      {
+        switch (length)
+        {
+          case 3:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX layout3 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index2 = 0; index2 < srcDriveLayout.PartitionEntry.Length; ++index2)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
+              if (fileSystemIndex >= index2)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index2)
+                  {
+                    if (this.shrinkUsed)
+                      layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout3.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index2 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index2].PartitionLength;
+                  layout3.PartitionEntry[index1].PartitionNumber = num;
+                  layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index2].PartitionStyle;
+                  layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index2].RewritePartition;
+                  if (index1 == 0)
+                    layout3.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout3.PartitionEntry[index1].StartingOffset = layout3.PartitionEntry[index1 - 1].StartingOffset + layout3.PartitionEntry[index1 - 1].PartitionLength;
+                  layout3.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index2].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout3.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout3.PartitionCount = index1;
+            layout3.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout3.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout3Ex(layout3);
+            break;
+          case 4:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX layout4 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index3 = 0; index3 < srcDriveLayout.PartitionEntry.Length; ++index3)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
+              if (fileSystemIndex >= index3)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index3)
+                  {
+                    if (this.shrinkUsed)
+                      layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout4.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index3 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index3].PartitionLength;
+                  layout4.PartitionEntry[index1].PartitionNumber = num;
+                  layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index3].PartitionStyle;
+                  layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index3].RewritePartition;
+                  if (index1 == 0)
+                    layout4.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout4.PartitionEntry[index1].StartingOffset = layout4.PartitionEntry[index1 - 1].StartingOffset + layout4.PartitionEntry[index1 - 1].PartitionLength;
+                  layout4.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index3].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout4.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout4.PartitionCount = index1;
+            layout4.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout4.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout4Ex(layout4);
+            break;
+          case 5:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX layout5 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index4 = 0; index4 < srcDriveLayout.PartitionEntry.Length; ++index4)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
+              if (fileSystemIndex >= index4)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index4)
+                  {
+                    if (this.shrinkUsed)
+                      layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout5.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index4 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index4].PartitionLength;
+                  layout5.PartitionEntry[index1].PartitionNumber = num;
+                  layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index4].PartitionStyle;
+                  layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index4].RewritePartition;
+                  if (index1 == 0)
+                    layout5.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout5.PartitionEntry[index1].StartingOffset = layout5.PartitionEntry[index1 - 1].StartingOffset + layout5.PartitionEntry[index1 - 1].PartitionLength;
+                  layout5.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index4].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout5.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout5.PartitionCount = index1;
+            layout5.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout5.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout5Ex(layout5);
+            break;
+          case 6:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX layout6 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index5 = 0; index5 < srcDriveLayout.PartitionEntry.Length; ++index5)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
+              if (fileSystemIndex >= index5)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index5)
+                  {
+                    if (this.shrinkUsed)
+                      layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout6.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index5 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index5].PartitionLength;
+                  layout6.PartitionEntry[index1].PartitionNumber = num;
+                  layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index5].PartitionStyle;
+                  layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index5].RewritePartition;
+                  if (index1 == 0)
+                    layout6.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout6.PartitionEntry[index1].StartingOffset = layout6.PartitionEntry[index1 - 1].StartingOffset + layout6.PartitionEntry[index1 - 1].PartitionLength;
+                  layout6.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index5].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout6.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout6.PartitionCount = index1;
+            layout6.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout6.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout6Ex(layout6);
+            break;
+          case 7:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX layout7 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index6 = 0; index6 < srcDriveLayout.PartitionEntry.Length; ++index6)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
+              if (fileSystemIndex >= index6)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index6)
+                  {
+                    if (this.shrinkUsed)
+                      layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout7.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index6 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index6].PartitionLength;
+                  layout7.PartitionEntry[index1].PartitionNumber = num;
+                  layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index6].PartitionStyle;
+                  layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index6].RewritePartition;
+                  if (index1 == 0)
+                    layout7.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout7.PartitionEntry[index1].StartingOffset = layout7.PartitionEntry[index1 - 1].StartingOffset + layout7.PartitionEntry[index1 - 1].PartitionLength;
+                  layout7.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index6].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout7.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout7.PartitionCount = index1;
+            layout7.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout7.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout7Ex(layout7);
+            break;
+          case 8:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX layout8 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index7 = 0; index7 < srcDriveLayout.PartitionEntry.Length; ++index7)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
+              if (fileSystemIndex >= index7)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index7)
+                  {
+                    if (this.shrinkUsed)
+                      layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout8.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index7 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index7].PartitionLength;
+                  layout8.PartitionEntry[index1].PartitionNumber = num;
+                  layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index7].PartitionStyle;
+                  layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index7].RewritePartition;
+                  if (index1 == 0)
+                    layout8.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout8.PartitionEntry[index1].StartingOffset = layout8.PartitionEntry[index1 - 1].StartingOffset + layout8.PartitionEntry[index1 - 1].PartitionLength;
+                  layout8.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index7].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout8.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout8.PartitionCount = index1;
+            layout8.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout8.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout8Ex(layout8);
+            break;
+          case 9:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX layout9 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index8 = 0; index8 < srcDriveLayout.PartitionEntry.Length; ++index8)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
+              if (fileSystemIndex >= index8)
+              {
+                if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
+                  return;
+                if (srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
+                {
+                  if (fileSystemIndex == index8)
+                  {
+                    if (this.shrinkUsed)
+                      layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    else
+                      layout9.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index8 - 1].PartitionLength - 536870912L;
+                  }
+                  else
+                    layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index8].PartitionLength;
+                  layout9.PartitionEntry[index1].PartitionNumber = num;
+                  layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index8].PartitionStyle;
+                  layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index8].RewritePartition;
+                  if (index1 == 0)
+                    layout9.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                  else
+                    layout9.PartitionEntry[index1].StartingOffset = layout9.PartitionEntry[index1 - 1].StartingOffset + layout9.PartitionEntry[index1 - 1].PartitionLength;
+                  layout9.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index8].Gpt;
+                  ++index1;
+                  ++num;
+                }
+              }
+            }
+            layout9.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout9.PartitionCount = index1;
+            layout9.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout9.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout9Ex(layout9);
+            break;
+          default:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX layout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[2]
+            };
+            for (int index9 = 0; index9 < srcDriveLayout.PartitionEntry.Length; ++index9)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
+              if (fileSystemIndex >= index9 && (srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index9].PartitionLength;
+                layout.PartitionEntry[index1].PartitionNumber = num;
+                layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index9].PartitionStyle;
+                layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index9].RewritePartition;
+                if (index1 == 0)
+                  layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
+                this.resizeOffset += (long) layout.PartitionEntry[index1].PartitionLength;
+                layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index9].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout.PartitionCount = index1;
+            layout.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayoutEx(layout);
+            break;
+        }
+      }
+    }
+
+    public bool recoveryPartition(
+      ImageHeader _source,
+      DiskInfo _target,
+      bool cloneBigToSmall,
+      bool justCloneOS,
+      bool isNeededResize,
+      long targetSize)
+    {
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object) _target.diskItem.diskValue);
+      SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+      if (file.IsInvalid)
+      {
+        int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine();
+        return false;
+      }
+      int fileSystemIndex = (int) _source.fileSystemIndex;
+      this.sourceOSSpaceShrinked = 0UL;
+      this.shrinkUsed = false;
+      for (int index = 0; index < _source.mountDevices.Count; ++index)
+      {
+        if (char.Parse(_source.mountDevices[index].volumeName.Replace(":", "")) == 'C')
+        {
+          this.sourceOSSpaceShrinked = _source.mountDevices[index].volumeSizeShrinked;
+          if (this.sourceOSSpaceShrinked > 0UL)
+            this.shrinkUsed = true;
+        }
+      }
+      using (DiskDeviceWrapper diskDeviceWrapper = new DiskDeviceWrapper(file, true))
+      {
+        DeviceIOControlLib.Objects.Disk.CREATE_DISK createDisk = new DeviceIOControlLib.Objects.Disk.CREATE_DISK();
+        if (_source.partitionStyle == 0L)
+        {
+          createDisk.PartitionStyle = PartitionStyle.Mbr;
+          createDisk.Mbr.Signature = 2763354880U;
+        }
+        else
+        {
+          createDisk.PartitionStyle = PartitionStyle.Gpt;
+          createDisk.Gpt.DiskId = _source.gptPartition.DriveLayoutInformaiton.Gpt.DiskId;
+          createDisk.Gpt.MaxPartitionCount = _source.gptPartition.DriveLayoutInformaiton.Gpt.MaxPartitionCount;
+        }
+        diskDeviceWrapper.DiskCreateDisk(createDisk);
+        if (!diskDeviceWrapper.DiskUpdateProperties())
+        {
+          int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine();
+          return false;
+        }
+        int index1 = 0;
+        long num = 0;
+        if (_source.partitionStyle == 0L)
+        {
+          DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX mbrPartition = _source.mbrPartition;
+          DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX info = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+          {
+            PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[mbrPartition.PartitionEntry.Length]
+          };
+          for (int index2 = 0; index2 < mbrPartition.PartitionEntry.Length; ++index2)
+          {
+            Console.WriteLine(string.Format("Type = {0}", (object) mbrPartition.PartitionEntry[index2].Mbr.PartitionType));
+            if (mbrPartition.PartitionEntry[index2].Mbr.PartitionType != (byte) 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
+            {
+              info.PartitionEntry[index1].PartitionStyle = PartitionStyle.Mbr;
+              info.PartitionEntry[index1].StartingOffset = mbrPartition.PartitionEntry[index2].StartingOffset;
+              if (cloneBigToSmall)
+              {
+                if (fileSystemIndex > index2)
+                {
+                  info.PartitionEntry[index1].PartitionLength = mbrPartition.PartitionEntry[index2].PartitionLength;
+                }
+                else
+                {
+                  if (this.shrinkUsed && fileSystemIndex == index2)
+                  {
+                    num = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    info.PartitionEntry[index1].PartitionLength = num;
+                    _target.ResizeLength = num;
+                  }
+                  else
+                  {
+                    num = (long) _target.physicalDisk.Size - (long) mbrPartition.PartitionEntry[index2 - 1].PartitionLength - 536870912L;
+                    info.PartitionEntry[index1].PartitionLength = num;
+                    _target.ResizeLength = num;
+                  }
+                }
+              }
+              else if (this.shrinkUsed && fileSystemIndex == index2)
+              {
+                num = (long) this.sourceOSSpaceShrinked + 536870912L;
+                info.PartitionEntry[index1].PartitionLength = num;
+                _target.ResizeLength = num;
+              }
+              else
+              {
+                info.PartitionEntry[index1].PartitionLength = mbrPartition.PartitionEntry[index2].PartitionLength;
+              }
+              info.PartitionEntry[index1].PartitionNumber = index1 + 1;
+              info.PartitionEntry[index1].RewritePartition = true;
+              info.PartitionEntry[index1].Mbr.PartitionType = mbrPartition.PartitionEntry[index2].Mbr.PartitionType;
+              info.PartitionEntry[index1].Mbr.BootIndicator = mbrPartition.PartitionEntry[index2].Mbr.BootIndicator;
+              info.PartitionEntry[index1].Mbr.RecognizedPartition = mbrPartition.PartitionEntry[index2].Mbr.RecognizedPartition;
+              info.PartitionEntry[index1].Mbr.HiddenSectors = mbrPartition.PartitionEntry[index2].Mbr.HiddenSectors;
+              ++index1;
+            }
+          }
+          info.PartitionStyle = mbrPartition.PartitionStyle;
+          info.PartitionCount = index1;
+          info.DriveLayoutInformaiton.Mbr = mbrPartition.DriveLayoutInformaiton.Mbr;
+          diskDeviceWrapper.DiskSetDriveLayout4Ex(info);
+        }
+        else if (cloneBigToSmall && _source.deviceType.Equals(1L))
+          this.DiskGptDriveLayout(_source.gptPartition, diskDeviceWrapper, _source.deviceType, cloneBigToSmall, justCloneOS, isNeededResize, fileSystemIndex, targetSize);
+        else
+          this.DiskGptDriveLayoutForRecovery(_source.gptPartition, diskDeviceWrapper, cloneBigToSmall, justCloneOS, isNeededResize, fileSystemIndex, targetSize);
+        if (!diskDeviceWrapper.DiskUpdateProperties())
+        {
+          int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine();
+          return false;
+        }
+      }
+      return true;
+    }
+
+    private void DiskGptDriveLayoutForRecovery(
+      DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX srcDriveLayout,
+      DiskDeviceWrapper diskIo,
+      bool cloneBigToSmall,
+      bool justCloneOS,
+      bool isNeededResize,
+      int fileSystemIndex,
+      long targetSize)
+    {
+      int length = srcDriveLayout.PartitionEntry.Length;
+      int index1 = 0;
+      int num = 1;
+      if (cloneBigToSmall & justCloneOS || isNeededResize)
+      {
+        switch (length)
+        {
+          case 3:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX layout3 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout3.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout3.PartitionEntry[index1].PartitionNumber = num;
+                layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout3.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout3.PartitionEntry[index1].StartingOffset = layout3.PartitionEntry[index1 - 1].StartingOffset + layout3.PartitionEntry[index1 - 1].PartitionLength;
+                layout3.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout3.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout3.PartitionCount = index1;
+            layout3.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout3.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout3Ex(layout3);
+            break;
+          case 4:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX layout4 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout4.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout4.PartitionEntry[index1].PartitionNumber = num;
+                layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout4.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout4.PartitionEntry[index1].StartingOffset = layout4.PartitionEntry[index1 - 1].StartingOffset + layout4.PartitionEntry[index1 - 1].PartitionLength;
+                layout4.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout4.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout4.PartitionCount = index1;
+            layout4.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout4.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout4Ex(layout4);
+            break;
+          case 5:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX layout5 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout5.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout5.PartitionEntry[index1].PartitionNumber = num;
+                layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout5.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout5.PartitionEntry[index1].StartingOffset = layout5.PartitionEntry[index1 - 1].StartingOffset + layout5.PartitionEntry[index1 - 1].PartitionLength;
+                layout5.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout5.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout5.PartitionCount = index1;
+            layout5.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout5.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout5Ex(layout5);
+            break;
+          case 6:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX layout6 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout6.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout6.PartitionEntry[index1].PartitionNumber = num;
+                layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout6.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout6.PartitionEntry[index1].StartingOffset = layout6.PartitionEntry[index1 - 1].StartingOffset + layout6.PartitionEntry[index1 - 1].PartitionLength;
+                layout6.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout6.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout6.PartitionCount = index1;
+            layout6.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout6.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout6Ex(layout6);
+            break;
+          case 7:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX layout7 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout7.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout7.PartitionEntry[index1].PartitionNumber = num;
+                layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout7.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout7.PartitionEntry[index1].StartingOffset = layout7.PartitionEntry[index1 - 1].StartingOffset + layout7.PartitionEntry[index1 - 1].PartitionLength;
+                layout7.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout7.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout7.PartitionCount = index1;
+            layout7.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout7.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout7Ex(layout7);
+            break;
+          case 8:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX layout8 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout8.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout8.PartitionEntry[index1].PartitionNumber = num;
+                layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout8.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout8.PartitionEntry[index1].StartingOffset = layout8.PartitionEntry[index1 - 1].StartingOffset + layout8.PartitionEntry[index1 - 1].PartitionLength;
+                layout8.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout8.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout8.PartitionCount = index1;
+            layout8.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout8.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout8Ex(layout8);
+            break;
+          case 9:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX layout9 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                if (fileSystemIndex == index)
+                {
+                  if (this.shrinkUsed)
+                    layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                  else
+                    layout9.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                }
+                else
+                  layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout9.PartitionEntry[index1].PartitionNumber = num;
+                layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout9.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout9.PartitionEntry[index1].StartingOffset = layout9.PartitionEntry[index1 - 1].StartingOffset + layout9.PartitionEntry[index1 - 1].PartitionLength;
+                layout9.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout9.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout9.PartitionCount = index1;
+            layout9.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout9.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayout9Ex(layout9);
+            break;
+          default:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX layout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[2]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
+              {
+                layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+                layout.PartitionEntry[index1].PartitionNumber = num;
+                layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+                layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+                if (index1 == 0)
+                  layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+                else
+                  layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
+                this.resizeOffset += (long) layout.PartitionEntry[index1].PartitionLength;
+                layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+                ++index1;
+                ++num;
+              }
+            }
+            layout.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout.PartitionCount = index1;
+            layout.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            layout.DriveLayoutInformaiton.Gpt.UsableLength = targetSize;
+            diskIo.DiskSetDriveLayoutEx(layout);
+            break;
+        }
+      }
+      else
+      {
+        switch (length)
+        {
+          case 3:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX layout3 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_3EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout3.PartitionEntry[index1].PartitionNumber = num;
+              layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout3.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout3.PartitionEntry[index1].StartingOffset = layout3.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout3.PartitionEntry[index1].StartingOffset = layout3.PartitionEntry[index1 - 1].StartingOffset + layout3.PartitionEntry[index1 - 1].PartitionLength;
+              layout3.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout3.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout3.PartitionCount = index1;
+            layout3.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout3Ex(layout3);
+            break;
+          case 4:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX layout4 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout4.PartitionEntry[index1].PartitionNumber = num;
+              layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout4.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout4.PartitionEntry[index1].StartingOffset = layout4.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout4.PartitionEntry[index1].StartingOffset = layout4.PartitionEntry[index1 - 1].StartingOffset + layout4.PartitionEntry[index1 - 1].PartitionLength;
+              layout4.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout4.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout4.PartitionCount = index1;
+            layout4.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout4Ex(layout4);
+            break;
+          case 5:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX layout5 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_5EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout5.PartitionEntry[index1].PartitionNumber = num;
+              layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout5.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout5.PartitionEntry[index1].StartingOffset = layout5.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout5.PartitionEntry[index1].StartingOffset = layout5.PartitionEntry[index1 - 1].StartingOffset + layout5.PartitionEntry[index1 - 1].PartitionLength;
+              layout5.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout5.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout5.PartitionCount = index1;
+            layout5.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout5Ex(layout5);
+            break;
+          case 6:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX layout6 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_6EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout6.PartitionEntry[index1].PartitionNumber = num;
+              layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout6.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout6.PartitionEntry[index1].StartingOffset = layout6.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout6.PartitionEntry[index1].StartingOffset = layout6.PartitionEntry[index1 - 1].StartingOffset + layout6.PartitionEntry[index1 - 1].PartitionLength;
+              layout6.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout6.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout6.PartitionCount = index1;
+            layout6.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout6Ex(layout6);
+            break;
+          case 7:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX layout7 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_7EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout7.PartitionEntry[index1].PartitionNumber = num;
+              layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout7.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout7.PartitionEntry[index1].StartingOffset = layout7.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout7.PartitionEntry[index1].StartingOffset = layout7.PartitionEntry[index1 - 1].StartingOffset + layout7.PartitionEntry[index1 - 1].PartitionLength;
+              layout7.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout7.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout7.PartitionCount = index1;
+            layout7.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout7Ex(layout7);
+            break;
+          case 8:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX layout8 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_8EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout8.PartitionEntry[index1].PartitionNumber = num;
+              layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout8.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout8.PartitionEntry[index1].StartingOffset = layout8.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout8.PartitionEntry[index1].StartingOffset = layout8.PartitionEntry[index1 - 1].StartingOffset + layout8.PartitionEntry[index1 - 1].PartitionLength;
+              layout8.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout8.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout8.PartitionCount = index1;
+            layout8.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout8Ex(layout8);
+            break;
+          case 9:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX layout9 = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_9EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout9.PartitionEntry[index1].PartitionNumber = num;
+              layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout9.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else if (this.shrinkUsed && fileSystemIndex < index)
+                layout9.PartitionEntry[index1].StartingOffset = layout9.PartitionEntry[index1 - 1].StartingOffset + srcDriveLayout.PartitionEntry[index - 1].PartitionLength;
+              else
+                layout9.PartitionEntry[index1].StartingOffset = layout9.PartitionEntry[index1 - 1].StartingOffset + layout9.PartitionEntry[index1 - 1].PartitionLength;
+              layout9.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout9.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout9.PartitionCount = index1;
+            layout9.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayout9Ex(layout9);
+            break;
+          default:
+            DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX layout = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX()
+            {
+              PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[srcDriveLayout.PartitionEntry.Length]
+            };
+            for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
+            {
+              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              if (this.shrinkUsed && fileSystemIndex == index)
+                layout.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+              else
+                layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
+              layout.PartitionEntry[index1].PartitionNumber = num;
+              layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
+              layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index].RewritePartition;
+              if (index1 == 0)
+                layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
+              else
+                layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
+              layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
+              ++index1;
+              ++num;
+            }
+            layout.PartitionStyle = srcDriveLayout.PartitionStyle;
+            layout.PartitionCount = index1;
+            layout.DriveLayoutInformaiton.Gpt = srcDriveLayout.DriveLayoutInformaiton.Gpt;
+            diskIo.DiskSetDriveLayoutEx(layout);
+            break;
+        }
+      }
+    }
+
+    public long GetAllocatedSpace(char volumeLetter)
+    {
+      string lpFileName = string.Format("\\\\.\\{0}:", (object) volumeLetter);
+      Console.WriteLine("## Exmaple on {0} ##", (object) lpFileName);
+      SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+      if (file.IsInvalid)
+      {
+        int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine();
+        return 0;
+      }
+      int num1 = 0;
+      int num2 = 0;
+      using (file)
+      {
+        VOLUME_BITMAP_BUFFER volumeBitmapBuffer;
+        using (FilesystemDeviceWrapper filesystemDeviceWrapper = new FilesystemDeviceWrapper(file, false))
+          volumeBitmapBuffer = filesystemDeviceWrapper.FileSystemGetVolumeBitmap(0UL);
+        Console.WriteLine("Bitmap: {0:N0} clusters", (object) volumeBitmapBuffer.Buffer.Length);
+        for (int index = 0; index < volumeBitmapBuffer.Buffer.Length; ++index)
+        {
+          if (volumeBitmapBuffer.Buffer[index])
+            ++num1;
+          else
+            ++num2;
+        }
+      }
+      return (long) num1;
+    }
+
+    public bool getChecksum(ImageHeader imageHeader, string filePath)
+    {
+      string path = !filePath.Contains("partition") ? filePath : filePath.Substring(0, filePath.LastIndexOf("_")) + ".img";
+      if (!File.Exists(path))
+        return false;
+      byte[] numArray = new byte[512];
+      using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
+        fileStream.Read(numArray, 0, numArray.Length);
+      Crc32 crc32 = new Crc32();
+      crc32.Update((ReadOnlySpan<byte>) numArray);
+      uint num = crc32.Digest();
+      return num.Equals(imageHeader.imageCrc32);
+    }
+  }
+}
