@@ -1,5 +1,7 @@
+using GalaSoft.MvvmLight.Messaging;
 using SSDMigrationTool.Interfaces;
 using SSDMigrationTool.LogicCore;
+using SSDMigrationTool.LogicCore.Msg;
 using DiskAccessLibrary;
 
 using System;
@@ -9,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Collections.Generic;
-using DiskAccessLibrary.LogicalDiskManager;
 using System.Threading.Tasks;
 
 namespace SSDMigrationTool
@@ -41,6 +42,11 @@ namespace SSDMigrationTool
             txtMenus.Add(lblBackup);
             txtMenus.Add(lblRecovery);
             txtMenus.Add(lblSetting);
+
+            // What MainViewModel's Exit and Mini commands send.
+            Messenger.Default.Register<string>(this, "MainExit", msg => {
+                if (MsgBox.Show(msg)) Application.Current.Shutdown(); });
+            Messenger.Default.Register<string>(this, "MinWindow", msg => WindowState = WindowState.Minimized);
 
             // Setting this fires SelectionChanged, which loads the Clone page at startup.
             ListViewMenu.SelectedIndex = 0;

@@ -336,9 +336,10 @@ namespace SSDMigrationTool.VSS
                                                     hvol.Dispose();
                                                 }
                                                 // Turns the per-cluster bitmap into alternating
-                                                // runs. A run is appended only when the next cluster
-                                                // has the other state. Example: 1,1,0,0,0,1,0 gives
-                                                // alloc 2, free 3, alloc 1, and countAllocated = 3.
+                                                // runs. A run is appended when the next cluster has
+                                                // the other state, and the last run after the loop.
+                                                // Example: 1,1,0,0,0,1,1 gives alloc 2, free 3,
+                                                // alloc 2, and countAllocated = 4.
                                                 for (int x = 0; x < vol_bitmap.Buffer.Length; x++)
                                                 {
                                                     if (vol_bitmap.Buffer[x])
@@ -366,6 +367,15 @@ namespace SSDMigrationTool.VSS
                                                             sectorsAllocated = 0;
                                                         }
                                                     }
+                                                }
+                                                // The last run has no change of state after it, so it is recorded here.
+                                                if (sectorsAllocated > 0 || sectorsFree > 0)
+                                                {
+                                                    BitmapInfo bitmapInfo = new BitmapInfo();
+                                                    bitmapInfo.allocateStatus = sectorsAllocated > 0;
+                                                    bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
+                                                    bitmapInfos.Add(bitmapInfo);
+                                                    countAllocated += sectorsAllocated;
                                                 }
                                                 // This is a byte count, not a cluster count. With 3
                                                 // allocated clusters of 4096 bytes it is 12288. The
@@ -660,6 +670,15 @@ namespace SSDMigrationTool.VSS
                                                         sectorsAllocated = 0;
                                                     }
                                                 }
+                                            }
+                                            // The last run has no change of state after it, so it is recorded here.
+                                            if (sectorsAllocated > 0 || sectorsFree > 0)
+                                            {
+                                                BitmapInfo bitmapInfo = new BitmapInfo();
+                                                bitmapInfo.allocateStatus = sectorsAllocated > 0;
+                                                bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
+                                                bitmapInfos.Add(bitmapInfo);
+                                                countAllocated += sectorsAllocated;
                                             }
                                             totalBitmapAllocated = ((ulong)countAllocated) * (ulong)source.BytePerCluster;
                                             for (int x = 0; x < imageHeader.mountDevices.Count; x++)
@@ -1041,6 +1060,15 @@ namespace SSDMigrationTool.VSS
                                     sectorsAllocated = 0;
                                 }
                             }
+                        }
+                        // The last run has no change of state after it, so it is recorded here.
+                        if (sectorsAllocated > 0 || sectorsFree > 0)
+                        {
+                            BitmapInfo bitmapInfo = new BitmapInfo();
+                            bitmapInfo.allocateStatus = sectorsAllocated > 0;
+                            bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
+                            bitmapInfos.Add(bitmapInfo);
+                            countAllocated += sectorsAllocated;
                         }
                         totalBitmapAllocated = ((ulong)countAllocated) * (ulong)source.BytePerCluster;
                         for (int x = 0; x < imageHeader.mountDevices.Count; x++)

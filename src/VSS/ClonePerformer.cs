@@ -444,13 +444,13 @@ namespace SSDMigrationTool.VSS
                                     }
 
                                     // Every basic-data partition is taken from a snapshot. It is
-                                    // matched in order to the volumes that CysariaUtils listed,
-                                    // not to the source disk's own mount list.
+                                    // matched in order to the source disk's own mounted volumes,
+                                    // as in the MBR branch.
                                     if (_sourceDiskInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID)
                                     {
-                                        if (usePartitionCnt < cysariaUtils._mountList.Count)
+                                        if (usePartitionCnt < _sourceDiskInfo.mountDevice.Count)
                                         {
-                                            targetDriveChar = Char.Parse(cysariaUtils._mountList[usePartitionCnt].VolumeName.Replace(":", ""));
+                                            targetDriveChar = Char.Parse(_sourceDiskInfo.mountDevice[usePartitionCnt].volumeName.Replace(":", ""));
                                             ClonedSectorsOfItem(0, 0);
                                             ExexuteProcess(targetDriveChar, targetOffset, _isNeededResize);
                                             usePartitionCnt++;

@@ -11,6 +11,8 @@ using System.Management;
 using System.Reflection;
 using System.Threading.Tasks;
 using static SSDMigrationTool.VSS.RecoveryPerformer;
+using MbrPartitionEntryWrapper = DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX;
+using GptPartitionEntryWrapper = DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX;
 
 namespace SSDMigrationTool.VSS
 {
@@ -1347,7 +1349,7 @@ namespace SSDMigrationTool.VSS
                                 long count = 0;
                                 long readerTemp = 0;
                                 readLength = 1048576;
-                                for (int sector = 0; sector < reader.Length; sector += 1048576)
+                                for (long sector = 0; sector < reader.Length; sector += 1048576)
                                 {
                                     if (HasBeenCanceled) break;
 
@@ -1364,6 +1366,8 @@ namespace SSDMigrationTool.VSS
                                     count = reader.Length - readerTemp;
                                     if (count < 1048576 && count > 0)
                                         readLength = (int)count;
+
+                                    if (count == 0) break;
                                 }
                                 readerPos = (ulong)bytesTotalRatio;
                                 writerPos = (ulong)bytesTotalRatio;

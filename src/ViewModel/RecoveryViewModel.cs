@@ -1,0 +1,85 @@
+using GalaSoft.MvvmLight.Command;
+using Microsoft.Win32;
+using SSDMigrationTool.LogicCore;
+using SSDMigrationTool.LogicCore.Msg;
+using SSDMigrationTool.Models;
+using SSDMigrationTool.Properties.Languages;
+using SSDMigrationTool.VSS;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SSDMigrationTool.ViewModel
+{
+    /// <summary>
+    /// Restores an image (X.img), or a set of partition files chosen by X_partition.img, onto a
+    /// disk other than the system disk.
+    /// </summary>
+    public class RecoveryViewModel : PerformViewModel
+    {
+        #region Field
+        private RelayCommand browseCommand;
+        private string imagePath;
+        #endregion
+
+        #region Constructor
+        public RecoveryViewModel()
+        {
+            TargetDisks = new CysariaUtils().getDiskInfos("Target");
+        }
+        #endregion
+
+        #region Properties
+        public RelayCommand BrowseCommand => browseCommand ?? (browseCommand = new RelayCommand(() => {
+            var dialog = new OpenFileDialog { Filter = "Image (*.img)|*.img" };
+            if (dialog.ShowDialog() == true) ImagePath = dialog.FileName; }));
+
+        public List<DiskInfo> TargetDisks { get; }
+        public DiskInfo SelectedTarget { get; set; }
+
+        public string ImagePath
+        {
+            get { return imagePath; }
+            set
+            {
+                imagePath = value;
+                RaisePropertyChanged("ImagePath");
+            }
+        }
+
+        /// <summary>
+        /// A set of partition files, chosen by its X_partition.img.
+        /// </summary>
+        public bool OneByOne { get; set; }
+        #endregion
+
+        #region Methods
+        protected override void Start()
+        {
+            var cysaria = new CysariaUtils();
+            ImageHeader header = string.IsNullOrEmpty(ImagePath) ? null : cysaria.recoveryPartitionToImage(ImagePath);
+            if (header == null || SelectedTarget == null)
+            {
+                MsgBox.Show(Lang.RecoveryNotice, true);
+                return;
+            }
+            // Only a single image has a CRC in its header.
+            if (!OneByOne && !cysaria.getChecksum(header, ImagePath))
+            {
+                MsgBox.Show(Lang.ChecksumFailed, true);
+                return;
+            }
+            bool cloneBigToSmall = header.diskSize > SelectedTarget.physicalDisk.Size;
+            bool shrinkUsed = header.mountDevices?.Any(device => device.volumeSizeShrinked > 0) == true;
+            var performer = new RecoveryPerformer(header, ImagePath, SelectedTarget, cloneBigToSmall, cloneBigToSmall, cloneBigToSmall, shrinkUsed);
+            performer.RecoveryPartitionCount += PartitionCount;
+            performer.RecoveriedSectorsOfItem += SectorsOfItem;
+            performer.RecoveryFailed += Failed;
+            performer.RecoveryFinished += Finished;
+            if (OneByOne)
+                Run(performer.PerformBackupOneByOne, performer.CancelAsync);
+            else
+                Run(performer.PerformBackup, performer.CancelAsync);
+        }
+        #endregion
+    }
+}
