@@ -1,5 +1,6 @@
 using Microsoft.Win32.SafeHandles;
 using RawDiskLib;
+using SSDMigrationTool.LogicCore;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -31,16 +32,6 @@ namespace SSDMigrationTool.Helpers
         #endregion
 
         #region Native
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern SafeFileHandle CreateFile(
-            string lpFileName,
-            [MarshalAs(UnmanagedType.U4)] FileAccess dwDesiredAccess,
-            [MarshalAs(UnmanagedType.U4)] FileShare dwShareMode,
-            IntPtr lpSecurityAttributes,
-            [MarshalAs(UnmanagedType.U4)] FileMode dwCreationDisposition,
-            [MarshalAs(UnmanagedType.U4)] FileAttributes dwFlagsAndAttributes,
-            IntPtr hTemplateFile);
-
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool GetDiskFreeSpace(string lpRootPathName, out uint lpSectorsPerCluster,
             out uint lpBytesPerSector, out uint lpNumberOfFreeClusters, out uint lpTotalNumberOfClusters);
@@ -155,7 +146,8 @@ namespace SSDMigrationTool.Helpers
 
         /// <summary>
         /// Physical, PhysicalDrive and HardDisk open \\.\PhysicalDriveN; Snapshot and Volume open
-        /// shadow copy N, since both callers pass the number of a shadow copy VssBackup made.
+        /// shadow copy N, since both callers pass the number of a shadow copy VssBackup made. The
+        /// device is opened as CysariaUtils opens disks.
         /// </summary>
         private void OpenDevice(DiskType type, int number, FileAccess access, bool reading)
         {
@@ -175,7 +167,7 @@ namespace SSDMigrationTool.Helpers
                 default:
                     throw new ArgumentOutOfRangeException(nameof(type));
             }
-            SafeFileHandle handle = CreateFile(path, access, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+            SafeFileHandle handle = CysariaUtils.CreateFile(path, access, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
             if (handle.IsInvalid)
                 throw new Win32Exception(Marshal.GetLastWin32Error(), path);
             // A buffer size of 1 sends every read and write straight to the device, so each stays

@@ -36,7 +36,7 @@ namespace SSDMigrationTool.LogicCore
     private ulong sourceOSSpaceShrinked;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFile(
+    internal static extern SafeFileHandle CreateFile(
         string lpFileName,
         [MarshalAs(UnmanagedType.U4)] FileAccess dwDesiredAccess,
         [MarshalAs(UnmanagedType.U4)] FileShare dwShareMode,

@@ -368,15 +368,7 @@ namespace SSDMigrationTool.VSS
                                                         }
                                                     }
                                                 }
-                                                // The last run has no change of state after it, so it is recorded here.
-                                                if (sectorsAllocated > 0 || sectorsFree > 0)
-                                                {
-                                                    BitmapInfo bitmapInfo = new BitmapInfo();
-                                                    bitmapInfo.allocateStatus = sectorsAllocated > 0;
-                                                    bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
-                                                    bitmapInfos.Add(bitmapInfo);
-                                                    countAllocated += sectorsAllocated;
-                                                }
+                                                countAllocated += AddLastRun(sectorsAllocated, sectorsFree);
                                                 // This is a byte count, not a cluster count. With 3
                                                 // allocated clusters of 4096 bytes it is 12288. The
                                                 // volume's section in the image is exactly this
@@ -671,15 +663,7 @@ namespace SSDMigrationTool.VSS
                                                     }
                                                 }
                                             }
-                                            // The last run has no change of state after it, so it is recorded here.
-                                            if (sectorsAllocated > 0 || sectorsFree > 0)
-                                            {
-                                                BitmapInfo bitmapInfo = new BitmapInfo();
-                                                bitmapInfo.allocateStatus = sectorsAllocated > 0;
-                                                bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
-                                                bitmapInfos.Add(bitmapInfo);
-                                                countAllocated += sectorsAllocated;
-                                            }
+                                            countAllocated += AddLastRun(sectorsAllocated, sectorsFree);
                                             totalBitmapAllocated = ((ulong)countAllocated) * (ulong)source.BytePerCluster;
                                             for (int x = 0; x < imageHeader.mountDevices.Count; x++)
                                             {
@@ -938,6 +922,20 @@ namespace SSDMigrationTool.VSS
         }
 
         /// <summary>
+        /// Appends the last run of a bitmap, which no change of state follows, and returns its
+        /// cluster count when it is allocated, 0 when it is free.
+        /// </summary>
+        private int AddLastRun(int sectorsAllocated, int sectorsFree)
+        {
+            BitmapInfo bitmapInfo = new BitmapInfo();
+            bitmapInfo.allocateStatus = sectorsAllocated > 0;
+            bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
+            if (bitmapInfo.allocateCount > 0)
+                bitmapInfos.Add(bitmapInfo);
+            return sectorsAllocated;
+        }
+
+        /// <summary>
         /// Copies a raw byte range of the source disk into a new file starting at offset 0.
         /// Exceptions are only written to the console and never reach BackupFailed, so a failed
         /// copy still lets the backup finish.
@@ -1061,15 +1059,7 @@ namespace SSDMigrationTool.VSS
                                 }
                             }
                         }
-                        // The last run has no change of state after it, so it is recorded here.
-                        if (sectorsAllocated > 0 || sectorsFree > 0)
-                        {
-                            BitmapInfo bitmapInfo = new BitmapInfo();
-                            bitmapInfo.allocateStatus = sectorsAllocated > 0;
-                            bitmapInfo.allocateCount = sectorsAllocated > 0 ? sectorsAllocated : sectorsFree;
-                            bitmapInfos.Add(bitmapInfo);
-                            countAllocated += sectorsAllocated;
-                        }
+                        countAllocated += AddLastRun(sectorsAllocated, sectorsFree);
                         totalBitmapAllocated = ((ulong)countAllocated) * (ulong)source.BytePerCluster;
                         for (int x = 0; x < imageHeader.mountDevices.Count; x++)
                         {

@@ -1,10 +1,10 @@
-using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;
 using SSDMigrationTool.LogicCore;
 using SSDMigrationTool.LogicCore.Msg;
 using SSDMigrationTool.Models;
 using SSDMigrationTool.Properties.Languages;
 using SSDMigrationTool.VSS;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,42 +14,18 @@ namespace SSDMigrationTool.ViewModel
     /// Restores an image (X.img), or a set of partition files chosen by X_partition.img, onto a
     /// disk other than the system disk.
     /// </summary>
-    public class RecoveryViewModel : PerformViewModel
+    public class RecoveryViewModel : ImageViewModel
     {
-        #region Field
-        private RelayCommand browseCommand;
-        private string imagePath;
-        #endregion
-
         #region Constructor
-        public RecoveryViewModel()
+        public RecoveryViewModel() : base(() => new OpenFileDialog())
         {
             TargetDisks = new CysariaUtils().getDiskInfos("Target");
         }
         #endregion
 
         #region Properties
-        public RelayCommand BrowseCommand => browseCommand ?? (browseCommand = new RelayCommand(() => {
-            var dialog = new OpenFileDialog { Filter = "Image (*.img)|*.img" };
-            if (dialog.ShowDialog() == true) ImagePath = dialog.FileName; }));
-
         public List<DiskInfo> TargetDisks { get; }
         public DiskInfo SelectedTarget { get; set; }
-
-        public string ImagePath
-        {
-            get { return imagePath; }
-            set
-            {
-                imagePath = value;
-                RaisePropertyChanged("ImagePath");
-            }
-        }
-
-        /// <summary>
-        /// A set of partition files, chosen by its X_partition.img.
-        /// </summary>
-        public bool OneByOne { get; set; }
         #endregion
 
         #region Methods
@@ -75,10 +51,7 @@ namespace SSDMigrationTool.ViewModel
             performer.RecoveriedSectorsOfItem += SectorsOfItem;
             performer.RecoveryFailed += Failed;
             performer.RecoveryFinished += Finished;
-            if (OneByOne)
-                Run(performer.PerformBackupOneByOne, performer.CancelAsync);
-            else
-                Run(performer.PerformBackup, performer.CancelAsync);
+            Run(OneByOne ? (Action)performer.PerformBackupOneByOne : performer.PerformBackup, performer.CancelAsync);
         }
         #endregion
     }
