@@ -17,8 +17,10 @@ namespace SSDMigrationTool.ViewModel
         #region Field
         private RelayCommand startCommand;
         private RelayCommand cancelCommand;
+        /// <summary>
+        /// The running performer's CancelAsync; null while nothing runs.
+        /// </summary>
         private Func<Task> cancelAsync;
-        private bool running;
         private string message;
         private ulong itemBytes;
         private double progress;
@@ -30,7 +32,7 @@ namespace SSDMigrationTool.ViewModel
         /// Ignored while a run is going on.
         /// </summary>
         public RelayCommand StartCommand => startCommand ?? (startCommand = new RelayCommand(() => {
-            if (!running) Start(); }));
+            if (cancelAsync == null) Start(); }));
 
         public RelayCommand CancelCommand => cancelCommand ?? (cancelCommand = new RelayCommand(async () => {
             if (cancelAsync != null) await cancelAsync(); }));
@@ -72,7 +74,6 @@ namespace SSDMigrationTool.ViewModel
         /// </summary>
         protected async void Run(Action perform, Func<Task> cancel)
         {
-            running = true;
             cancelAsync = cancel;
             message = null;
             Application.Current.Properties["IsRunning"] = true;
@@ -84,7 +85,6 @@ namespace SSDMigrationTool.ViewModel
             {
                 Application.Current.Properties["IsRunning"] = false;
                 cancelAsync = null;
-                running = false;
             }
             MsgBox.Show(message, true);
         }
