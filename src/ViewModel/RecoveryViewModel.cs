@@ -46,7 +46,9 @@ namespace SSDMigrationTool.ViewModel
             }
             bool cloneBigToSmall = header.diskSize > SelectedTarget.physicalDisk.Size;
             bool shrinkUsed = header.mountDevices?.Any(device => device.volumeSizeShrinked > 0) == true;
-            var performer = new RecoveryPerformer(header, ImagePath, SelectedTarget, cloneBigToSmall, cloneBigToSmall, cloneBigToSmall, shrinkUsed);
+            // A single image is read from X.img, also when its header X_partition.img was chosen.
+            string sourcePath = OneByOne || !ImagePath.Contains("partition") ? ImagePath : ImagePath.Substring(0, ImagePath.LastIndexOf("_")) + ".img";
+            var performer = new RecoveryPerformer(header, sourcePath, SelectedTarget, cloneBigToSmall, cloneBigToSmall, cloneBigToSmall, shrinkUsed);
             performer.RecoveryPartitionCount += PartitionCount;
             performer.RecoveriedSectorsOfItem += SectorsOfItem;
             performer.RecoveryFailed += Failed;
