@@ -50,23 +50,30 @@ namespace SSDMigrationTool
       
         private static Process RunningInstance()
         {
-            var currentProcess = Process.GetCurrentProcess();
-            foreach (var process in Process.GetProcessesByName(currentProcess.ProcessName))
-                if (process.Id != currentProcess.Id)
-                    if (Assembly.GetExecutingAssembly().Location.Replace("/", @"\") ==
-                        currentProcess.MainModule.FileName)
-                        return process;
-            return null;
+            using (var currentProcess = Process.GetCurrentProcess())
+            {
+                foreach (var process in Process.GetProcessesByName(currentProcess.ProcessName))
+                    if (process.Id != currentProcess.Id)
+                        if (Assembly.GetExecutingAssembly().Location.Replace("/", @"\") ==
+                            process.MainModule.FileName)
+                            return process;
+                return null;
+            }
         }
 
         private static void getLanguageCode()
         {
-            // The path uses the working directory, which need not be the executable's folder.
-            var iniFile = new IniFile(Environment.CurrentDirectory + "\\Config.ini");
+            // Config.ini lies beside the executable, whatever the working directory.
+            var iniFile = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "Config.ini");
             var codeLanguage = iniFile.IniReadValue("UI", "Lang");
-            // A Lang value that is not a recognised culture name makes this constructor throw
-            // during startup.
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo(codeLanguage);
+            // A Lang value that is not a culture name leaves the default UI culture.
+            try
+            {
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(codeLanguage);
+            }
+            catch (CultureNotFoundException)
+            {
+            }
         }
     }
 }

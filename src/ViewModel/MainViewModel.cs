@@ -125,9 +125,8 @@ namespace SSDMigrationTool.ViewModel
         {
             try
             {
-                // The path depends on the current directory, so a different working directory
-                // points to another Config.ini.
-                var iniFile = new IniFile(Environment.CurrentDirectory + "\\Config.ini");
+                // The Config.ini beside the executable, as App reads it.
+                var iniFile = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "Config.ini");
                 string lang =iniFile.IniReadValue("UI", "Lang");
                 string url = "";
                 // A missing or unknown language, including an empty value, falls through to the
@@ -154,18 +153,17 @@ namespace SSDMigrationTool.ViewModel
                         break;
                 }
                 // The URL is used as FileName, so the shell opens it with the default handler.
-                Process proc = new Process();
-                // Hyperlink 物件的目地檔
-                Uri uri = new Uri(url, UriKind.Absolute);
+                using (Process proc = new Process())
+                {
+                    // Hyperlink 物件的目地檔
+                    Uri uri = new Uri(url, UriKind.Absolute);
 
-                // 填入啟動檔案名稱，即為目標網址
-                proc.StartInfo.FileName = uri.AbsoluteUri;
+                    // 填入啟動檔案名稱，即為目標網址
+                    proc.StartInfo.FileName = uri.AbsoluteUri;
 
-                // 開啟目標連結
-                proc.Start();
-                // Blocks the UI thread until the started process exits; if the link hands off to a
-                // running browser, Start can return no process.
-                proc.WaitForExit();
+                    // 開啟目標連結
+                    proc.Start();
+                }
             }
             catch (Exception Ex)
             {

@@ -15,7 +15,7 @@ namespace SSDMigrationTool.ViewModel
     {
         #region Field
         // The same file App and MainViewModel read.
-        private readonly IniFile iniFile = new IniFile(Environment.CurrentDirectory + "\\Config.ini");
+        private readonly IniFile iniFile = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "Config.ini");
         private RelayCommand saveCommand;
         #endregion
 
