@@ -188,7 +188,9 @@ namespace SSDMigrationTool.LogicCore
 
     private string GetVenProd(int phyDriveIndex)
     {
-      foreach (System.Management.ManagementBaseObject managementBaseObject in new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive WHERE Index=" + phyDriveIndex.ToString()).Get())
+      using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive WHERE Index=" + phyDriveIndex.ToString()))
+      using (ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get())
+      foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectCollection)
       {
         ManagementObject managementObject = (ManagementObject) managementBaseObject;
         managementObject["DeviceID"].ToString();
@@ -332,22 +334,29 @@ namespace SSDMigrationTool.LogicCore
     {
       try
       {
-        Process process = new Process();
-        ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
-        processStartInfo1.FileName = "diskpart.exe";
-        processStartInfo1.UseShellExecute = false;
-        processStartInfo1.CreateNoWindow = true;
-        processStartInfo1.RedirectStandardInput = true;
-        processStartInfo1.RedirectStandardOutput = true;
-        ProcessStartInfo processStartInfo2 = processStartInfo1;
-        process.StartInfo = processStartInfo2;
-        process.Start();
-        process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
-        process.StandardInput.WriteLine("select volume=C");
-        process.StandardInput.WriteLine(string.Format("shrink desired={0}", (object)size));
-        process.StandardInput.WriteLine("exit");
-        process.WaitForExit();
-        return true;
+        ulong sizeBefore = Help.DriveTotalBytes("C:");
+        using (Process process = new Process())
+        {
+          ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
+          processStartInfo1.FileName = "diskpart.exe";
+          processStartInfo1.UseShellExecute = false;
+          processStartInfo1.CreateNoWindow = true;
+          processStartInfo1.RedirectStandardInput = true;
+          processStartInfo1.RedirectStandardOutput = true;
+          ProcessStartInfo processStartInfo2 = processStartInfo1;
+          process.StartInfo = processStartInfo2;
+          process.Start();
+          process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
+          process.StandardInput.WriteLine("select volume=C");
+          process.StandardInput.WriteLine(string.Format("shrink desired={0}", (object)size));
+          process.StandardInput.WriteLine("exit");
+          // The output is read to its end, so diskpart never blocks on a full pipe.
+          process.StandardOutput.ReadToEnd();
+          process.WaitForExit();
+        }
+        // diskpart tells of a failed shrink only in its output: the shrink took place when C:
+        // became smaller.
+        return Help.DriveTotalBytes("C:") < sizeBefore;
       }
       catch (Exception)
       {
@@ -359,21 +368,24 @@ namespace SSDMigrationTool.LogicCore
     {
       try
       {
-        Process process = new Process();
-        ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
-        processStartInfo1.FileName = "diskpart.exe";
-        processStartInfo1.UseShellExecute = false;
-        processStartInfo1.CreateNoWindow = true;
-        processStartInfo1.RedirectStandardInput = true;
-        processStartInfo1.RedirectStandardOutput = true;
-        ProcessStartInfo processStartInfo2 = processStartInfo1;
-        process.StartInfo = processStartInfo2;
-        process.Start();
-        process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
-        process.StandardInput.WriteLine("select volume=C");
-        process.StandardInput.WriteLine("extend");
-        process.StandardInput.WriteLine("exit");
-        process.WaitForExit();
+        using (Process process = new Process())
+        {
+          ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
+          processStartInfo1.FileName = "diskpart.exe";
+          processStartInfo1.UseShellExecute = false;
+          processStartInfo1.CreateNoWindow = true;
+          processStartInfo1.RedirectStandardInput = true;
+          processStartInfo1.RedirectStandardOutput = true;
+          ProcessStartInfo processStartInfo2 = processStartInfo1;
+          process.StartInfo = processStartInfo2;
+          process.Start();
+          process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
+          process.StandardInput.WriteLine("select volume=C");
+          process.StandardInput.WriteLine("extend");
+          process.StandardInput.WriteLine("exit");
+          process.StandardOutput.ReadToEnd();
+          process.WaitForExit();
+        }
         return true;
       }
       catch (Exception)
@@ -415,34 +427,39 @@ namespace SSDMigrationTool.LogicCore
     {
       try
       {
-        Process process = new Process();
-        process.StartInfo.FileName = "diskpart.exe";
-        process.StartInfo.UseShellExecute = false;
-        process.StartInfo.CreateNoWindow = true;
-        process.StartInfo.RedirectStandardInput = true;
-        process.StartInfo.RedirectStandardOutput = true;
-        process.Start();
-        process.StandardInput.WriteLine(string.Format("select disk {0}", (object)phyDriveIndex));
-        process.StandardInput.WriteLine("clean");
-        if (type.Equals("MBR"))
+        using (Process process = new Process())
         {
-          process.StandardInput.WriteLine("create partition primary size=100");
-          process.StandardInput.WriteLine("format quick fs=ntfs label=System");
-          process.StandardInput.WriteLine("assign letter=S");
-          process.StandardInput.WriteLine("active");
+          process.StartInfo.FileName = "diskpart.exe";
+          process.StartInfo.UseShellExecute = false;
+          process.StartInfo.CreateNoWindow = true;
+          process.StartInfo.RedirectStandardInput = true;
+          process.StartInfo.RedirectStandardOutput = true;
+          process.Start();
+          process.StandardInput.WriteLine(string.Format("select disk {0}", (object)phyDriveIndex));
+          process.StandardInput.WriteLine("clean");
+          if (type.Equals("MBR"))
+          {
+            process.StandardInput.WriteLine("create partition primary size=100");
+            process.StandardInput.WriteLine("format quick fs=ntfs label=System");
+            process.StandardInput.WriteLine("assign letter=S");
+            process.StandardInput.WriteLine("active");
+          }
+          else if (type.Equals("GPT"))
+          {
+            process.StandardInput.WriteLine("convert gpt");
+            process.StandardInput.WriteLine("create partition efi size=100");
+            process.StandardInput.WriteLine("format quick fs=fat32 label=System");
+            process.StandardInput.WriteLine("assign letter=S");
+            process.StandardInput.WriteLine("create partition primary");
+            process.StandardInput.WriteLine("shrink minimum=500");
+            process.StandardInput.WriteLine("format quick fs=ntfs");
+          }
+          process.StandardInput.WriteLine("exit");
+          // The output is read to its end: clean and format write enough of it to fill the pipe
+          // and block diskpart.
+          process.StandardOutput.ReadToEnd();
+          process.WaitForExit();
         }
-        else if (type.Equals("GPT"))
-        {
-          process.StandardInput.WriteLine("convert gpt");
-          process.StandardInput.WriteLine("create partition efi size=100");
-          process.StandardInput.WriteLine("format quick fs=fat32 label=System");
-          process.StandardInput.WriteLine("assign letter=S");
-          process.StandardInput.WriteLine("create partition primary");
-          process.StandardInput.WriteLine("shrink minimum=500");
-          process.StandardInput.WriteLine("format quick fs=ntfs");
-        }
-        process.StandardInput.WriteLine("exit");
-        process.WaitForExit();
         return true;
       }
       catch (Exception)
@@ -536,7 +553,7 @@ namespace SSDMigrationTool.LogicCore
       try
       {
         using (FileStream fileStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
-          return (ImageHeader) new BinaryFormatter().Deserialize(fileStream);
+          return (ImageHeader) new BinaryFormatter() { Binder = new ImageHeaderBinder() }.Deserialize(fileStream);
       }
       catch (Exception ex)
       {
@@ -694,7 +711,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
               if (fileSystemIndex >= index2 && (srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout2.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index2].PartitionLength;
+                layout2.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index2 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index2 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index2].PartitionLength;
                 layout2.PartitionEntry[index1].PartitionNumber = num;
                 layout2.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index2].PartitionStyle;
                 layout2.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index2].RewritePartition;
@@ -723,7 +740,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
               if (fileSystemIndex >= index3 && (srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index3].PartitionLength;
+                layout3.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index3 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index3 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index3].PartitionLength;
                 layout3.PartitionEntry[index1].PartitionNumber = num;
                 layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index3].PartitionStyle;
                 layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index3].RewritePartition;
@@ -752,7 +769,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
               if (fileSystemIndex >= index4 && (srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index4].PartitionLength;
+                layout4.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index4 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index4 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index4].PartitionLength;
                 layout4.PartitionEntry[index1].PartitionNumber = num;
                 layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index4].PartitionStyle;
                 layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index4].RewritePartition;
@@ -781,7 +798,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
               if (fileSystemIndex >= index5 && (srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index5].PartitionLength;
+                layout5.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index5 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index5 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index5].PartitionLength;
                 layout5.PartitionEntry[index1].PartitionNumber = num;
                 layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index5].PartitionStyle;
                 layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index5].RewritePartition;
@@ -810,7 +827,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
               if (fileSystemIndex >= index6 && (srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index6].PartitionLength;
+                layout6.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index6 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index6 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index6].PartitionLength;
                 layout6.PartitionEntry[index1].PartitionNumber = num;
                 layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index6].PartitionStyle;
                 layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index6].RewritePartition;
@@ -839,7 +856,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
               if (fileSystemIndex >= index7 && (srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index7].PartitionLength;
+                layout7.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index7 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index7 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index7].PartitionLength;
                 layout7.PartitionEntry[index1].PartitionNumber = num;
                 layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index7].PartitionStyle;
                 layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index7].RewritePartition;
@@ -868,7 +885,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
               if (fileSystemIndex >= index8 && (srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index8].PartitionLength;
+                layout8.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index8 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index8 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index8].PartitionLength;
                 layout8.PartitionEntry[index1].PartitionNumber = num;
                 layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index8].PartitionStyle;
                 layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index8].RewritePartition;
@@ -897,7 +914,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
               if (fileSystemIndex >= index9 && (srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index9].PartitionLength;
+                layout9.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index9 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index9 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index9].PartitionLength;
                 layout9.PartitionEntry[index1].PartitionNumber = num;
                 layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index9].PartitionStyle;
                 layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index9].RewritePartition;
@@ -926,7 +943,7 @@ namespace SSDMigrationTool.LogicCore
               Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType));
               if (fileSystemIndex >= index10 && (srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index10].PartitionLength;
+                layout.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index10 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index10 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index10].PartitionLength;
                 layout.PartitionEntry[index1].PartitionNumber = num;
                 layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index10].PartitionStyle;
                 layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index10].RewritePartition;
@@ -1639,7 +1656,7 @@ namespace SSDMigrationTool.LogicCore
           info.DriveLayoutInformaiton.Mbr = mbrPartition.DriveLayoutInformaiton.Mbr;
           diskDeviceWrapper.DiskSetDriveLayout4Ex(info);
         }
-        else if (cloneBigToSmall && _source.deviceType.Equals(1L))
+        else if (cloneBigToSmall && _source.deviceType.Equals(1L) && (justCloneOS || isNeededResize))
           this.DiskGptDriveLayout(_source.gptPartition, diskDeviceWrapper, _source.deviceType, cloneBigToSmall, justCloneOS, isNeededResize, fileSystemIndex, targetSize);
         else
           this.DiskGptDriveLayoutForRecovery(_source.gptPartition, diskDeviceWrapper, cloneBigToSmall, justCloneOS, isNeededResize, fileSystemIndex, targetSize);

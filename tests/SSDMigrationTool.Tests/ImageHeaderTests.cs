@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 
@@ -119,6 +120,30 @@ namespace SSDMigrationTool.Tests
             Assert.Equal(2763354880U, read.mbrPartition.DriveLayoutInformaiton.Mbr.Signature);
             Assert.Equal(Constants.PARTITION_MBR_NTFS, read.mbrPartition.PartitionEntry[0].Mbr.PartitionType);
             Assert.True(read.mbrPartition.PartitionEntry[0].Mbr.BootIndicator);
+        }
+
+        [Serializable]
+        private class OtherType
+        {
+            public static bool Built;
+
+            [OnDeserialized]
+            private void Done(StreamingContext context)
+            {
+                Built = true;
+            }
+        }
+
+        [Fact]
+        public void HeaderFileHoldingAnotherTypeIsNotBuilt()
+        {
+            using (var stream = new FileStream(HeaderPath, FileMode.Create))
+                new BinaryFormatter().Serialize(stream, new OtherType());
+
+            ImageHeader header = utils.recoveryPartitionToImage(HeaderPath);
+
+            Assert.False(OtherType.Built);
+            Assert.Null(header.mountDevices);
         }
 
         [Fact]
