@@ -113,8 +113,8 @@ namespace SSDMigrationTool.VSS
             logText += "Target path: " + targetPath + "  \n";
             logText += string.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n",
                 Help.GetSizeString(((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).Size),
-                Help.GetSizeString(((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).TotalSectors),
-                Help.GetSizeString(((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).BytesPerSector));
+                ((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).TotalSectors,
+                ((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).BytesPerSector);
             if (sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.GPT)
                 logText += "GUID : " + sourceDiskInfo.Signature + " \n";
             else
@@ -487,6 +487,7 @@ namespace SSDMigrationTool.VSS
                                                 }
                                             }
                                         }
+                                        ImageOffset += sourceLength;
                                     }
                                 }
                             }
@@ -745,9 +746,8 @@ namespace SSDMigrationTool.VSS
                 }
                 else
                 {
-                    // HadError stays false here, so BackupFinished still fires after this
-                    // BackupFailed.
                     ApplicationException applicationException = new ApplicationException("Backup partition failed.");
+                    HadError = true;
                     BackupFailed?.Invoke(applicationException);
                 }
                 IsRunning = false;
@@ -901,6 +901,7 @@ namespace SSDMigrationTool.VSS
                 else
                 {
                     ApplicationException applicationException = new ApplicationException("Backup partition failed.");
+                    HadError = true;
                     BackupFailed?.Invoke(applicationException);
                 }
                 IsRunning = false;
@@ -937,8 +938,8 @@ namespace SSDMigrationTool.VSS
 
         /// <summary>
         /// Copies a raw byte range of the source disk into a new file starting at offset 0.
-        /// Exceptions are only written to the console and never reach BackupFailed, so a failed
-        /// copy still lets the backup finish.
+        /// An exception is written to the console and passed on, so the backup ends through
+        /// BackupFailed.
         /// </summary>
         private void ClonePartition(long sourceOffset, long sourceLength, string targetPath)
         {
@@ -975,7 +976,7 @@ namespace SSDMigrationTool.VSS
                     catch (Exception e)
                     {
                         Console.WriteLine("Error Message : " + e.Message);
-                        return;
+                        throw;
                     }
                 }
             }

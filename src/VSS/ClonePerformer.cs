@@ -180,8 +180,8 @@ namespace SSDMigrationTool.VSS
             logText += "Source disk: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).SerialNumber  + " \n";
             logText += "Destination disk: " + ((PhysicalDisk)targetDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)targetDiskInfo.physicalDisk).SerialNumber + " \n";
 
-            logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).Size), Help.GetSizeString(((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).TotalSectors), Help.GetSizeString(((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).BytesPerSector));
-            logText += String.Format("Destination disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).Size), Help.GetSizeString(((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).TotalSectors), Help.GetSizeString(((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).BytesPerSector));
+            logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).Size), ((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).BytesPerSector);
+            logText += String.Format("Destination disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).Size), ((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).BytesPerSector);
 
             // GPT disks identify themselves by a GUID and MBR disks by a signature, so only the
             // label printed for the same value differs.
@@ -234,13 +234,13 @@ namespace SSDMigrationTool.VSS
 
                 // The target's partitions are created or resized first, so the target layout read
                 // back below already holds the new offsets. If this fails, CloneFailed is raised
-                // but the copy still goes on, and HadError keeps CloneFinished from firing at the
-                // end.
+                // and nothing is copied; HadError keeps CloneFinished from firing at the end.
                 if (!cysariaUtils.createPartition(_sourceDiskInfo, _targetDiskInfo, _cloneBigToSmall, _justCloneOS, _isNeededResize, srcSystemFileIndex, _targetSize))
                 {
                     ApplicationException e = new ApplicationException("Resize Partition Failed.");
                     HadError = true;
                     CloneFailed?.Invoke(e);
+                    return;
                 }
 
                 // Re-reads the target layout after createPartition. GetGptOffset and GetMbrOffset
@@ -278,6 +278,7 @@ namespace SSDMigrationTool.VSS
                             //Just Clone OS
                             for (int i = 0; i < _sourceDiskInfo.diskLayout.PartitionEntry.Length; i++)
                             {
+                                if (HasBeenCanceled) break;
                                 // Entries after the system partition are skipped, though the loop
                                 // still walks the whole table.
                                 if (srcSystemFileIndex >= i)
@@ -311,6 +312,7 @@ namespace SSDMigrationTool.VSS
                         {
                             for (int i = 0; i < _sourceDiskInfo.diskLayout.PartitionEntry.Length; i++)
                             {
+                                if (HasBeenCanceled) break;
                                 if (_sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength != 0)
                                 {
                                     ClonePartitionCount(i + 1, totalPartition);
@@ -355,10 +357,17 @@ namespace SSDMigrationTool.VSS
                         }
                         // After all partitions are written, the first 512 bytes of the source disk
                         // (sector 0) are copied to the start of the target. Doing this last means
-                        // the partition copies cannot overwrite it.
+                        // the partition copies cannot overwrite it. A cancelled clone does not get
+                        // it.
+                        if (HasBeenCanceled) throw new OperationCanceledException();
                         System.Threading.Thread.Sleep(100);
 
-                        ClonePartition(0, 512, 0);
+                        // When createPartition resized the system partition, CloneMbrPartition
+                        // writes its new length into the copied partition table.
+                        if (_targetDiskInfo.ResizeLength > 0)
+                            CloneMbrPartition(0, 512, 0);
+                        else
+                            ClonePartition(0, 512, 0);
 
                     }
                     else
@@ -368,6 +377,7 @@ namespace SSDMigrationTool.VSS
                             //Just Clone OS
                             for (int i = 0; i < _sourceDiskInfo.diskLayout.PartitionEntry.Length; i++)
                             {
+                                if (HasBeenCanceled) break;
                                 if (srcSystemFileIndex >= i)
                                 {
                                     // OS-only GPT mode leaves out the MSR and recovery partitions.
@@ -409,6 +419,7 @@ namespace SSDMigrationTool.VSS
                         {
                             for (int i = 0; i < _sourceDiskInfo.diskLayout.PartitionEntry.Length; i++)
                             {
+                                if (HasBeenCanceled) break;
                                 if (_sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength != 0)
                                 {
                                     ClonePartitionCount(i + 1, totalPartition);
@@ -465,6 +476,8 @@ namespace SSDMigrationTool.VSS
                      
                     }
                 }
+                // A cancelled clone leaves the target partly copied, so it ends as a failure.
+                if (HasBeenCanceled) throw new OperationCanceledException();
                 IsRunning = false;
             }
             catch (Exception e)
@@ -579,6 +592,7 @@ namespace SSDMigrationTool.VSS
                 catch (Exception e)
                 {
                     Console.WriteLine("Error Message : " + e.Message);
+                    throw;
                 }
             }
         }
@@ -625,6 +639,7 @@ namespace SSDMigrationTool.VSS
                 catch (Exception e)
                 {
                     Console.WriteLine("Error Message : " + e.Message);
+                    throw;
                 }
             }
         }
@@ -652,6 +667,11 @@ namespace SSDMigrationTool.VSS
                     reader.OpenForReading(DiskType.Volume, shadowCopyNumber, FileAccess.Read);
                                        
                     writer.OpenForWriting(DiskType.Physical, _targetDiskInfo.diskItem.diskValue, FileAccess.ReadWrite);
+
+                    // A resized volume ends with its target partition: no run is written past it,
+                    // and its NTFS boot sector (cluster 0, the first block written) gets the
+                    // partition's sector count, less the backup boot sector's.
+                    long partitionLength = isNeededResize ? _targetDiskInfo.diskLayout.PartitionEntry[targetDriveIndex].PartitionLength : long.MaxValue;
 
                     int allocateClusters = 0;
                     int notAllocateClusters = 0;
@@ -758,7 +778,7 @@ namespace SSDMigrationTool.VSS
                                 startSector = startSector == 0 ? 0 : (countClusters - allocateSector) * (long)reader.BytePerCluster;
                                 copiedOffset = copiedOffset == 0 ? 0 : (lastAllocateSectors - allocateSector) * (long)reader.BytePerCluster;
                                 reader.Position = startSector;
-                                reader.Length = allocateSector * (long)reader.BytePerCluster;
+                                reader.Length = Math.Min(allocateSector * (long)reader.BytePerCluster, partitionLength - startSector);
 
                                 writer.Position = (long)targetOffset + startSector;
 
@@ -778,6 +798,8 @@ namespace SSDMigrationTool.VSS
                                     }
 
                                     int blocksRead2 = reader.ReadBlocks(maxTransferBlocks2);
+                                    if (isNeededResize && writer.Position == targetOffset)
+                                        Array.Copy(BitConverter.GetBytes(partitionLength / BitConverter.ToUInt16(data, 0x0B) - 1), 0, data, 0x28, 8);
 
                                     if (blocksRead2 == 0)
                                     {

@@ -118,8 +118,8 @@ namespace SSDMigrationTool.VSS
             logText += string.Format("Destination disk: ") + targetDiskInfo.physicalDisk.Description + ", " + "S/N: " + targetDiskInfo.physicalDisk.SerialNumber + " " + "\n";
             logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n",
                                      Help.GetSizeString(targetDiskInfo.physicalDisk.Size),
-                                     Help.GetSizeString(targetDiskInfo.physicalDisk.TotalSectors),
-                                     Help.GetSizeString(targetDiskInfo.physicalDisk.BytesPerSector));
+                                     targetDiskInfo.physicalDisk.TotalSectors,
+                                     targetDiskInfo.physicalDisk.BytesPerSector);
 
             // The header is written at construction, before any recovery has started.
             File.AppendAllText(this.logFilePath, logText);
@@ -365,9 +365,16 @@ namespace SSDMigrationTool.VSS
                                             // else throws FormatException, which ends the run
                                             // through the catch below.
                                             volumeLetter = char.Parse(tempStr);
-                                            // Only the C volume is restored in this mode.
+                                            // Only the C volume is restored in this mode. Another
+                                            // volume's packed data, mount device and target entry
+                                            // are passed over.
                                             if (volumeLetter != systemVolumeLetter)
+                                            {
+                                                ImageOffset += (long)_imageHeader.mountDevices[mountCount].bitmapAllocated;
+                                                mountCount++;
+                                                targetDriveIndex++;
                                                 continue;
+                                            }
 
                                             // (0, 0) marks the start of a new volume for progress
                                             // listeners.
@@ -652,13 +659,16 @@ namespace SSDMigrationTool.VSS
                                     if (_imageHeader.gptPartition.PartitionEntry[i].PartitionLength != 0 && srcSystemFileIndex >= i)
                                     {
                                         // Unless deviceType is 1, MSR and recovery entries are
-                                        // skipped entirely. continue also bypasses
+                                        // skipped, and the recovery partition's data in the image
+                                        // is passed over. continue also bypasses
                                         // targetDriveIndex++, so skipped entries take no slot in
                                         // the target index.
                                         if ((!_imageHeader.deviceType.Equals(1)) &&
                                             ((_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_MSR_GUID) ||
                                              (_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)))
                                         {
+                                            if (_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)
+                                                ImageOffset += _imageHeader.gptPartition.PartitionEntry[i].PartitionLength;
                                             continue;
                                         }
 
@@ -713,7 +723,12 @@ namespace SSDMigrationTool.VSS
                                             string tempStr = _imageHeader.mountDevices[mountCount].volumeName.Replace(":", "");
                                             char tempLetter = char.Parse(tempStr);
                                             if (tempLetter != systemVolumeLetter)
+                                            {
+                                                ImageOffset += (long)_imageHeader.mountDevices[mountCount].bitmapAllocated;
+                                                mountCount++;
+                                                targetDriveIndex++;
                                                 continue;
+                                            }
 
                                             volumeLetter = char.Parse(_imageHeader.mountDevices[mountCount].volumeName.Replace(":", ""));
 
@@ -1048,6 +1063,7 @@ namespace SSDMigrationTool.VSS
                     {
                         for (int i = 0; i < _imageHeader.mbrPartition.PartitionEntry.Length; i++)
                         {
+                            if (HasBeenCanceled) break;
                             if (_imageHeader.mbrPartition.PartitionEntry[i].PartitionLength != 0)
                             {
                                 RecoveryPartitionCount.Invoke(i + 1, srcSystemFileIndex + 1);
@@ -1091,6 +1107,7 @@ namespace SSDMigrationTool.VSS
                     {
                         for (int i = 0; i < _imageHeader.mbrPartition.PartitionEntry.Length; i++)
                         {
+                            if (HasBeenCanceled) break;
                             if (_imageHeader.mbrPartition.PartitionEntry[i].PartitionLength != 0)
                             {
                                 RecoveryPartitionCount.Invoke(i + 1, totalCount);
@@ -1129,9 +1146,10 @@ namespace SSDMigrationTool.VSS
                     // Clone MBR by 512 Bytes
                     imagePathTemp = _sourcePath.Substring(0, _sourcePath.LastIndexOf("_")) + "_" + "mbr.img";
                     // The 512-byte sector from "_mbr.img" is written to offset 0 after all
-                    // partitions. It replaces the boot sector and partition table that
-                    // recoveryPartition laid down.
-                    ClonePartition(0, 512, 0, imagePathTemp);
+                    // partitions, unless the restore was cancelled. It replaces the boot sector and
+                    // partition table that recoveryPartition laid down.
+                    if (!HasBeenCanceled)
+                        ClonePartition(0, 512, 0, imagePathTemp);
                 }
                 // GPT
                 else
@@ -1148,6 +1166,7 @@ namespace SSDMigrationTool.VSS
                     {
                         for (int i = 0; i < _imageHeader.gptPartition.PartitionEntry.Length; i++)
                         {
+                            if (HasBeenCanceled) break;
                             if (_imageHeader.gptPartition.PartitionEntry[i].PartitionLength != 0)
                             {
                                 // MSR and recovery entries are skipped here for every deviceType,
@@ -1186,6 +1205,7 @@ namespace SSDMigrationTool.VSS
                         // targetDriveIndex.
                         for (int i = 0; i < _imageHeader.gptPartition.PartitionEntry.Length; i++)
                         {
+                            if (HasBeenCanceled) break;
                             RecoveryPartitionCount.Invoke(i + 1, totalCount);
 
                             Console.WriteLine(String.Format("Type = {0}", _imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType));
@@ -1247,7 +1267,8 @@ namespace SSDMigrationTool.VSS
 
         /// <summary>
         /// Copies a partition file from its start to targetOffset on the target disk, in 1 MiB
-        /// chunks, stopping at sourceLength or at end of file.
+        /// chunks, stopping at sourceLength or at end of file. An error ends the restore through
+        /// RecoveryFailed.
         /// </summary>
         private void ClonePartition(long _sourceOffset, long sourceLength, long targetOffset, String path)
         {
@@ -1289,6 +1310,7 @@ namespace SSDMigrationTool.VSS
                     catch (Exception e)
                     {
                         Console.WriteLine("Error Message : " + e.Message);
+                        throw;
                     }
                 }
             }
