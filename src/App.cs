@@ -53,10 +53,13 @@ namespace SSDMigrationTool
             using (var currentProcess = Process.GetCurrentProcess())
             {
                 foreach (var process in Process.GetProcessesByName(currentProcess.ProcessName))
+                {
                     if (process.Id != currentProcess.Id)
                         if (Assembly.GetExecutingAssembly().Location.Replace("/", @"\") ==
                             process.MainModule.FileName)
                             return process;
+                    process.Dispose();
+                }
                 return null;
             }
         }
