@@ -658,14 +658,14 @@ namespace SSDMigrationTool.VSS
                                     if (HasBeenCanceled) break;
                                     if (_imageHeader.gptPartition.PartitionEntry[i].PartitionLength != 0 && srcSystemFileIndex >= i)
                                     {
-                                        // Unless deviceType is 1, MSR and recovery entries are
-                                        // skipped, and the recovery partition's data in the image
-                                        // is passed over. continue also bypasses
+                                        // Recovery entries, and MSR entries unless deviceType is
+                                        // 1, are skipped; the recovery partition's data in the
+                                        // image is passed over. continue also bypasses
                                         // targetDriveIndex++, so skipped entries take no slot in
                                         // the target index.
-                                        if ((!_imageHeader.deviceType.Equals(1)) &&
-                                            ((_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_MSR_GUID) ||
-                                             (_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)))
+                                        if (((!_imageHeader.deviceType.Equals(1)) &&
+                                             (_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)) ||
+                                            (_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID))
                                         {
                                             if (_imageHeader.gptPartition.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)
                                                 ImageOffset += _imageHeader.gptPartition.PartitionEntry[i].PartitionLength;
