@@ -60,7 +60,7 @@ namespace SSDMigrationTool.LogicCore
           diskItem.diskValue = physicalDisk.PhysicalDiskIndex;
           diskItem.diskName = string.Format("( {0} ) {1} ", (object)("Disk" + physicalDisk.PhysicalDiskIndex.ToString()), (object)physicalDisk.Description);
           diskInfo.BusType = getBusType(physicalDisk.PhysicalDiskIndex);
-          diskInfo.StorageType = geStorageMediaType(physicalDisk.PhysicalDiskIndex);
+          diskInfo.StorageType = getStorageMediaType(physicalDisk.PhysicalDiskIndex);
           diskInfo.diskLayout = getDiskPartition(physicalDisk.PhysicalDiskIndex);
           List<MountDevice> logicalDrive = GetLogicalDrive(physicalDisk.PhysicalDiskIndex);
           foreach (MountDevice mountDevice in logicalDrive)
@@ -302,7 +302,7 @@ namespace SSDMigrationTool.LogicCore
       return -1;
     }
 
-    private string geStorageMediaType(int phyDriveIndex)
+    private string getStorageMediaType(int phyDriveIndex)
     {
       try
       {

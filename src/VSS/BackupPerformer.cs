@@ -27,12 +27,12 @@ namespace SSDMigrationTool.VSS
     /// </summary>
     public class BackupPerformer
     {
-        public delegate void FinishedCloneItemHandler();
+        public delegate void FinishedBackupItemHandler();
         public delegate void BackupedSectorsOfItemHandler(ulong totalSectors, ulong blockSectors);
         public delegate void BackupFailedHandler(Exception e);
         public delegate void BackupPartitionCountHandler(int current, int total);
 
-        public event FinishedCloneItemHandler BackupFinished;
+        public event FinishedBackupItemHandler BackupFinished;
         public event BackupedSectorsOfItemHandler BackupedSectorsOfItem;
         public event BackupFailedHandler BackupFailed;
         public event BackupPartitionCountHandler BackupPartitionCount;
@@ -101,12 +101,12 @@ namespace SSDMigrationTool.VSS
 
 
             // The path is built by concatenation, so BaseDirectory has to end with a separator.
-            string logingPath = System.AppDomain.CurrentDomain.BaseDirectory + "Log\\";
+            string loggingPath = System.AppDomain.CurrentDomain.BaseDirectory + "Log\\";
             logFileName = "Clone_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log";
-            logFilePath = logingPath + logFileName;
-            if (!Directory.Exists(logingPath))
+            logFilePath = loggingPath + logFileName;
+            if (!Directory.Exists(loggingPath))
             {
-                Directory.CreateDirectory(logingPath);
+                Directory.CreateDirectory(loggingPath);
             }
             logText += "SSDMigrationTool Disk Backup " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " \n";
             logText += "Source disk: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).SerialNumber + " \n";
@@ -311,7 +311,7 @@ namespace SSDMigrationTool.VSS
                                                 int countAllocated = 0;
                                                 ulong totalBitmapAllocated = 0;
                                                 long sectorStart = 0;
-                                                long nowPositon = 0;
+                                                long nowPosition = 0;
                                                 long clustersCount = 0;
                                                 int length;
 
@@ -400,7 +400,7 @@ namespace SSDMigrationTool.VSS
                                                     {
                                                         nowBitmapAllocateTotals += clustersCount;
                                                         // Before the first allocated run has been copied,
-                                                        // sectorStart and nowPositon are both 0. After it,
+                                                        // sectorStart and nowPosition are both 0. After it,
                                                         // the assignment at the end of this block leaves a
                                                         // nonzero value, so later runs take the computed
                                                         // byte offsets. Example with 4096-byte clusters and
@@ -409,10 +409,10 @@ namespace SSDMigrationTool.VSS
                                                         // reads from (6-1)*4096 = 20480 and writes to
                                                         // ImageOffset + (3-1)*4096 = ImageOffset+8192.
                                                         sectorStart = sectorStart == 0 ? 0 : (totalBitmapCount - clustersCount) * source.BytePerCluster;
-                                                        nowPositon = nowPositon == 0 ? 0 : (nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster;
+                                                        nowPosition = nowPosition == 0 ? 0 : (nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster;
                                                         source.Position = sectorStart;
                                                         source.Length = clustersCount * source.BytePerCluster;
-                                                        target.Position = ImageOffset + nowPositon;
+                                                        target.Position = ImageOffset + nowPosition;
                                                         Console.WriteLine($"Reader cluster count :  {bitmap.allocateCount}, Reader Length : {source.Length}, Reader Position : {source.Position}, Writer Position : {target.Position}");
                                                         long dif = 0;
                                                         long nowCount = 0;
@@ -453,7 +453,7 @@ namespace SSDMigrationTool.VSS
                                                         // Only needs to be nonzero here: the next allocated
                                                         // run recomputes both offsets from the running
                                                         // totals.
-                                                        sectorStart = nowPositon = totalBitmapCount;
+                                                        sectorStart = nowPosition = totalBitmapCount;
                                                     }
                                                 }
                                                 // The next partition's data starts right after this
@@ -617,7 +617,7 @@ namespace SSDMigrationTool.VSS
                                             int countAllocated = 0;
                                             ulong totalBitmapAllocated = 0;
                                             long sectorStart = 0;
-                                            long nowPositon = 0;
+                                            long nowPosition = 0;
                                             long clustersCount = 0;
                                             int length;
 
@@ -685,10 +685,10 @@ namespace SSDMigrationTool.VSS
                                                 {
                                                     nowBitmapAllocateTotals += clustersCount;
                                                     sectorStart = sectorStart == 0 ? 0 : (totalBitmapCount - clustersCount) * source.BytePerCluster;
-                                                    nowPositon = nowPositon == 0 ? 0 : (nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster;
+                                                    nowPosition = nowPosition == 0 ? 0 : (nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster;
                                                     source.Position = sectorStart;
                                                     source.Length = clustersCount * source.BytePerCluster;
-                                                    target.Position = ImageOffset + nowPositon;
+                                                    target.Position = ImageOffset + nowPosition;
                                                     Console.WriteLine($"Reader cluster count :  {bitmap.allocateCount}, Reader Length : {source.Length}, Reader Position : {source.Position}, Writer Position : {target.Position}");
                                                     long dif = 0;
                                                     long nowCount = 0;
@@ -717,7 +717,7 @@ namespace SSDMigrationTool.VSS
                                                             break;
                                                         }
                                                     }
-                                                    sectorStart = nowPositon = totalBitmapCount;
+                                                    sectorStart = nowPosition = totalBitmapCount;
                                                 }
                                             }
                                             ImageOffset += (long)totalBitmapAllocated;
@@ -1017,7 +1017,7 @@ namespace SSDMigrationTool.VSS
                         ulong totalBitmapAllocated = 0;
 
                         long sectorStart = 0;
-                        long nowPositon = 0;
+                        long nowPosition = 0;
                         long clustersCount = 0;
                         bitmapInfos = new List<BitmapInfo>();
 
@@ -1083,12 +1083,12 @@ namespace SSDMigrationTool.VSS
                             {
                                 nowBitmapAllocateTotals += clustersCount;
                                 sectorStart = sectorStart == 0 ? 0 : ((totalBitmapCount - clustersCount) * source.BytePerCluster);
-                                nowPositon = nowPositon == 0 ? 0 : ((nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster);
+                                nowPosition = nowPosition == 0 ? 0 : ((nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster);
                                 source.Position = (long)sectorStart;
                                 source.Length = clustersCount * source.BytePerCluster;
                                 // Unlike PerformBackup there is no ImageOffset: each volume has a
                                 // file of its own.
-                                target.Position = (long)nowPositon;
+                                target.Position = (long)nowPosition;
                                 long dif = 0;
                                 long nowCount = 0;
                                 int blockSize;
@@ -1113,7 +1113,7 @@ namespace SSDMigrationTool.VSS
                                     }
 
                                 }
-                                sectorStart = nowPositon = totalBitmapCount;
+                                sectorStart = nowPosition = totalBitmapCount;
                                 nowCount = (long)bitmap.allocateCount * source.BytePerCluster;
                                 // Progress is reported once per run, after it is copied, with the
                                 // run's full byte size rather than the bytes actually read.

@@ -29,7 +29,7 @@ namespace SSDMigrationTool.VSS
         #region Events
         /// <summary>
         /// Raised for every block written while a live volume is copied from its snapshot. It is
-        /// invoked without a null check, so a handler must be attached before PerformBackup runs.
+        /// invoked without a null check, so a handler must be attached before PerformClone runs.
         /// Otherwise the call throws and the run ends through CloneFailed.
         /// </summary>
         public event ClonedSectorsOfItemHandler ClonedSectorsOfItem;
@@ -43,22 +43,22 @@ namespace SSDMigrationTool.VSS
 
         #region Properties
         /// <summary>
-        /// Indicates whether the backup operation is running.
+        /// Indicates whether the clone operation is running.
         /// </summary>
         public bool IsRunning;
 
         /// <summary>
-        /// Once set, CloneFinished is not raised at the end of PerformBackup.
+        /// Once set, CloneFinished is not raised at the end of PerformClone.
         /// </summary>
         public bool HadError;
 
         /// <summary>
-        /// Indicates whether the backup operation has been canceled.
+        /// Indicates whether the clone operation has been canceled.
         /// </summary>
         public bool HasBeenCanceled;
 
         /// <summary>
-        /// Indicates the total size (in bytes) of the backup operation.
+        /// Indicates the total size (in bytes) of the clone operation.
         /// </summary>
         internal long TotalSizeBytes { get; private set; }
 
@@ -70,7 +70,7 @@ namespace SSDMigrationTool.VSS
 
         #region Methods
         /// <summary>
-        /// Cancels the backup operation.
+        /// Cancels the clone operation.
         /// </summary>
         public void Cancel ()
         {
@@ -78,12 +78,12 @@ namespace SSDMigrationTool.VSS
         }
 
         /// <summary>
-        /// Cancels the backup operation asynchronously.
+        /// Cancels the clone operation asynchronously.
         /// </summary>
         public async Task CancelAsync ()
         {
             HasBeenCanceled = true;
-            // Polls every 100 ms until PerformBackup clears IsRunning. If no run is in progress,
+            // Polls every 100 ms until PerformClone clears IsRunning. If no run is in progress,
             // this returns at once.
             while (IsRunning)
             {
@@ -201,11 +201,11 @@ namespace SSDMigrationTool.VSS
         #region Methods
         /// <summary>
         /// Clones the source disk onto the target in partition-table order. Boot, MSR and recovery
-        /// partitions are copied raw. Data volumes go through ExexuteProcess, which reads from a
+        /// partitions are copied raw. Data volumes go through ExecuteProcess, which reads from a
         /// VSS snapshot and writes only allocated clusters. Everything runs on the calling thread,
         /// and IsRunning stays true until the finally block.
         /// </summary>
-        public void PerformBackup()
+        public void PerformClone()
         {
             try
             {
@@ -301,7 +301,7 @@ namespace SSDMigrationTool.VSS
 
                                         if (_sourceDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType == Constants.PARTITION_MBR_NTFS && srcSystemFileIndex == i)
                                         {
-                                            ExexuteProcess(targetDriveChar, targetOffset, _isNeededResize);
+                                            ExecuteProcess(targetDriveChar, targetOffset, _isNeededResize);
                                         }
 
                                         targetDriveIndex++;
@@ -346,7 +346,7 @@ namespace SSDMigrationTool.VSS
                                             // makes Char.Parse throw.
                                             targetDriveChar = Char.Parse(_sourceDiskInfo.mountDevice[usePartitionCnt].volumeName.Replace(":", ""));
                                             ClonedSectorsOfItem(0, 0);
-                                            ExexuteProcess(targetDriveChar, targetOffset, _isNeededResize);
+                                            ExecuteProcess(targetDriveChar, targetOffset, _isNeededResize);
                                             usePartitionCnt++;
                                         }
                                     }
@@ -406,7 +406,7 @@ namespace SSDMigrationTool.VSS
                                         if (_sourceDiskInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID && srcSystemFileIndex == i)
                                         {
                                             ClonedSectorsOfItem(0, 0);
-                                            ExexuteProcess(targetDriveChar, targetOffset, _isNeededResize);
+                                            ExecuteProcess(targetDriveChar, targetOffset, _isNeededResize);
                                         }
 
                                         targetDriveIndex++;
@@ -463,7 +463,7 @@ namespace SSDMigrationTool.VSS
                                         {
                                             targetDriveChar = Char.Parse(_sourceDiskInfo.mountDevice[usePartitionCnt].volumeName.Replace(":", ""));
                                             ClonedSectorsOfItem(0, 0);
-                                            ExexuteProcess(targetDriveChar, targetOffset, _isNeededResize);
+                                            ExecuteProcess(targetDriveChar, targetOffset, _isNeededResize);
                                             usePartitionCnt++;
                                         }
                                     }
@@ -645,7 +645,7 @@ namespace SSDMigrationTool.VSS
         }
 
         //신규 개발 함수 (볼륨 레터, startOffset)
-        private void ExexuteProcess(char volumeLetter, long targetOffset, bool isNeededResize)
+        private void ExecuteProcess(char volumeLetter, long targetOffset, bool isNeededResize)
         {
             string rangeDir = String.Format(@"{0}:\", volumeLetter);
 
@@ -836,7 +836,7 @@ namespace SSDMigrationTool.VSS
                     }
                     catch (Exception e)
                     {
-                        // A failure here sets HadError and raises CloneFailed, but PerformBackup
+                        // A failure here sets HadError and raises CloneFailed, but PerformClone
                         // goes on to the next partition.
                         HadError = true;
                         CloneFailed?.Invoke(e);
@@ -846,7 +846,7 @@ namespace SSDMigrationTool.VSS
         }
         #endregion
 
-        private void SetOffet()
+        private void SetOffset()
         {
 
         }

@@ -17,7 +17,7 @@ using GptPartitionEntryWrapper = DeviceIOControlLib.Objects.Disk.PARTITION_INFOR
 namespace SSDMigrationTool.VSS
 {
     /// <summary>
-    /// Performs the backup, from the VSS image to the target physical disk (the whole disk).
+    /// Performs the recovery, from the VSS image to the target physical disk (the whole disk).
     /// </summary>
     public class RecoveryPerformer
     {
@@ -191,7 +191,7 @@ namespace SSDMigrationTool.VSS
         /// Restores the single image file onto the target disk.
         /// </summary>
 
-        public void PerformBackup()
+        public void PerformRecovery()
         {
             // The single image holds, one after another: for MBR a leading 512-byte block, then
             // each handled partition either whole or as the packed used clusters of its volume.
@@ -1013,9 +1013,9 @@ namespace SSDMigrationTool.VSS
         }
 
         /// <summary>
-        /// Performs Backup One by One
+        /// Performs Recovery One by One
         /// </summary>
-        public void PerformBackupOneByOne()
+        public void PerformRecoveryOneByOne()
 
         {
             // Reads one file per partition, named after _sourcePath with the part after its last
@@ -1037,7 +1037,7 @@ namespace SSDMigrationTool.VSS
                     RecoveryFailed?.Invoke(exc);
                     return;
                 }
-                // Layout is read again after the partitions are recreated, as in PerformBackup,
+                // Layout is read again after the partitions are recreated, as in PerformRecovery,
                 // but the disk is not taken offline here.
                 TargetDiskInfo.diskLayout = cysaria.getDiskPartition(TargetDiskInfo.diskItem.diskValue);
                 targetDriveIndex = 0;

@@ -42,7 +42,7 @@ namespace SSDMigrationTool.ViewModel
             performer.ClonedSectorsOfItem += SectorsOfItem;
             performer.CloneFailed += Failed;
             performer.CloneFinished += Finished;
-            Run(performer.PerformBackup, performer.CancelAsync);
+            Run(performer.PerformClone, performer.CancelAsync);
         }
         #endregion
     }

@@ -53,7 +53,7 @@ namespace SSDMigrationTool.ViewModel
             performer.RecoveriedSectorsOfItem += SectorsOfItem;
             performer.RecoveryFailed += Failed;
             performer.RecoveryFinished += Finished;
-            Run(OneByOne ? (Action)performer.PerformBackupOneByOne : performer.PerformBackup, performer.CancelAsync);
+            Run(OneByOne ? (Action)performer.PerformRecoveryOneByOne : performer.PerformRecovery, performer.CancelAsync);
         }
         #endregion
     }
