@@ -115,7 +115,7 @@ namespace SSDMigrationTool.VSS
                 Help.GetSizeString(((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).Size),
                 ((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).TotalSectors,
                 ((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).BytesPerSector);
-            if (sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.GPT)
+            if (sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.Gpt)
                 logText += "GUID : " + sourceDiskInfo.Signature + " \n";
             else
                 logText += "Signature : " + sourceDiskInfo.Signature + " \n";
@@ -190,7 +190,7 @@ namespace SSDMigrationTool.VSS
                     List<ImageLayout> imageLayouts = new List<ImageLayout>();
 
 
-                    if (_sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.MBR)
+                    if (_sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.Mbr)
                     {
                         using (RawDiskIO source = new RawDiskIO(buffer))
                         {
@@ -805,7 +805,7 @@ namespace SSDMigrationTool.VSS
                     }
 
 
-                    if (_sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.MBR)
+                    if (_sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.Mbr)
                     {
                         for (int i = 0; i < _sourceDiskInfo.diskLayout.PartitionEntry.Length; i++)
                         {

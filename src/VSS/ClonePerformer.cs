@@ -185,7 +185,7 @@ namespace SSDMigrationTool.VSS
 
             // GPT disks identify themselves by a GUID and MBR disks by a signature, so only the
             // label printed for the same value differs.
-            if (sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.PARTITION_STYLE_GPT)
+            if (sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.Gpt)
             {
                 logText += "GUID : " + sourceDiskInfo.Signature + " \n";
             }
@@ -268,7 +268,7 @@ namespace SSDMigrationTool.VSS
                             totalPartition++;
                     }
 
-                    if (_sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.PARTITION_STYLE_MBR)
+                    if (_sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.Mbr)
                     {
                         // OS-only mode handles only entries up to and including the system
                         // partition. NTFS partitions before the system partition are copied raw.

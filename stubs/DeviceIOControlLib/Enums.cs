@@ -1,16 +1,11 @@
 // Stand-in for DeviceIOControlLib's enums (the library is not served here). Only the members
-// the project uses; PartitionStyle carries the three spellings its callers use.
+// the project uses.
 namespace DeviceIOControlLib.Objects.Enums
 {
     public enum PartitionStyle
     {
-        PARTITION_STYLE_MBR = 0,
         Mbr = 0,
-        MBR = 0,
-        PARTITION_STYLE_GPT = 1,
-        Gpt = 1,
-        GPT = 1,
-        PARTITION_STYLE_RAW = 2
+        Gpt = 1
     }
 }
 
