@@ -58,7 +58,7 @@ namespace SSDMigrationTool.LogicCore
           DiskInfo diskInfo = new DiskInfo();
           DiskItem diskItem = new DiskItem();
           diskItem.diskValue = physicalDisk.PhysicalDiskIndex;
-          diskItem.diskName = string.Format("( {0} ) {1} ", (object)("Disk" + physicalDisk.PhysicalDiskIndex.ToString()), (object)physicalDisk.Description);
+          diskItem.diskName = string.Format("( {0} ) {1} ", "Disk" + physicalDisk.PhysicalDiskIndex.ToString(), physicalDisk.Description);
           diskInfo.BusType = getBusType(physicalDisk.PhysicalDiskIndex);
           diskInfo.StorageType = getStorageMediaType(physicalDisk.PhysicalDiskIndex);
           diskInfo.diskLayout = getDiskPartition(physicalDisk.PhysicalDiskIndex);
@@ -92,8 +92,8 @@ namespace SSDMigrationTool.LogicCore
       bool flag = false;
       try
       {
-        string str = string.Format("\\\\\\\\.\\\\PHYSICALDRIVE{0}", (object)phyDriveIndex);
-        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(string.Format("select * from Win32_DiskDrive Where Name = \"" + str + "\"", Array.Empty<object>())))
+        string str = string.Format("\\\\\\\\.\\\\PHYSICALDRIVE{0}", phyDriveIndex);
+        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("select * from Win32_DiskDrive Where Name = \"" + str + "\""))
         {
           foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectSearcher.Get())
           {
@@ -112,12 +112,12 @@ namespace SSDMigrationTool.LogicCore
     public DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX getDiskPartition(
       int phyDriveIndex)
     {
-      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object)phyDriveIndex);
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", phyDriveIndex);
       SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
       if (file.IsInvalid)
       {
         int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
         Console.WriteLine();
         return new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX();
       }
@@ -128,12 +128,12 @@ namespace SSDMigrationTool.LogicCore
     public string getBusType(int phyDriveIndex)
     {
       string busType = "";
-      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object)phyDriveIndex);
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", phyDriveIndex);
       SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
       if (file.IsInvalid)
       {
         int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
         Console.WriteLine();
         return "";
       }
@@ -248,7 +248,7 @@ namespace SSDMigrationTool.LogicCore
       if (file.IsInvalid)
       {
         int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
         Console.WriteLine();
         return -1;
       }
@@ -308,7 +308,7 @@ namespace SSDMigrationTool.LogicCore
       {
         ManagementScope managementScope = new ManagementScope("\\\\.\\root\\microsoft\\windows\\storage");
         managementScope.Connect();
-        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(string.Format("select MediaType from MSFT_PhysicalDisk Where DeviceID = \"" + phyDriveIndex.ToString() + "\"", Array.Empty<object>())))
+        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("select MediaType from MSFT_PhysicalDisk Where DeviceID = \"" + phyDriveIndex.ToString() + "\""))
         {
           managementObjectSearcher.Scope = managementScope;
           string storageMediaType = "";
@@ -317,7 +317,7 @@ namespace SSDMigrationTool.LogicCore
             if (managementBaseObject["MediaType"] != null)
             {
               ushort result;
-              if (ushort.TryParse(managementBaseObject["MediaType"].ToString(), out result) && CysariaUtils.mediaTypeMap.Keys.Contains<ushort>(result))
+              if (ushort.TryParse(managementBaseObject["MediaType"].ToString(), out result) && CysariaUtils.mediaTypeMap.ContainsKey(result))
                 storageMediaType = CysariaUtils.mediaTypeMap[result];
             }
           }
@@ -346,9 +346,9 @@ namespace SSDMigrationTool.LogicCore
           ProcessStartInfo processStartInfo2 = processStartInfo1;
           process.StartInfo = processStartInfo2;
           process.Start();
-          process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
+          process.StandardInput.WriteLine(string.Format("select disk {0}", diskIndex));
           process.StandardInput.WriteLine("select volume=C");
-          process.StandardInput.WriteLine(string.Format("shrink desired={0}", (object)size));
+          process.StandardInput.WriteLine(string.Format("shrink desired={0}", size));
           process.StandardInput.WriteLine("exit");
           // The output is read to its end, so diskpart never blocks on a full pipe.
           process.StandardOutput.ReadToEnd();
@@ -379,7 +379,7 @@ namespace SSDMigrationTool.LogicCore
           ProcessStartInfo processStartInfo2 = processStartInfo1;
           process.StartInfo = processStartInfo2;
           process.Start();
-          process.StandardInput.WriteLine(string.Format("select disk {0}", (object)diskIndex));
+          process.StandardInput.WriteLine(string.Format("select disk {0}", diskIndex));
           process.StandardInput.WriteLine("select volume=C");
           process.StandardInput.WriteLine("extend");
           process.StandardInput.WriteLine("exit");
@@ -406,7 +406,7 @@ namespace SSDMigrationTool.LogicCore
         if (file.IsInvalid)
         {
           int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
           Console.WriteLine();
           return false;
         }
@@ -435,7 +435,7 @@ namespace SSDMigrationTool.LogicCore
           process.StartInfo.RedirectStandardInput = true;
           process.StartInfo.RedirectStandardOutput = true;
           process.Start();
-          process.StandardInput.WriteLine(string.Format("select disk {0}", (object)phyDriveIndex));
+          process.StandardInput.WriteLine(string.Format("select disk {0}", phyDriveIndex));
           process.StandardInput.WriteLine("clean");
           if (type.Equals("MBR"))
           {
@@ -484,7 +484,7 @@ namespace SSDMigrationTool.LogicCore
         };
         for (int index = 0; index < diskLayout.PartitionEntry.Length; ++index)
         {
-          Console.WriteLine(string.Format("Type = {0}", (object) diskLayout.PartitionEntry[index].Mbr.PartitionType));
+          Console.WriteLine(string.Format("Type = {0}", diskLayout.PartitionEntry[index].Mbr.PartitionType));
           mbrLayout.PartitionEntry[index].PartitionStyle = PartitionStyle.Mbr;
           mbrLayout.PartitionEntry[index].StartingOffset = diskLayout.PartitionEntry[index].StartingOffset;
           mbrLayout.PartitionEntry[index].PartitionLength = diskLayout.PartitionEntry[index].PartitionLength;
@@ -509,7 +509,7 @@ namespace SSDMigrationTool.LogicCore
         };
         for (int index = 0; index < diskLayout.PartitionEntry.Length; ++index)
         {
-          Console.WriteLine(string.Format("Type = {0}", (object) diskLayout.PartitionEntry[index].Gpt.PartitionType));
+          Console.WriteLine(string.Format("Type = {0}", diskLayout.PartitionEntry[index].Gpt.PartitionType));
           gptLayout.PartitionEntry[index].PartitionLength = diskLayout.PartitionEntry[index].PartitionLength;
           gptLayout.PartitionEntry[index].PartitionNumber = index + 1;
           gptLayout.PartitionEntry[index].PartitionStyle = diskLayout.PartitionEntry[index].PartitionStyle;
@@ -526,7 +526,7 @@ namespace SSDMigrationTool.LogicCore
         header.gptPartition = gptLayout;
       }
       header.diskSize = _source.physicalDisk.Size;
-      header.fileSystemIndex = (long) fileSystemIndex;
+      header.fileSystemIndex = fileSystemIndex;
       header.deviceType = _source.BusType.ToUpper() == "SATA" ? 0L : (_source.BusType.ToUpper() == "NVME" ? 1L : 2L);
       header.storageType = !_source.StorageType.Equals("SSD") ? 1 : 0;
       if (usedShrink)
@@ -548,7 +548,7 @@ namespace SSDMigrationTool.LogicCore
       if (!sourcePath.Contains("partition"))
         sourcePath = sourcePath.Replace(".img", "_partition.img");
       if (!File.Exists(sourcePath))
-        return (ImageHeader) null;
+        return null;
       ImageHeader imageHeader1 = new ImageHeader();
       try
       {
@@ -572,12 +572,12 @@ namespace SSDMigrationTool.LogicCore
       long targetSize)
     {
       _source.StorageType.Equals("SSD");
-      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object)_target.diskItem.diskValue);
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", _target.diskItem.diskValue);
       SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
       if (file.IsInvalid)
       {
         int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
         Console.WriteLine();
         return false;
       }
@@ -611,7 +611,7 @@ namespace SSDMigrationTool.LogicCore
         if (!diskDeviceWrapper.DiskUpdateProperties())
         {
           int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
           Console.WriteLine();
           return false;
         }
@@ -626,8 +626,8 @@ namespace SSDMigrationTool.LogicCore
           };
           for (int index2 = 0; index2 < diskLayout1.PartitionEntry.Length; ++index2)
           {
-            Console.WriteLine(string.Format("Type = {0}", (object) diskLayout1.PartitionEntry[index2].Mbr.PartitionType));
-            if (diskLayout1.PartitionEntry[index2].Mbr.PartitionType != (byte) 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
+            Console.WriteLine(string.Format("Type = {0}", diskLayout1.PartitionEntry[index2].Mbr.PartitionType));
+            if (diskLayout1.PartitionEntry[index2].Mbr.PartitionType != 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
             {
               if (cloneBigToSmall & isNeededResize)
               {
@@ -642,7 +642,7 @@ namespace SSDMigrationTool.LogicCore
                   }
                   else
                   {
-                    this.resizeLength = (long) _target.physicalDisk.Size - (long) diskLayout1.PartitionEntry[index2 - 1].PartitionLength - 536870912L;
+                    this.resizeLength = _target.physicalDisk.Size - diskLayout1.PartitionEntry[index2 - 1].PartitionLength - mbrRemaining;
                     info.PartitionEntry[index1].PartitionLength = this.resizeLength;
                     _target.ResizeLength = this.resizeLength;
                   }
@@ -673,11 +673,11 @@ namespace SSDMigrationTool.LogicCore
           diskDeviceWrapper.DiskSetDriveLayout4Ex(info);
         }
         else
-          this.DiskGptDriveLayout(diskLayout1, diskDeviceWrapper, cloneBigToSmall, justCloneOSl, isNeededResize, fileSystemIndex, (double) targetSize);
+          this.DiskGptDriveLayout(diskLayout1, diskDeviceWrapper, cloneBigToSmall, justCloneOSl, isNeededResize, fileSystemIndex, targetSize);
         if (!diskDeviceWrapper.DiskUpdateProperties())
         {
           int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object)lpFileName, (object)lastWin32Error, (object)new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
           Console.WriteLine();
           return false;
         }
@@ -708,10 +708,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index2 = 0; index2 < srcDriveLayout.PartitionEntry.Length; ++index2)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
               if (fileSystemIndex >= index2 && (srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout2.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index2 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index2 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index2].PartitionLength;
+                layout2.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index2 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index2 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index2].PartitionLength;
                 layout2.PartitionEntry[index1].PartitionNumber = num;
                 layout2.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index2].PartitionStyle;
                 layout2.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index2].RewritePartition;
@@ -737,10 +737,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index3 = 0; index3 < srcDriveLayout.PartitionEntry.Length; ++index3)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
               if (fileSystemIndex >= index3 && (srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout3.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index3 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index3 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index3].PartitionLength;
+                layout3.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index3 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index3 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index3].PartitionLength;
                 layout3.PartitionEntry[index1].PartitionNumber = num;
                 layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index3].PartitionStyle;
                 layout3.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index3].RewritePartition;
@@ -766,10 +766,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index4 = 0; index4 < srcDriveLayout.PartitionEntry.Length; ++index4)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
               if (fileSystemIndex >= index4 && (srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout4.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index4 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index4 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index4].PartitionLength;
+                layout4.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index4 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index4 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index4].PartitionLength;
                 layout4.PartitionEntry[index1].PartitionNumber = num;
                 layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index4].PartitionStyle;
                 layout4.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index4].RewritePartition;
@@ -795,10 +795,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index5 = 0; index5 < srcDriveLayout.PartitionEntry.Length; ++index5)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
               if (fileSystemIndex >= index5 && (srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout5.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index5 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index5 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index5].PartitionLength;
+                layout5.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index5 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index5 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index5].PartitionLength;
                 layout5.PartitionEntry[index1].PartitionNumber = num;
                 layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index5].PartitionStyle;
                 layout5.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index5].RewritePartition;
@@ -824,10 +824,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index6 = 0; index6 < srcDriveLayout.PartitionEntry.Length; ++index6)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
               if (fileSystemIndex >= index6 && (srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout6.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index6 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index6 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index6].PartitionLength;
+                layout6.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index6 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index6 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index6].PartitionLength;
                 layout6.PartitionEntry[index1].PartitionNumber = num;
                 layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index6].PartitionStyle;
                 layout6.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index6].RewritePartition;
@@ -853,10 +853,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index7 = 0; index7 < srcDriveLayout.PartitionEntry.Length; ++index7)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
               if (fileSystemIndex >= index7 && (srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout7.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index7 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index7 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index7].PartitionLength;
+                layout7.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index7 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index7 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index7].PartitionLength;
                 layout7.PartitionEntry[index1].PartitionNumber = num;
                 layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index7].PartitionStyle;
                 layout7.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index7].RewritePartition;
@@ -882,10 +882,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index8 = 0; index8 < srcDriveLayout.PartitionEntry.Length; ++index8)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
               if (fileSystemIndex >= index8 && (srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout8.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index8 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index8 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index8].PartitionLength;
+                layout8.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index8 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index8 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index8].PartitionLength;
                 layout8.PartitionEntry[index1].PartitionNumber = num;
                 layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index8].PartitionStyle;
                 layout8.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index8].RewritePartition;
@@ -911,10 +911,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index9 = 0; index9 < srcDriveLayout.PartitionEntry.Length; ++index9)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
               if (fileSystemIndex >= index9 && (srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout9.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index9 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index9 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index9].PartitionLength;
+                layout9.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index9 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index9 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index9].PartitionLength;
                 layout9.PartitionEntry[index1].PartitionNumber = num;
                 layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index9].PartitionStyle;
                 layout9.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index9].RewritePartition;
@@ -940,10 +940,10 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index10 = 0; index10 < srcDriveLayout.PartitionEntry.Length; ++index10)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType));
               if (fileSystemIndex >= index10 && (srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index10].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
-                layout.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index10 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + 536870912L : (long) targetSize - srcDriveLayout.PartitionEntry[index10 - 1].PartitionLength - 536870912L) : srcDriveLayout.PartitionEntry[index10].PartitionLength;
+                layout.PartitionEntry[index1].PartitionLength = isNeededResize && fileSystemIndex == index10 ? (this.shrinkUsed ? (long) this.sourceOSSpaceShrinked + gptRemaining : (long) targetSize - srcDriveLayout.PartitionEntry[index10 - 1].PartitionLength - gptRemaining) : srcDriveLayout.PartitionEntry[index10].PartitionLength;
                 layout.PartitionEntry[index1].PartitionNumber = num;
                 layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index10].PartitionStyle;
                 layout.PartitionEntry[index1].RewritePartition = srcDriveLayout.PartitionEntry[index10].RewritePartition;
@@ -951,7 +951,7 @@ namespace SSDMigrationTool.LogicCore
                   layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
                 else
                   layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
-                this.resizeOffset += (long) layout.PartitionEntry[index1].PartitionLength;
+                this.resizeOffset += layout.PartitionEntry[index1].PartitionLength;
                 layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index10].Gpt;
                 ++index1;
                 ++num;
@@ -976,7 +976,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout2.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout2.PartitionEntry[index1].PartitionNumber = num;
               layout2.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1001,7 +1001,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout3.PartitionEntry[index1].PartitionNumber = num;
               layout3.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1026,7 +1026,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout4.PartitionEntry[index1].PartitionNumber = num;
               layout4.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1051,7 +1051,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout5.PartitionEntry[index1].PartitionNumber = num;
               layout5.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1076,7 +1076,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout6.PartitionEntry[index1].PartitionNumber = num;
               layout6.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1101,7 +1101,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout7.PartitionEntry[index1].PartitionNumber = num;
               layout7.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1126,7 +1126,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout8.PartitionEntry[index1].PartitionNumber = num;
               layout8.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1151,7 +1151,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout9.PartitionEntry[index1].PartitionNumber = num;
               layout9.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1176,7 +1176,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout.PartitionEntry[index1].PartitionNumber = num;
               layout.PartitionEntry[index1].PartitionStyle = srcDriveLayout.PartitionEntry[index].PartitionStyle;
@@ -1222,7 +1222,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index2 = 0; index2 < srcDriveLayout.PartitionEntry.Length; ++index2)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType));
               if (fileSystemIndex >= index2)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index2].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1232,9 +1232,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index2)
                   {
                     if (this.shrinkUsed)
-                      layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout3.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index2 - 1].PartitionLength - 536870912L;
+                      layout3.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index2 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index2].PartitionLength;
@@ -1264,7 +1264,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index3 = 0; index3 < srcDriveLayout.PartitionEntry.Length; ++index3)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType));
               if (fileSystemIndex >= index3)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index3].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1274,9 +1274,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index3)
                   {
                     if (this.shrinkUsed)
-                      layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout4.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index3 - 1].PartitionLength - 536870912L;
+                      layout4.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index3 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index3].PartitionLength;
@@ -1306,7 +1306,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index4 = 0; index4 < srcDriveLayout.PartitionEntry.Length; ++index4)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType));
               if (fileSystemIndex >= index4)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index4].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1316,9 +1316,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index4)
                   {
                     if (this.shrinkUsed)
-                      layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout5.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index4 - 1].PartitionLength - 536870912L;
+                      layout5.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index4 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index4].PartitionLength;
@@ -1348,7 +1348,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index5 = 0; index5 < srcDriveLayout.PartitionEntry.Length; ++index5)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType));
               if (fileSystemIndex >= index5)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index5].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1358,9 +1358,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index5)
                   {
                     if (this.shrinkUsed)
-                      layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout6.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index5 - 1].PartitionLength - 536870912L;
+                      layout6.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index5 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index5].PartitionLength;
@@ -1390,7 +1390,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index6 = 0; index6 < srcDriveLayout.PartitionEntry.Length; ++index6)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType));
               if (fileSystemIndex >= index6)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index6].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1400,9 +1400,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index6)
                   {
                     if (this.shrinkUsed)
-                      layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout7.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index6 - 1].PartitionLength - 536870912L;
+                      layout7.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index6 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index6].PartitionLength;
@@ -1432,7 +1432,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index7 = 0; index7 < srcDriveLayout.PartitionEntry.Length; ++index7)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType));
               if (fileSystemIndex >= index7)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index7].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1442,9 +1442,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index7)
                   {
                     if (this.shrinkUsed)
-                      layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout8.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index7 - 1].PartitionLength - 536870912L;
+                      layout8.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index7 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index7].PartitionLength;
@@ -1474,7 +1474,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index8 = 0; index8 < srcDriveLayout.PartitionEntry.Length; ++index8)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType));
               if (fileSystemIndex >= index8)
               {
                 if (!deviceType.Equals(1L) && srcDriveLayout.PartitionEntry[index8].Gpt.PartitionType == Constants.PARTITION_MSR_GUID)
@@ -1484,9 +1484,9 @@ namespace SSDMigrationTool.LogicCore
                   if (fileSystemIndex == index8)
                   {
                     if (this.shrinkUsed)
-                      layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                      layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                     else
-                      layout9.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index8 - 1].PartitionLength - 536870912L;
+                      layout9.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index8 - 1].PartitionLength - gptRemaining;
                   }
                   else
                     layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index8].PartitionLength;
@@ -1516,7 +1516,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index9 = 0; index9 < srcDriveLayout.PartitionEntry.Length; ++index9)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType));
               if (fileSystemIndex >= index9 && (srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index9].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index9].PartitionLength;
@@ -1527,7 +1527,7 @@ namespace SSDMigrationTool.LogicCore
                   layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
                 else
                   layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
-                this.resizeOffset += (long) layout.PartitionEntry[index1].PartitionLength;
+                this.resizeOffset += layout.PartitionEntry[index1].PartitionLength;
                 layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index9].Gpt;
                 ++index1;
                 ++num;
@@ -1551,12 +1551,12 @@ namespace SSDMigrationTool.LogicCore
       bool isNeededResize,
       long targetSize)
     {
-      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", (object) _target.diskItem.diskValue);
+      string lpFileName = string.Format("\\\\.\\PhysicalDrive{0}", _target.diskItem.diskValue);
       SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
       if (file.IsInvalid)
       {
         int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
         Console.WriteLine();
         return false;
       }
@@ -1590,7 +1590,7 @@ namespace SSDMigrationTool.LogicCore
         if (!diskDeviceWrapper.DiskUpdateProperties())
         {
           int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
           Console.WriteLine();
           return false;
         }
@@ -1605,8 +1605,8 @@ namespace SSDMigrationTool.LogicCore
           };
           for (int index2 = 0; index2 < mbrPartition.PartitionEntry.Length; ++index2)
           {
-            Console.WriteLine(string.Format("Type = {0}", (object) mbrPartition.PartitionEntry[index2].Mbr.PartitionType));
-            if (mbrPartition.PartitionEntry[index2].Mbr.PartitionType != (byte) 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
+            Console.WriteLine(string.Format("Type = {0}", mbrPartition.PartitionEntry[index2].Mbr.PartitionType));
+            if (mbrPartition.PartitionEntry[index2].Mbr.PartitionType != 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
             {
               info.PartitionEntry[index1].PartitionStyle = PartitionStyle.Mbr;
               info.PartitionEntry[index1].StartingOffset = mbrPartition.PartitionEntry[index2].StartingOffset;
@@ -1620,13 +1620,13 @@ namespace SSDMigrationTool.LogicCore
                 {
                   if (this.shrinkUsed && fileSystemIndex == index2)
                   {
-                    num = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    num = (long) this.sourceOSSpaceShrinked + mbrRemaining;
                     info.PartitionEntry[index1].PartitionLength = num;
                     _target.ResizeLength = num;
                   }
                   else
                   {
-                    num = (long) _target.physicalDisk.Size - (long) mbrPartition.PartitionEntry[index2 - 1].PartitionLength - 536870912L;
+                    num = _target.physicalDisk.Size - mbrPartition.PartitionEntry[index2 - 1].PartitionLength - mbrRemaining;
                     info.PartitionEntry[index1].PartitionLength = num;
                     _target.ResizeLength = num;
                   }
@@ -1634,7 +1634,7 @@ namespace SSDMigrationTool.LogicCore
               }
               else if (this.shrinkUsed && fileSystemIndex == index2)
               {
-                num = (long) this.sourceOSSpaceShrinked + 536870912L;
+                num = (long) this.sourceOSSpaceShrinked + mbrRemaining;
                 info.PartitionEntry[index1].PartitionLength = num;
                 _target.ResizeLength = num;
               }
@@ -1663,7 +1663,7 @@ namespace SSDMigrationTool.LogicCore
         if (!diskDeviceWrapper.DiskUpdateProperties())
         {
           int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+          Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
           Console.WriteLine();
           return false;
         }
@@ -1694,15 +1694,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout3.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout3.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1731,15 +1731,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout4.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout4.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1768,15 +1768,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout5.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout5.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1805,15 +1805,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout6.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout6.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1842,15 +1842,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout7.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout7.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1879,15 +1879,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout8.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout8.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1916,15 +1916,15 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 if (fileSystemIndex == index)
                 {
                   if (this.shrinkUsed)
-                    layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                    layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
                   else
-                    layout9.PartitionEntry[index1].PartitionLength = targetSize - (long) srcDriveLayout.PartitionEntry[index - 1].PartitionLength - 536870912L;
+                    layout9.PartitionEntry[index1].PartitionLength = targetSize - srcDriveLayout.PartitionEntry[index - 1].PartitionLength - gptRemaining;
                 }
                 else
                   layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1953,7 +1953,7 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (fileSystemIndex >= index && (srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || srcDriveLayout.PartitionEntry[index].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID))
               {
                 layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
@@ -1964,7 +1964,7 @@ namespace SSDMigrationTool.LogicCore
                   layout.PartitionEntry[index1].StartingOffset = srcDriveLayout.PartitionEntry[0].StartingOffset;
                 else
                   layout.PartitionEntry[index1].StartingOffset = layout.PartitionEntry[index1 - 1].StartingOffset + layout.PartitionEntry[index1 - 1].PartitionLength;
-                this.resizeOffset += (long) layout.PartitionEntry[index1].PartitionLength;
+                this.resizeOffset += layout.PartitionEntry[index1].PartitionLength;
                 layout.PartitionEntry[index1].Gpt = srcDriveLayout.PartitionEntry[index].Gpt;
                 ++index1;
                 ++num;
@@ -1989,9 +1989,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout3.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout3.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout3.PartitionEntry[index1].PartitionNumber = num;
@@ -2019,9 +2019,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout4.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout4.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout4.PartitionEntry[index1].PartitionNumber = num;
@@ -2049,9 +2049,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout5.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout5.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout5.PartitionEntry[index1].PartitionNumber = num;
@@ -2079,9 +2079,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout6.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout6.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout6.PartitionEntry[index1].PartitionNumber = num;
@@ -2109,9 +2109,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout7.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout7.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout7.PartitionEntry[index1].PartitionNumber = num;
@@ -2139,9 +2139,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout8.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout8.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout8.PartitionEntry[index1].PartitionNumber = num;
@@ -2169,9 +2169,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout9.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout9.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout9.PartitionEntry[index1].PartitionNumber = num;
@@ -2199,9 +2199,9 @@ namespace SSDMigrationTool.LogicCore
             };
             for (int index = 0; index < srcDriveLayout.PartitionEntry.Length; ++index)
             {
-              Console.WriteLine(string.Format("Type = {0}", (object) srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
+              Console.WriteLine(string.Format("Type = {0}", srcDriveLayout.PartitionEntry[index].Gpt.PartitionType));
               if (this.shrinkUsed && fileSystemIndex == index)
-                layout.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + 536870912L;
+                layout.PartitionEntry[index1].PartitionLength = (long) this.sourceOSSpaceShrinked + gptRemaining;
               else
                 layout.PartitionEntry[index1].PartitionLength = srcDriveLayout.PartitionEntry[index].PartitionLength;
               layout.PartitionEntry[index1].PartitionNumber = num;
@@ -2226,13 +2226,13 @@ namespace SSDMigrationTool.LogicCore
 
     public long GetAllocatedSpace(char volumeLetter)
     {
-      string lpFileName = string.Format("\\\\.\\{0}:", (object) volumeLetter);
-      Console.WriteLine("## Exmaple on {0} ##", (object) lpFileName);
+      string lpFileName = string.Format("\\\\.\\{0}:", volumeLetter);
+      Console.WriteLine("## Exmaple on {0} ##", lpFileName);
       SafeFileHandle file = CysariaUtils.CreateFile(lpFileName, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
       if (file.IsInvalid)
       {
         int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", (object) lpFileName, (object) lastWin32Error, (object) new Win32Exception(lastWin32Error).Message);
+        Console.WriteLine("!! Invalid {0}; Error ({1}): {2}", lpFileName, lastWin32Error, new Win32Exception(lastWin32Error).Message);
         Console.WriteLine();
         return 0;
       }
@@ -2243,7 +2243,7 @@ namespace SSDMigrationTool.LogicCore
         VOLUME_BITMAP_BUFFER volumeBitmapBuffer;
         using (FilesystemDeviceWrapper filesystemDeviceWrapper = new FilesystemDeviceWrapper(file, false))
           volumeBitmapBuffer = filesystemDeviceWrapper.FileSystemGetVolumeBitmap(0UL);
-        Console.WriteLine("Bitmap: {0:N0} clusters", (object) volumeBitmapBuffer.Buffer.Length);
+        Console.WriteLine("Bitmap: {0:N0} clusters", volumeBitmapBuffer.Buffer.Length);
         for (int index = 0; index < volumeBitmapBuffer.Buffer.Length; ++index)
         {
           if (volumeBitmapBuffer.Buffer[index])
@@ -2252,7 +2252,7 @@ namespace SSDMigrationTool.LogicCore
             ++num2;
         }
       }
-      return (long) num1;
+      return num1;
     }
 
     public bool getChecksum(ImageHeader imageHeader, string filePath)
@@ -2264,7 +2264,7 @@ namespace SSDMigrationTool.LogicCore
       using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
         fileStream.Read(numArray, 0, numArray.Length);
       Crc32 crc32 = new Crc32();
-      crc32.Update((ReadOnlySpan<byte>) numArray);
+      crc32.Update(numArray);
       uint num = crc32.Digest();
       return num.Equals(imageHeader.imageCrc32);
     }
