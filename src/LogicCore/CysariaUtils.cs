@@ -50,11 +50,11 @@ namespace SSDMigrationTool.LogicCore
       _diskInfos = new List<DiskInfo>();
       try
       {
-        int num = 0;
-        string environmentVariable = Environment.GetEnvironmentVariable("HOMEDRIVE");
+        int systemVolumeCount = 0;
+        string homeDrive = Environment.GetEnvironmentVariable("HOMEDRIVE");
         foreach (DiskAccessLibrary.Win32.PhysicalDisk physicalDisk in DiskAccessLibrary.Win32.PhysicalDiskHelper.GetPhysicalDisks())
         {
-          num = 0;
+          systemVolumeCount = 0;
           DiskInfo diskInfo = new DiskInfo();
           DiskItem diskItem = new DiskItem();
           diskItem.diskValue = physicalDisk.PhysicalDiskIndex;
@@ -64,8 +64,8 @@ namespace SSDMigrationTool.LogicCore
           diskInfo.diskLayout = getDiskPartition(physicalDisk.PhysicalDiskIndex);
           List<MountDevice> logicalDrive = GetLogicalDrive(physicalDisk.PhysicalDiskIndex);
           foreach (MountDevice mountDevice in logicalDrive)
-            num += mountDevice.volumeName.Contains(environmentVariable) ? 1 : 0;
-          diskInfo.IsOnlineSystem = num >= 1;
+            systemVolumeCount += mountDevice.volumeName.Contains(homeDrive) ? 1 : 0;
+          diskInfo.IsOnlineSystem = systemVolumeCount >= 1;
           diskInfo.mountDevice = logicalDrive;
           diskInfo.diskItem = diskItem;
           diskInfo.physicalDisk = physicalDisk;
@@ -89,16 +89,16 @@ namespace SSDMigrationTool.LogicCore
 
     public bool CheckDeviceIsInvalid(int phyDriveIndex)
     {
-      bool flag = false;
+      bool found = false;
       try
       {
-        string str = string.Format("\\\\\\\\.\\\\PHYSICALDRIVE{0}", phyDriveIndex);
-        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("select * from Win32_DiskDrive Where Name = \"" + str + "\""))
+        string deviceName = string.Format("\\\\\\\\.\\\\PHYSICALDRIVE{0}", phyDriveIndex);
+        using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("select * from Win32_DiskDrive Where Name = \"" + deviceName + "\""))
         {
           foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectSearcher.Get())
           {
             ManagementObject managementObject = (ManagementObject) managementBaseObject;
-            flag = true;
+            found = true;
           }
         }
       }
@@ -106,7 +106,7 @@ namespace SSDMigrationTool.LogicCore
       {
         Console.WriteLine("DiskInitialize Error : " + ex.Message);
       }
-      return flag;
+      return found;
     }
 
     public DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX getDiskPartition(
@@ -158,7 +158,7 @@ namespace SSDMigrationTool.LogicCore
 
     public string getModelName(int phyDriveIndex)
     {
-      string modelName1 = "";
+      string modelName = "";
       ScsiCommand scsiCommand = new ScsiCommand();
       string vendProd = GetVenProd(phyDriveIndex);
       if (vendProd.Contains("CYSARIA") || vendProd.Contains("CYBELIO"))
@@ -166,24 +166,24 @@ namespace SSDMigrationTool.LogicCore
       switch (vendProd)
       {
         case "ASMEDIA":
-          modelName1 = scsiCommand.DoIdentifyDeviceNVMeASMedia(phyDriveIndex);
+          modelName = scsiCommand.DoIdentifyDeviceNVMeASMedia(phyDriveIndex);
           break;
         case "JM583":
-          modelName1 = scsiCommand.DoIdentifyDeviceNVMeJMicron(phyDriveIndex);
+          modelName = scsiCommand.DoIdentifyDeviceNVMeJMicron(phyDriveIndex);
           break;
         case "REALTEK":
-          modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_ID, 160);
+          modelName = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_ID, 160);
           break;
       }
-      if (modelName1.Equals(""))
-        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_ID, 160);
-      if (modelName1.Equals(""))
-        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH, 160);
-      if (modelName1.Equals(""))
-        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH_DIRECT, 160);
-      if (modelName1.Equals(""))
-        modelName1 = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH_DIRECT, 176);
-      return modelName1;
+      if (modelName.Equals(""))
+        modelName = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_ID, 160);
+      if (modelName.Equals(""))
+        modelName = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH, 160);
+      if (modelName.Equals(""))
+        modelName = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH_DIRECT, 160);
+      if (modelName.Equals(""))
+        modelName = scsiCommand.DoIdentifyDevice(phyDriveIndex, CommandType.ATA_PASS_THROUGH_DIRECT, 176);
+      return modelName;
     }
 
     private string GetVenProd(int phyDriveIndex)
@@ -194,14 +194,14 @@ namespace SSDMigrationTool.LogicCore
       {
         ManagementObject managementObject = (ManagementObject) managementBaseObject;
         managementObject["DeviceID"].ToString();
-        string[] strArray = managementObject["PNPDeviceID"].ToString().Split('\\');
-        for (int index = 0; index < strArray.Length; ++index)
+        string[] pnpParts = managementObject["PNPDeviceID"].ToString().Split('\\');
+        for (int index = 0; index < pnpParts.Length; ++index)
         {
-          if (strArray[index].Contains("VEN"))
+          if (pnpParts[index].Contains("VEN"))
           {
-            string[] strArray2 = strArray[index].Split('&');
-            string vendor = strArray2[1].Substring(strArray2[1].IndexOf('_') + 1);
-            strArray2[2].Substring(strArray2[2].IndexOf('_') + 1);
+            string[] idParts = pnpParts[index].Split('&');
+            string vendor = idParts[1].Substring(idParts[1].IndexOf('_') + 1);
+            idParts[2].Substring(idParts[2].IndexOf('_') + 1);
             return vendor;
           }
         }
@@ -218,16 +218,16 @@ namespace SSDMigrationTool.LogicCore
         {
           foreach (System.Management.ManagementBaseObject managementBaseObject in managementObjectSearcher.Get())
           {
-            ManagementObject managementObject1 = (ManagementObject) managementBaseObject;
-            string str1 = managementObject1["Antecedent"].ToString();
-            string str = managementObject1["Dependent"].ToString();
-            if (str1.IndexOf("Disk #" + phyDriveIndex.ToString() + ",") > 0)
+            ManagementObject link = (ManagementObject) managementBaseObject;
+            string antecedent = link["Antecedent"].ToString();
+            string dependent = link["Dependent"].ToString();
+            if (antecedent.IndexOf("Disk #" + phyDriveIndex.ToString() + ",") > 0)
             {
-              ManagementObject managementObject = new ManagementObject(str1);
-              ManagementObject managementObject2 = new ManagementObject(str);
+              ManagementObject partition = new ManagementObject(antecedent);
+              ManagementObject logicalDisk = new ManagementObject(dependent);
               MountDevice mountDevice = new MountDevice();
-              mountDevice.volumeName = managementObject2["DeviceID"] == null ? "" : managementObject2["DeviceID"].ToString();
-              mountDevice.partition = !str1.Contains("Partition #") ? 0 : int.Parse(str1.Substring(str1.LastIndexOf('#') + 1, 1));
+              mountDevice.volumeName = logicalDisk["DeviceID"] == null ? "" : logicalDisk["DeviceID"].ToString();
+              mountDevice.partition = !antecedent.Contains("Partition #") ? 0 : int.Parse(antecedent.Substring(antecedent.LastIndexOf('#') + 1, 1));
               logicalDrive.Add(mountDevice);
             }
           }
@@ -252,18 +252,18 @@ namespace SSDMigrationTool.LogicCore
         Console.WriteLine();
         return -1;
       }
-      int val1 = -1;
+      int volumeNumber = -1;
       _mountList = new List<MountDevicePoint>();
       using (MountManagerWrapper mountManagerWrapper = new MountManagerWrapper(file, true))
       {
         foreach (MountPoint mountPoint in mountManagerWrapper.MountQueryPoints())
         {
-          foreach (string str in mountManagerWrapper.QueryDosVolumePaths(mountPoint.DeviceName))
+          foreach (string dosPath in mountManagerWrapper.QueryDosVolumePaths(mountPoint.DeviceName))
           {
-            if (!str.Equals("") && mountPoint.SymbolicLinkName.Contains("Volume"))
+            if (!dosPath.Equals("") && mountPoint.SymbolicLinkName.Contains("Volume"))
             {
               MountDevicePoint mountDevicePoint = new MountDevicePoint();
-              mountDevicePoint.VolumeName = str;
+              mountDevicePoint.VolumeName = dosPath;
               mountDevicePoint.DeviceName = mountPoint.DeviceName;
               mountDevicePoint.SymbolicLinkName = mountPoint.SymbolicLinkName;
               _mountList.Add(mountDevicePoint);
@@ -277,11 +277,11 @@ namespace SSDMigrationTool.LogicCore
         {
           if (mount.VolumeName.Contains("C"))
           {
-            val1 = int.Parse(mount.DeviceName.Substring(mount.DeviceName.IndexOf("HarddiskVolume") + "HarddiskVolume".Length));
+            volumeNumber = int.Parse(mount.DeviceName.Substring(mount.DeviceName.IndexOf("HarddiskVolume") + "HarddiskVolume".Length));
             break;
           }
         }
-        return val1 - 1;
+        return volumeNumber - 1;
       }
       if (_source.diskLayout.PartitionStyle == PartitionStyle.Mbr)
       {
@@ -337,14 +337,11 @@ namespace SSDMigrationTool.LogicCore
         ulong sizeBefore = Help.DriveTotalBytes("C:");
         using (Process process = new Process())
         {
-          ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
-          processStartInfo1.FileName = "diskpart.exe";
-          processStartInfo1.UseShellExecute = false;
-          processStartInfo1.CreateNoWindow = true;
-          processStartInfo1.RedirectStandardInput = true;
-          processStartInfo1.RedirectStandardOutput = true;
-          ProcessStartInfo processStartInfo2 = processStartInfo1;
-          process.StartInfo = processStartInfo2;
+          process.StartInfo.FileName = "diskpart.exe";
+          process.StartInfo.UseShellExecute = false;
+          process.StartInfo.CreateNoWindow = true;
+          process.StartInfo.RedirectStandardInput = true;
+          process.StartInfo.RedirectStandardOutput = true;
           process.Start();
           process.StandardInput.WriteLine(string.Format("select disk {0}", diskIndex));
           process.StandardInput.WriteLine("select volume=C");
@@ -370,14 +367,11 @@ namespace SSDMigrationTool.LogicCore
       {
         using (Process process = new Process())
         {
-          ProcessStartInfo processStartInfo1 = new ProcessStartInfo();
-          processStartInfo1.FileName = "diskpart.exe";
-          processStartInfo1.UseShellExecute = false;
-          processStartInfo1.CreateNoWindow = true;
-          processStartInfo1.RedirectStandardInput = true;
-          processStartInfo1.RedirectStandardOutput = true;
-          ProcessStartInfo processStartInfo2 = processStartInfo1;
-          process.StartInfo = processStartInfo2;
+          process.StartInfo.FileName = "diskpart.exe";
+          process.StartInfo.UseShellExecute = false;
+          process.StartInfo.CreateNoWindow = true;
+          process.StartInfo.RedirectStandardInput = true;
+          process.StartInfo.RedirectStandardOutput = true;
           process.Start();
           process.StandardInput.WriteLine(string.Format("select disk {0}", diskIndex));
           process.StandardInput.WriteLine("select volume=C");
@@ -549,7 +543,7 @@ namespace SSDMigrationTool.LogicCore
         sourcePath = sourcePath.Replace(".img", "_partition.img");
       if (!File.Exists(sourcePath))
         return null;
-      ImageHeader imageHeader1 = new ImageHeader();
+      ImageHeader imageHeader = new ImageHeader();
       try
       {
         using (FileStream fileStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
@@ -559,14 +553,14 @@ namespace SSDMigrationTool.LogicCore
       {
         Console.WriteLine("Exception :" + ex.Message);
       }
-      return imageHeader1;
+      return imageHeader;
     }
 
     public bool createPartition(
       DiskInfo _source,
       DiskInfo _target,
       bool cloneBigToSmall,
-      bool justCloneOSl,
+      bool justCloneOS,
       bool isNeededResize,
       int fileSystemIndex,
       long targetSize)
@@ -594,7 +588,7 @@ namespace SSDMigrationTool.LogicCore
       }
       using (DiskDeviceWrapper diskDeviceWrapper = new DiskDeviceWrapper(file, true))
       {
-        DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX diskLayout1 = _source.diskLayout;
+        DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_EX sourceLayout = _source.diskLayout;
         DeviceIOControlLib.Objects.Disk.CREATE_DISK createDisk = new DeviceIOControlLib.Objects.Disk.CREATE_DISK();
         if (_source.diskLayout.PartitionStyle == PartitionStyle.Mbr)
         {
@@ -604,8 +598,8 @@ namespace SSDMigrationTool.LogicCore
         else
         {
           createDisk.PartitionStyle = PartitionStyle.Gpt;
-          createDisk.Gpt.DiskId = diskLayout1.DriveLayoutInformaiton.Gpt.DiskId;
-          createDisk.Gpt.MaxPartitionCount = diskLayout1.DriveLayoutInformaiton.Gpt.MaxPartitionCount;
+          createDisk.Gpt.DiskId = sourceLayout.DriveLayoutInformaiton.Gpt.DiskId;
+          createDisk.Gpt.MaxPartitionCount = sourceLayout.DriveLayoutInformaiton.Gpt.MaxPartitionCount;
         }
         diskDeviceWrapper.DiskCreateDisk(createDisk);
         if (!diskDeviceWrapper.DiskUpdateProperties())
@@ -618,22 +612,22 @@ namespace SSDMigrationTool.LogicCore
         int index1 = 0;
         this.resizeOffset = 0L;
         this.resizeLength = 0L;
-        if (diskLayout1.PartitionStyle == PartitionStyle.Mbr)
+        if (sourceLayout.PartitionStyle == PartitionStyle.Mbr)
         {
           DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX info = new DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX()
           {
-            PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[diskLayout1.PartitionEntry.Length]
+            PartitionEntry = new DeviceIOControlLib.Objects.Disk.PARTITION_INFORMATION_EX[sourceLayout.PartitionEntry.Length]
           };
-          for (int index2 = 0; index2 < diskLayout1.PartitionEntry.Length; ++index2)
+          for (int index2 = 0; index2 < sourceLayout.PartitionEntry.Length; ++index2)
           {
-            Console.WriteLine(string.Format("Type = {0}", diskLayout1.PartitionEntry[index2].Mbr.PartitionType));
-            if (diskLayout1.PartitionEntry[index2].Mbr.PartitionType != 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
+            Console.WriteLine(string.Format("Type = {0}", sourceLayout.PartitionEntry[index2].Mbr.PartitionType));
+            if (sourceLayout.PartitionEntry[index2].Mbr.PartitionType != 0 && (!cloneBigToSmall || fileSystemIndex >= index2))
             {
               if (cloneBigToSmall & isNeededResize)
               {
                 if (fileSystemIndex == index2)
                 {
-                  info.PartitionEntry[index1].StartingOffset = diskLayout1.PartitionEntry[index2].StartingOffset;
+                  info.PartitionEntry[index1].StartingOffset = sourceLayout.PartitionEntry[index2].StartingOffset;
                   if (this.shrinkUsed)
                   {
                     this.resizeLength = (long) this.sourceOSSpaceShrinked;
@@ -642,38 +636,38 @@ namespace SSDMigrationTool.LogicCore
                   }
                   else
                   {
-                    this.resizeLength = _target.physicalDisk.Size - diskLayout1.PartitionEntry[index2 - 1].PartitionLength - mbrRemaining;
+                    this.resizeLength = _target.physicalDisk.Size - sourceLayout.PartitionEntry[index2 - 1].PartitionLength - mbrRemaining;
                     info.PartitionEntry[index1].PartitionLength = this.resizeLength;
                     _target.ResizeLength = this.resizeLength;
                   }
                 }
                 else
                 {
-                  info.PartitionEntry[index1].PartitionLength = diskLayout1.PartitionEntry[index2].PartitionLength;
-                  info.PartitionEntry[index1].StartingOffset = diskLayout1.PartitionEntry[index2].StartingOffset;
+                  info.PartitionEntry[index1].PartitionLength = sourceLayout.PartitionEntry[index2].PartitionLength;
+                  info.PartitionEntry[index1].StartingOffset = sourceLayout.PartitionEntry[index2].StartingOffset;
                 }
               }
               else
               {
-                info.PartitionEntry[index1].StartingOffset = diskLayout1.PartitionEntry[index2].StartingOffset;
-                info.PartitionEntry[index1].PartitionLength = diskLayout1.PartitionEntry[index2].PartitionLength;
+                info.PartitionEntry[index1].StartingOffset = sourceLayout.PartitionEntry[index2].StartingOffset;
+                info.PartitionEntry[index1].PartitionLength = sourceLayout.PartitionEntry[index2].PartitionLength;
               }
               info.PartitionEntry[index1].PartitionNumber = index1 + 1;
               info.PartitionEntry[index1].RewritePartition = true;
-              info.PartitionEntry[index1].Mbr.PartitionType = diskLayout1.PartitionEntry[index2].Mbr.PartitionType;
-              info.PartitionEntry[index1].Mbr.BootIndicator = diskLayout1.PartitionEntry[index2].Mbr.BootIndicator;
-              info.PartitionEntry[index1].Mbr.RecognizedPartition = diskLayout1.PartitionEntry[index2].Mbr.RecognizedPartition;
-              info.PartitionEntry[index1].Mbr.HiddenSectors = diskLayout1.PartitionEntry[index2].Mbr.HiddenSectors;
+              info.PartitionEntry[index1].Mbr.PartitionType = sourceLayout.PartitionEntry[index2].Mbr.PartitionType;
+              info.PartitionEntry[index1].Mbr.BootIndicator = sourceLayout.PartitionEntry[index2].Mbr.BootIndicator;
+              info.PartitionEntry[index1].Mbr.RecognizedPartition = sourceLayout.PartitionEntry[index2].Mbr.RecognizedPartition;
+              info.PartitionEntry[index1].Mbr.HiddenSectors = sourceLayout.PartitionEntry[index2].Mbr.HiddenSectors;
               ++index1;
             }
           }
-          info.PartitionStyle = diskLayout1.PartitionStyle;
+          info.PartitionStyle = sourceLayout.PartitionStyle;
           info.PartitionCount = index1;
-          info.DriveLayoutInformaiton.Mbr = diskLayout1.DriveLayoutInformaiton.Mbr;
+          info.DriveLayoutInformaiton.Mbr = sourceLayout.DriveLayoutInformaiton.Mbr;
           diskDeviceWrapper.DiskSetDriveLayout4Ex(info);
         }
         else
-          this.DiskGptDriveLayout(diskLayout1, diskDeviceWrapper, cloneBigToSmall, justCloneOSl, isNeededResize, fileSystemIndex, targetSize);
+          this.DiskGptDriveLayout(sourceLayout, diskDeviceWrapper, cloneBigToSmall, justCloneOS, isNeededResize, fileSystemIndex, targetSize);
         if (!diskDeviceWrapper.DiskUpdateProperties())
         {
           int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -1595,7 +1589,7 @@ namespace SSDMigrationTool.LogicCore
           return false;
         }
         int index1 = 0;
-        long num = 0;
+        long resizedLength = 0;
         if (_source.partitionStyle == 0L)
         {
           DeviceIOControlLib.Objects.Disk.DRIVE_LAYOUT_INFORMATION_4EX mbrPartition = _source.mbrPartition;
@@ -1620,23 +1614,23 @@ namespace SSDMigrationTool.LogicCore
                 {
                   if (this.shrinkUsed && fileSystemIndex == index2)
                   {
-                    num = (long) this.sourceOSSpaceShrinked + mbrRemaining;
-                    info.PartitionEntry[index1].PartitionLength = num;
-                    _target.ResizeLength = num;
+                    resizedLength = (long) this.sourceOSSpaceShrinked + mbrRemaining;
+                    info.PartitionEntry[index1].PartitionLength = resizedLength;
+                    _target.ResizeLength = resizedLength;
                   }
                   else
                   {
-                    num = _target.physicalDisk.Size - mbrPartition.PartitionEntry[index2 - 1].PartitionLength - mbrRemaining;
-                    info.PartitionEntry[index1].PartitionLength = num;
-                    _target.ResizeLength = num;
+                    resizedLength = _target.physicalDisk.Size - mbrPartition.PartitionEntry[index2 - 1].PartitionLength - mbrRemaining;
+                    info.PartitionEntry[index1].PartitionLength = resizedLength;
+                    _target.ResizeLength = resizedLength;
                   }
                 }
               }
               else if (this.shrinkUsed && fileSystemIndex == index2)
               {
-                num = (long) this.sourceOSSpaceShrinked + mbrRemaining;
-                info.PartitionEntry[index1].PartitionLength = num;
-                _target.ResizeLength = num;
+                resizedLength = (long) this.sourceOSSpaceShrinked + mbrRemaining;
+                info.PartitionEntry[index1].PartitionLength = resizedLength;
+                _target.ResizeLength = resizedLength;
               }
               else
               {
@@ -2236,8 +2230,8 @@ namespace SSDMigrationTool.LogicCore
         Console.WriteLine();
         return 0;
       }
-      int num1 = 0;
-      int num2 = 0;
+      int allocatedClusters = 0;
+      int freeClusters = 0;
       using (file)
       {
         VOLUME_BITMAP_BUFFER volumeBitmapBuffer;
@@ -2247,12 +2241,12 @@ namespace SSDMigrationTool.LogicCore
         for (int index = 0; index < volumeBitmapBuffer.Buffer.Length; ++index)
         {
           if (volumeBitmapBuffer.Buffer[index])
-            ++num1;
+            ++allocatedClusters;
           else
-            ++num2;
+            ++freeClusters;
         }
       }
-      return num1;
+      return allocatedClusters;
     }
 
     public bool getChecksum(ImageHeader imageHeader, string filePath)
@@ -2260,13 +2254,13 @@ namespace SSDMigrationTool.LogicCore
       string path = !filePath.Contains("partition") ? filePath : filePath.Substring(0, filePath.LastIndexOf("_")) + ".img";
       if (!File.Exists(path))
         return false;
-      byte[] numArray = new byte[512];
+      byte[] firstSector = new byte[512];
       using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
-        fileStream.Read(numArray, 0, numArray.Length);
+        fileStream.Read(firstSector, 0, firstSector.Length);
       Crc32 crc32 = new Crc32();
-      crc32.Update(numArray);
-      uint num = crc32.Digest();
-      return num.Equals(imageHeader.imageCrc32);
+      crc32.Update(firstSector);
+      uint checksum = crc32.Digest();
+      return checksum.Equals(imageHeader.imageCrc32);
     }
   }
 }
