@@ -109,12 +109,12 @@ namespace SSDMigrationTool.VSS
                 Directory.CreateDirectory(loggingPath);
             }
             logText += "SSDMigrationTool Disk Backup " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " \n";
-            logText += "Source disk: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).SerialNumber + " \n";
+            logText += "Source disk: " + sourceDiskInfo.physicalDisk.Description + ", S/N: " + sourceDiskInfo.physicalDisk.SerialNumber + " \n";
             logText += "Target path: " + targetPath + "  \n";
             logText += string.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n",
-                Help.GetSizeString(((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).Size),
-                ((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).TotalSectors,
-                ((Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).BytesPerSector);
+                Help.GetSizeString(sourceDiskInfo.physicalDisk.Size),
+                sourceDiskInfo.physicalDisk.TotalSectors,
+                sourceDiskInfo.physicalDisk.BytesPerSector);
             if (sourceDiskInfo.diskLayout.PartitionStyle == DeviceIOControlLib.Objects.Enums.PartitionStyle.Gpt)
                 logText += "GUID : " + sourceDiskInfo.Signature + " \n";
             else
@@ -1084,11 +1084,11 @@ namespace SSDMigrationTool.VSS
                                 nowBitmapAllocateTotals += clustersCount;
                                 sectorStart = sectorStart == 0 ? 0 : ((totalBitmapCount - clustersCount) * source.BytePerCluster);
                                 nowPosition = nowPosition == 0 ? 0 : ((nowBitmapAllocateTotals - clustersCount) * source.BytePerCluster);
-                                source.Position = (long)sectorStart;
+                                source.Position = sectorStart;
                                 source.Length = clustersCount * source.BytePerCluster;
                                 // Unlike PerformBackup there is no ImageOffset: each volume has a
                                 // file of its own.
-                                target.Position = (long)nowPosition;
+                                target.Position = nowPosition;
                                 long dif = 0;
                                 long nowCount = 0;
                                 int blockSize;

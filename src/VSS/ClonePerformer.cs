@@ -177,8 +177,8 @@ namespace SSDMigrationTool.VSS
 
             logText = "SSDMigrationTool Disk Clone " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " \n";
 
-            logText += "Source disk: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).SerialNumber  + " \n";
-            logText += "Destination disk: " + ((PhysicalDisk)targetDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)targetDiskInfo.physicalDisk).SerialNumber + " \n";
+            logText += "Source disk: " + sourceDiskInfo.physicalDisk.Description + ", S/N: " + sourceDiskInfo.physicalDisk.SerialNumber  + " \n";
+            logText += "Destination disk: " + targetDiskInfo.physicalDisk.Description + ", S/N: " + targetDiskInfo.physicalDisk.SerialNumber + " \n";
 
             logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).Size), ((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).BytesPerSector);
             logText += String.Format("Destination disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).Size), ((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).BytesPerSector);
@@ -290,8 +290,8 @@ namespace SSDMigrationTool.VSS
                                         logText = String.Format("Type = {0} \n", _sourceDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType);
                                         File.AppendAllText(logFilePath, logText);
 
-                                        startSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
-                                        countSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
+                                        startSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
+                                        countSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
 
                                         long targetOffset = GetMbrOffset(_sourceDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType);
                                         if (_sourceDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType == Constants.PARTITION_MBR_NTFS && srcSystemFileIndex > i)
@@ -319,8 +319,8 @@ namespace SSDMigrationTool.VSS
                                     logText = String.Format("Type = {0} \n", _sourceDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType);
                                     File.AppendAllText(logFilePath, logText);
 
-                                    startSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
-                                    countSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
+                                    startSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
+                                    countSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
 
                                     long targetOffset = GetMbrOffset(_sourceDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType);
 
@@ -390,8 +390,8 @@ namespace SSDMigrationTool.VSS
                                         logText = String.Format("Type = {0} \n", _sourceDiskInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType);
                                         File.AppendAllText(logFilePath, logText);
 
-                                        startSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
-                                        countSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
+                                        startSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
+                                        countSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
 
                                         long targetOffset = GetGptOffset(_sourceDiskInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType);
 
@@ -427,8 +427,8 @@ namespace SSDMigrationTool.VSS
                                     logText = String.Format("Type = {0} \n", _sourceDiskInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType);
                                     File.AppendAllText(logFilePath, logText);
 
-                                    startSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
-                                    countSector = (long)_sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
+                                    startSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
+                                    countSector = _sourceDiskInfo.diskLayout.PartitionEntry[i].PartitionLength;
 
                                     long targetOffset = GetGptOffset(_sourceDiskInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType);
 
@@ -513,9 +513,9 @@ namespace SSDMigrationTool.VSS
                 {
                     if (_targetGuid == Constants.PARTITION_BASIC_DATA_GUID)
                     {
-                        return (long)_targetDiskInfo.diskLayout.PartitionEntry[targetDriveIndex].StartingOffset;
+                        return _targetDiskInfo.diskLayout.PartitionEntry[targetDriveIndex].StartingOffset;
                     }
-                    return (long)_targetDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
+                    return _targetDiskInfo.diskLayout.PartitionEntry[i].StartingOffset;
                 }
             }
             return 0;
@@ -535,7 +535,7 @@ namespace SSDMigrationTool.VSS
             {
                 if (_targetDiskInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType == _partitionType)
                 {
-                    return (long)_targetDiskInfo.diskLayout.PartitionEntry[targetDriveIndex].StartingOffset;
+                    return _targetDiskInfo.diskLayout.PartitionEntry[targetDriveIndex].StartingOffset;
                 }
             }
             return 0;
@@ -775,12 +775,12 @@ namespace SSDMigrationTool.VSS
                                 // cluster size. For example, with runs alloc 10, free 5 and alloc
                                 // 3 and 4096-byte clusters, the last run starts at 15 × 4096 =
                                 // 61,440.
-                                startSector = startSector == 0 ? 0 : (countClusters - allocateSector) * (long)reader.BytePerCluster;
-                                copiedOffset = copiedOffset == 0 ? 0 : (lastAllocateSectors - allocateSector) * (long)reader.BytePerCluster;
+                                startSector = startSector == 0 ? 0 : (countClusters - allocateSector) * reader.BytePerCluster;
+                                copiedOffset = copiedOffset == 0 ? 0 : (lastAllocateSectors - allocateSector) * reader.BytePerCluster;
                                 reader.Position = startSector;
-                                reader.Length = Math.Min(allocateSector * (long)reader.BytePerCluster, partitionLength - startSector);
+                                reader.Length = Math.Min(allocateSector * reader.BytePerCluster, partitionLength - startSector);
 
-                                writer.Position = (long)targetOffset + startSector;
+                                writer.Position = targetOffset + startSector;
 
                                 long allocateCopy = 0;
                                 long diskCopyOverflow = 0;

@@ -294,7 +294,7 @@ namespace SSDMigrationTool.VSS
 
                             long readerPos = 0;
                             long writerPos = 0;
-                            long totalBytesPerCluster = 0;
+                            long runClusters = 0;
 
                             if (this._cloneBigToSmall && this._justCloneOS)
                             {
@@ -349,7 +349,7 @@ namespace SSDMigrationTool.VSS
 
                                                 if ((sectorsToCopy - sector) < readLength)
                                                 {
-                                                    readLength = (int)(sectorsToCopy - (long)sector);
+                                                    readLength = (int)(sectorsToCopy - sector);
                                                 }
                                             }
                                             // Update source offset.
@@ -389,8 +389,8 @@ namespace SSDMigrationTool.VSS
 
                                             foreach (BitmapInfo bitmapInfo in bitmapInfoList)
                                             {
-                                                totalBytesPerCluster = (long)bitmapInfo.allocateCount;
-                                                totalRatio += totalBytesPerCluster;
+                                                runClusters = bitmapInfo.allocateCount;
+                                                totalRatio += runClusters;
 
                                                 if (!bitmapInfo.allocateStatus)
                                                     continue;
@@ -407,11 +407,11 @@ namespace SSDMigrationTool.VSS
                                                 // While readerPos is still 0, no used run has been
                                                 // copied yet and the run is taken from offset 0 on
                                                 // both sides.
-                                                readerPos = readerPos == 0 ? 0 : (totalSectors - totalBytesPerCluster) * (long)reader.BytePerCluster;
-                                                writerPos = writerPos == 0 ? 0 : (totalRatio - (long)totalBytesPerCluster) * (long)reader.BytePerCluster;
+                                                readerPos = readerPos == 0 ? 0 : (totalSectors - runClusters) * reader.BytePerCluster;
+                                                writerPos = writerPos == 0 ? 0 : (totalRatio - runClusters) * reader.BytePerCluster;
 
                                                 reader.Position = ImageOffset + readerPos;
-                                                reader.Length = (long)totalBytesPerCluster * (long)reader.BytePerCluster;
+                                                reader.Length = runClusters * reader.BytePerCluster;
                                                 writer.Position = targetOffset + writerPos;
 
                                                 Console.WriteLine($"Reader cluster count :  {bitmapInfo.allocateCount}, Reader Length : {reader.Length}, Reader Position : {reader.Position}, Writer Position : {writer.Position}");
@@ -510,7 +510,7 @@ namespace SSDMigrationTool.VSS
 
                                                 if ((sectorsToCopy - sector) < readLength)
                                                 {
-                                                    readLength = (int)(sectorsToCopy - (long)sector);
+                                                    readLength = (int)(sectorsToCopy - sector);
                                                 }
                                             }
                                             ImageOffset += sectorsToCopy;
@@ -536,8 +536,8 @@ namespace SSDMigrationTool.VSS
 
                                                 foreach (BitmapInfo bitmapInfo in bitmapInfoList)
                                                 {
-                                                    totalBytesPerCluster = (long)bitmapInfo.allocateCount;
-                                                    totalRatio += totalBytesPerCluster;
+                                                    runClusters = bitmapInfo.allocateCount;
+                                                    totalRatio += runClusters;
 
                                                     if (!bitmapInfo.allocateStatus)
                                                         continue;
@@ -548,11 +548,11 @@ namespace SSDMigrationTool.VSS
                                                     // totalSectors counts used clusters only (image
                                                     // position), totalRatio all clusters (volume
                                                     // position).
-                                                    readerPos = readerPos == 0 ? 0 : (totalSectors - totalBytesPerCluster) * (long)reader.BytePerCluster;
-                                                    writerPos = writerPos == 0 ? 0 : (totalRatio - (long)totalBytesPerCluster) * (long)reader.BytePerCluster;
+                                                    readerPos = readerPos == 0 ? 0 : (totalSectors - runClusters) * reader.BytePerCluster;
+                                                    writerPos = writerPos == 0 ? 0 : (totalRatio - runClusters) * reader.BytePerCluster;
 
                                                     reader.Position = ImageOffset + readerPos;
-                                                    reader.Length = (long)totalBytesPerCluster * (long)reader.BytePerCluster;
+                                                    reader.Length = runClusters * reader.BytePerCluster;
                                                     writer.Position = targetOffset + writerPos;
 
                                                     Console.WriteLine($"Reader cluster count :  {bitmapInfo.allocateCount}, Reader Length : {reader.Length}, Reader Position : {reader.Position}, Writer Position : {writer.Position}");
@@ -609,7 +609,7 @@ namespace SSDMigrationTool.VSS
 
                                                     if ((sectorsToCopy - sector) < readLength)
                                                     {
-                                                        readLength = (int)(sectorsToCopy - (long)sector);
+                                                        readLength = (int)(sectorsToCopy - sector);
                                                     }
                                                 }
                                                 ImageOffset += sectorsToCopy;
@@ -649,7 +649,7 @@ namespace SSDMigrationTool.VSS
 
                             long readerPos = 0;
                             long writerPos = 0;
-                            long totalBytesPerCluster = 0;
+                            long runClusters = 0;
 
                             if (this._cloneBigToSmall && this._justCloneOS)
                             {
@@ -707,7 +707,7 @@ namespace SSDMigrationTool.VSS
 
                                                 if ((sectorsToCopy - sector) < readLength)
                                                 {
-                                                    readLength = (int)(sectorsToCopy - (long)sector);
+                                                    readLength = (int)(sectorsToCopy - sector);
                                                 }
                                             }
                                             // Update source offset.
@@ -746,23 +746,23 @@ namespace SSDMigrationTool.VSS
 
                                             foreach (BitmapInfo bitmapInfo in bitmapInfoList)
                                             {
-                                                totalBytesPerCluster = (long)bitmapInfo.allocateCount;
-                                                totalRatio += totalBytesPerCluster;
+                                                runClusters = bitmapInfo.allocateCount;
+                                                totalRatio += runClusters;
 
                                                 if (!bitmapInfo.allocateStatus)
                                                     continue;
 
-                                                readerPosCurrentCluster += totalBytesPerCluster;
+                                                readerPosCurrentCluster += runClusters;
 
                                                 // readerPosCurrentCluster counts used clusters only
                                                 // (packed image position), totalRatio all clusters
                                                 // (volume position); see the MBR path for a worked
                                                 // example.
-                                                readerPos = readerPos == 0 ? 0 : (readerPosCurrentCluster - totalBytesPerCluster) * (long)reader.BytePerCluster;
-                                                writerPos = writerPos == 0 ? 0 : (totalRatio - totalBytesPerCluster) * (long)reader.BytePerCluster;
+                                                readerPos = readerPos == 0 ? 0 : (readerPosCurrentCluster - runClusters) * reader.BytePerCluster;
+                                                writerPos = writerPos == 0 ? 0 : (totalRatio - runClusters) * reader.BytePerCluster;
 
                                                 reader.Position = ImageOffset + readerPos;
-                                                reader.Length = (long)totalBytesPerCluster * (long)reader.BytePerCluster;
+                                                reader.Length = runClusters * reader.BytePerCluster;
                                                 writer.Position = targetOffset + writerPos;
 
                                                 Console.WriteLine($"Reader cluster count :  {bitmapInfo.allocateCount}, Reader Length : {reader.Length}, Reader Position : {reader.Position}, Writer Position : {writer.Position}");
@@ -844,7 +844,7 @@ namespace SSDMigrationTool.VSS
 
                                                 if ((sectorsToCopy - sector) < readLength)
                                                 {
-                                                    readLength = (int)(sectorsToCopy - (long)sector);
+                                                    readLength = (int)(sectorsToCopy - sector);
                                                 }
                                             }
                                             ImageOffset += sectorsToCopy;
@@ -871,7 +871,7 @@ namespace SSDMigrationTool.VSS
 
                                                 if ((sectorsToCopy - sector) < readLength)
                                                 {
-                                                    readLength = (int)(sectorsToCopy - (long)sector);
+                                                    readLength = (int)(sectorsToCopy - sector);
                                                 }
                                             }
                                             ImageOffset += sectorsToCopy;
@@ -900,21 +900,21 @@ namespace SSDMigrationTool.VSS
 
                                         foreach (BitmapInfo bitmapInfo in bitmapInfoList)
                                         {
-                                            totalBytesPerCluster = (long)bitmapInfo.allocateCount;
-                                            totalRatio += totalBytesPerCluster;
+                                            runClusters = bitmapInfo.allocateCount;
+                                            totalRatio += runClusters;
 
                                             if (!bitmapInfo.allocateStatus)
                                                 continue;
 
-                                            readerPosCurrentCluster += totalBytesPerCluster;
+                                            readerPosCurrentCluster += runClusters;
 
                                             // Same packing: readerPosCurrentCluster gives the
                                             // image position, totalRatio the volume position.
-                                            readerPos = readerPos == 0 ? 0 : (readerPosCurrentCluster - totalBytesPerCluster) * (long)reader.BytePerCluster;
-                                            writerPos = writerPos == 0 ? 0 : (totalRatio - totalBytesPerCluster) * (long)reader.BytePerCluster;
+                                            readerPos = readerPos == 0 ? 0 : (readerPosCurrentCluster - runClusters) * reader.BytePerCluster;
+                                            writerPos = writerPos == 0 ? 0 : (totalRatio - runClusters) * reader.BytePerCluster;
 
                                             reader.Position = ImageOffset + readerPos;
-                                            reader.Length = (long)totalBytesPerCluster * (long)reader.BytePerCluster;
+                                            reader.Length = runClusters * reader.BytePerCluster;
                                             writer.Position = targetOffset + writerPos;
 
                                             Console.WriteLine($"Reader cluster count :  {bitmapInfo.allocateCount}, Reader Length : {reader.Length}, Reader Position : {reader.Position}, Writer Position : {writer.Position}");
@@ -1303,7 +1303,7 @@ namespace SSDMigrationTool.VSS
 
                             if ((sourceLength - sector) < readLength)
                             {
-                                readLength = (int)(sourceLength - (long)sector);
+                                readLength = (int)(sourceLength - sector);
                             }
                         }
                     }
