@@ -33,9 +33,9 @@ namespace SSDMigrationTool
             }
 
             // This lookup only resolves after ConfigureService has initialised BootStrapper.
-            var dlg1 = ServiceProvider.Instance.Get<IModelDialog>("MainViewDlg");
-            dlg1.BindDefaultViewModel();
-            dlg1.ShowDialog(null, null);
+            var mainDialog = ServiceProvider.Instance.Get<IModelDialog>("MainViewDlg");
+            mainDialog.BindDefaultViewModel();
+            mainDialog.ShowDialog(null, null);
         }
 
        

@@ -58,8 +58,8 @@ namespace SSDMigrationTool
         {
             // The flag is absent until some page sets it, so null counts as not running; while it
             // is true the selection still moves but the page and highlight stay as they were.
-            var IsRunning = Application.Current.Properties["IsRunning"];
-            if (IsRunning != null && (bool)IsRunning == true) return;   // 작업중이면 메뉴 선택못하게
+            var isRunning = Application.Current.Properties["IsRunning"];
+            if (isRunning != null && (bool)isRunning) return;   // 작업중이면 메뉴 선택못하게
 
             GridMain.Children.Clear();
 
@@ -110,11 +110,9 @@ namespace SSDMigrationTool
                 imgURL += ".png";
 
                 ImageBrush myBrush = new ImageBrush();
-                Image image = new Image();
                 System.Uri fileUri = new System.Uri(imgURL);
-                image.Source = new BitmapImage(fileUri);
-                myBrush.ImageSource = image.Source;
-                gvImages[i].Background = (System.Windows.Media.Brush)myBrush;
+                myBrush.ImageSource = new BitmapImage(fileUri);
+                gvImages[i].Background = myBrush;
 
 
                 if(i < txtMenus.Count)  txtMenus[i].Foreground = new SolidColorBrush(foreColor);

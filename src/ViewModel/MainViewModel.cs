@@ -103,8 +103,8 @@ namespace SSDMigrationTool.ViewModel
         {
             // Only sends the localized text tagged "MainExit"; whatever listens for that token
             // decides how to close.
-            string InfStr = new System.Resources.ResourceManager(typeof(Properties.Languages.Lang)).GetString("Exit");
-            Messenger.Default.Send(InfStr, "MainExit");
+            string exitText = new System.Resources.ResourceManager(typeof(Properties.Languages.Lang)).GetString("Exit");
+            Messenger.Default.Send(exitText, "MainExit");
         }
         private void Mini()
         { 
@@ -165,11 +165,11 @@ namespace SSDMigrationTool.ViewModel
                     proc.Start();
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
                 // Failures only go to the console, so the user sees nothing when the guide cannot
                 // open.
-                Console.WriteLine(new System.Resources.ResourceManager(typeof(Properties.Languages.Lang)).GetString("ErrorMsg")+Ex.Message );
+                Console.WriteLine(new System.Resources.ResourceManager(typeof(Properties.Languages.Lang)).GetString("ErrorMsg")+ex.Message );
             }
         }
     }
