@@ -180,8 +180,8 @@ namespace SSDMigrationTool.VSS
             logText += "Source disk: " + sourceDiskInfo.physicalDisk.Description + ", S/N: " + sourceDiskInfo.physicalDisk.SerialNumber  + " \n";
             logText += "Destination disk: " + targetDiskInfo.physicalDisk.Description + ", S/N: " + targetDiskInfo.physicalDisk.SerialNumber + " \n";
 
-            logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).Size), ((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)sourceDiskInfo.physicalDisk).BytesPerSector);
-            logText += String.Format("Destination disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).Size), ((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)targetDiskInfo.physicalDisk).BytesPerSector);
+            logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(sourceDiskInfo.physicalDisk.Size), sourceDiskInfo.physicalDisk.TotalSectors, sourceDiskInfo.physicalDisk.BytesPerSector);
+            logText += String.Format("Destination disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(targetDiskInfo.physicalDisk.Size), targetDiskInfo.physicalDisk.TotalSectors, targetDiskInfo.physicalDisk.BytesPerSector);
 
             // GPT disks identify themselves by a GUID and MBR disks by a signature, so only the
             // label printed for the same value differs.

@@ -115,7 +115,7 @@ namespace SSDMigrationTool.VSS
             // SSDMigrationToolのバージョン情報を出力する
             logText += "SSDMigrationTool Disk Clone " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " " + "\n";
             logText += "Source image file path: " + sourcePath + "  " + "\n";
-            logText += string.Format("Destination disk: ") + targetDiskInfo.physicalDisk.Description + ", " + "S/N: " + targetDiskInfo.physicalDisk.SerialNumber + " " + "\n";
+            logText += "Destination disk: " + targetDiskInfo.physicalDisk.Description + ", " + "S/N: " + targetDiskInfo.physicalDisk.SerialNumber + " " + "\n";
             logText += String.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n",
                                      Help.GetSizeString(targetDiskInfo.physicalDisk.Size),
                                      targetDiskInfo.physicalDisk.TotalSectors,
